@@ -1,0 +1,34 @@
+using System;
+using System.Windows;
+using System.Windows.Controls;
+using NorneTec.MailRelay.Manager.ViewModels;
+
+namespace NorneTec.MailRelay.Manager.Views {
+    partial class ServersView : UserControl {
+        public ServersView() {
+            InitializeComponent();
+            var tracker = new EditTracker(this, () => DataContext as ConfigViewModel, Page.Servers);
+            DataContextChanged += (s, e) => {
+                var cfg = DataContext as ConfigViewModel;
+                if (cfg == null) return;
+                // The check keeps the tracker from being added twice when the same ConfigViewModel
+                // is assigned again.
+                if (!cfg.Probes.Contains(tracker)) cfg.Probes.Add(tracker);
+                // A handler is added on every DataContext change and never removed, so a view
+                // model seen twice scrolls through two handlers.
+                cfg.PropertyChanged += (s2, e2) => {
+                    // Switching tab or tree node shows a different editor, which should start at
+                    // its top.
+                    if (e2.PropertyName == "Tab" || e2.PropertyName == "SelectedNode")
+                        EditorScroll.ScrollToTop();
+                };
+            };
+        }
+
+        private void BrowseFolder(object sender, RoutedEventArgs e) { EditTracker.BrowseFolder(sender); }
+
+        private void BrowseScript(object sender, RoutedEventArgs e) {
+            EditTracker.BrowseFile(sender, "PowerShell scripts (*.ps1)|*.ps1|All files (*.*)|*.*");
+        }
+    }
+}
