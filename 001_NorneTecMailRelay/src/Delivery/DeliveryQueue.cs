@@ -24,10 +24,7 @@ namespace NorneTec.MailRelay.Delivery
         public bool HoldForEtrn { get; set; }
         /// <summary>LDAP target address (forwarding) or null.</summary>
         public string ForwardTo { get; set; }
-        /// <summary>
-        /// Drop is not counted here, even though Resolve returns Drop for Local and Alias domains.
-        /// </summary>
-        public bool IsLocal { get { return Kind == RouteKind.Local || Kind == RouteKind.Folder; } }
+        public bool IsLocal { get { return Kind == RouteKind.Local || Kind == RouteKind.Folder || Kind == RouteKind.Drop; } }
 
         /// <summary>
         /// This key identifies the routes whose recipients can share one delivery. Every field that

@@ -181,7 +181,7 @@ namespace NorneTec.MailRelay.Server
             _config = cfg;
 
             // The licence is re-read on every load, so a licence change takes effect on reload.
-            _license = LicenseManager.Load(ConfigStore.LicensePath(cfg));
+            _license = Licensing.LicenseManager.Load(ConfigStore.LicensePath(cfg));
             LicenseState.Current = _license;
             if (!string.IsNullOrEmpty(_license.Problem))
                 ServiceLog.Warn("License: " + _license.Problem + " Running as Lite.");

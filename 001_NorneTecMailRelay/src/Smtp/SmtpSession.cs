@@ -22,7 +22,6 @@ using NorneTec.MailRelay.Plugins;
 using NorneTec.MailRelay.Protection;
 using NorneTec.MailRelay.Queue;
 using NorneTec.MailRelay.Rewrite;
-using NorneTec.MailRelay.Routing;
 using NorneTec.MailRelay.Server;
 using NorneTec.MailRelay.Tracking;
 using NorneTec.MailRelay.Util;
@@ -823,7 +822,7 @@ namespace NorneTec.MailRelay.Smtp
             _sessionBytes += _bdatSize;
             // An oversized BDAT message is reported only after LAST, because the protocol gives no
             // earlier point to reject it.
-            await FinishMessageAsync(id, temp, _bdatFailed ? DataReadResult.TooLarge : DataReadResult.Done, _bdatSize, ct).ConfigureAwait(false);
+            await FinishMessageAsync(id, temp, _bdatFailed ? DataReadResult.TooLarge : DataReadResult.Ok, _bdatSize, ct).ConfigureAwait(false);
             return true;
         }
 

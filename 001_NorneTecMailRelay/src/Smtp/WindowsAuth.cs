@@ -46,6 +46,11 @@ namespace NorneTec.MailRelay.Smtp
                 account = userName;
             }
 
+            if (!OperatingSystem.IsWindows())
+            {
+                return LogonUserStandIn.Logon(account, domain, password);
+            }
+
             SafeAccessTokenHandle token;
             if (!LogonUser(account, domain, password, LOGON32_LOGON_NETWORK, LOGON32_PROVIDER_DEFAULT, out token))
             {
