@@ -48,7 +48,7 @@ namespace NorneTec.MailRelay.Acme
                 {
                     // The curve and the hash are paired: P-256 signs with SHA-256 and P-384 with
                     // SHA-384.
-                    var ecdsa = new ECDsaCng(keyType == Configuration.AcmeKeyType.EcdsaP256
+                    var ecdsa = ECDsa.Create(keyType == Configuration.AcmeKeyType.EcdsaP256
                         ? ECCurve.NamedCurves.nistP256 : ECCurve.NamedCurves.nistP384);
                     key = ecdsa;
                     req = new CertificateRequest(subject, ecdsa,
@@ -59,7 +59,7 @@ namespace NorneTec.MailRelay.Acme
                 // Rsa3072 gets 3072 bits; any other value gets 2048.
                 default:
                 {
-                    var rsa = new RSACng(keyType == Configuration.AcmeKeyType.Rsa3072 ? 3072 : 2048);
+                    var rsa = RSA.Create(keyType == Configuration.AcmeKeyType.Rsa3072 ? 3072 : 2048);
                     key = rsa;
                     req = new CertificateRequest(subject, rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
                     break;

@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using NorneTec.MailRelay.Admin;
 using NorneTec.MailRelay.Configuration;
 using NorneTec.MailRelay.Licensing;
+using NorneTec.MailRelay.Net;
 using NorneTec.MailRelay.Server;
 using NorneTec.MailRelay.Util;
 
