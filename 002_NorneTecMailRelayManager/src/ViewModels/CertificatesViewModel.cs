@@ -215,7 +215,7 @@ namespace NorneTec.MailRelay.Manager.ViewModels
             // dns2.
             var n = 1;
             while (Providers.Any(p => p.Id == "dns" + n)) n++;
-            var item = new DnsProviderItem(new DnsProviderConfig { Id = "dns" + n, Name = "DNS provider " + n, Type = DnsProviderType.ManualScript }, Config.MarkChanged);
+            var item = new DnsProviderItem(new DnsProviderConfig { Id = "dns" + n, Name = "DNS provider " + n, Type = DnsProviderType.Script }, Config.MarkChanged);
             Providers.Add(item);
             SelectedProvider = item;
         }

@@ -237,7 +237,7 @@ namespace NorneTec.MailRelay.Manager.ViewModels
             SelectedNode = wasGlobal
                 ? (object)GlobalNode
                 : (object)Servers.FirstOrDefault(s => s.Model.Id == previous)
-                  ?? Servers.FirstOrDefault()
+                  ?? (object)Servers.FirstOrDefault()
                   ?? GlobalNode;
             IsDirty = false;
             HasPendingEdit = false;
@@ -714,15 +714,15 @@ namespace NorneTec.MailRelay.Manager.ViewModels
                 foreach (var d in s.Domains)
                 {
                     var dp = p + "domain \"" + d.Name + "\": ";
-                    // Transport-only domains use the folder as the file route target, required
+                    // Remote domains use the folder as the folder route target, required
                     // only for the file route; other domains have an optional drop folder.
-                    if (d.Type != DomainType.TransportOnly)
+                    if (d.Type != DomainType.Remote)
                     {
                         Add(errors, InputRules.CheckFolder(d.Folder, dp + "drop folder", false));
                     }
                     else
                     {
-                        if (d.Route == RouteType.File)
+                        if (d.Route == RouteType.Folder)
                         {
                             Add(errors, InputRules.CheckFolder(d.Folder, dp + "target folder", true));
                         }
@@ -744,8 +744,8 @@ namespace NorneTec.MailRelay.Manager.ViewModels
 
         private static void CheckPins(List<string> errors, OutboundSecurityConfig sec, string p)
         {
-            // Pins are checked only under the DANE policy.
-            if (sec.Tls != TlsPolicy.Dane)
+            // Pins are checked only under the pinned policy.
+            if (sec.Tls != TlsPolicy.RequiredPinned)
             {
                 return;
             }

@@ -494,7 +494,7 @@ namespace NorneTec.MailRelay.Manager.ViewModels
                     "Disconnect this session?",
                     "The SMTP connection from " + row.Info.Remote + " is closed immediately. A message in transfer is discarded and the client has to send it again.",
                     "Disconnect",
-                    destructive: true))
+                    danger: true))
                 return;
             _shell.RunAsync(
                 "Disconnecting",

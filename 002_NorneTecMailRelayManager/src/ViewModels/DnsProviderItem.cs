@@ -26,7 +26,7 @@ namespace NorneTec.MailRelay.Manager.ViewModels
             {
                 { DnsProviderType.Cloudflare, new[] { ("ApiToken", true, true, "API token"), ("ApiUrl", false, false, "API URL") } },
                 { DnsProviderType.Ionos, new[] { ("ApiKey", true, true, "API key"), ("ApiUrl", false, false, "API URL") } },
-                { DnsProviderType.Ddns, new[] { ("Url", false, false, "URL"), ("HostName", false, true, "host name"), ("Record", false, true, "record"), ("User", true, true, "user"), ("Password", true, true, "password") } },
+                { DnsProviderType.NorneTecDdns, new[] { ("Url", false, false, "URL"), ("HostName", false, true, "host name"), ("Record", false, true, "record"), ("User", true, true, "user"), ("Password", true, true, "password") } },
                 { DnsProviderType.Script, new[] { ("Path", false, true, "script path") } }
             };
 
@@ -118,7 +118,7 @@ namespace NorneTec.MailRelay.Manager.ViewModels
                 switch (Model.Type)
                 {
                     case DnsProviderType.Ionos: return "IONOS DNS API";
-                    case DnsProviderType.Ddns: return "NorneTec DDNS";
+                    case DnsProviderType.NorneTecDdns: return "NorneTec DDNS";
                     case DnsProviderType.Script: return "PowerShell script";
                     default: return "Cloudflare";
                 }
@@ -128,7 +128,7 @@ namespace NorneTec.MailRelay.Manager.ViewModels
         public bool IsCloudflare { get { return Model.Type == DnsProviderType.Cloudflare; } }
         public bool IsIonos { get { return Model.Type == DnsProviderType.Ionos; } }
         public bool IsApi { get { return IsCloudflare || IsIonos; } }
-        public bool IsDdns { get { return Model.Type == DnsProviderType.Ddns; } }
+        public bool IsDdns { get { return Model.Type == DnsProviderType.NorneTecDdns; } }
         public bool IsScript { get { return Model.Type == DnsProviderType.Script; } }
 
         public string ApiUrl
@@ -174,7 +174,7 @@ namespace NorneTec.MailRelay.Manager.ViewModels
                 {
                     case DnsProviderType.Ionos:
                         return "IONOS DNS API key in the form \"prefix.secret\" (IONOS developer portal). The zone of each DNS name must be hosted at IONOS.";
-                    case DnsProviderType.Ddns:
+                    case DnsProviderType.NorneTecDdns:
                         return "Create the CNAME _acme-challenge.<domain> → <record> once; the TXT value is then appended to the DDNS record (append-only, issuances are serialized).";
                     case DnsProviderType.Script:
                         return "PowerShell script called as script.ps1 -Action Add|Remove -Name <FQDN> -Value <TXT value>. Use a signed script in a folder only administrators can write to.";

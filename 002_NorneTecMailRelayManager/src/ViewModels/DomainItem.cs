@@ -111,10 +111,10 @@ namespace NorneTec.MailRelay.Manager.ViewModels
         public bool IsSmartHostRoute => IsRemote && Model.Route == RouteType.SmartHost;
 
         /// <summary>
-        /// Local domains use a drop folder; a remote domain needs a folder only for the Pickup
+        /// Local domains use a drop folder; a remote domain needs a folder only for the Folder
         /// route.
         /// </summary>
-        public bool ShowFolder => IsLocal || Model.Route == RouteType.Pickup;
+        public bool ShowFolder => IsLocal || Model.Route == RouteType.Folder;
 
         public string FolderLabel => IsLocal
             ? "Drop folder (empty = drop folder of the virtual server)"
@@ -141,7 +141,7 @@ namespace NorneTec.MailRelay.Manager.ViewModels
                             + (Model.SmartHosts != null && Model.SmartHosts.Count > 0
                                 ? " +" + Model.SmartHosts.Count + " failover" : "");
                         break;
-                    case RouteType.Pickup: r = "Folder: " + (string.IsNullOrWhiteSpace(Model.Folder) ? "(not set)" : Model.Folder); break;
+                    case RouteType.Folder: r = "Folder: " + (string.IsNullOrWhiteSpace(Model.Folder) ? "(not set)" : Model.Folder); break;
                     default: r = "Default (server smart host or DNS)"; break;
                 }
                 return Model.QueueForEtrn ? r + " · held for ETRN/TURN" : r;
@@ -157,11 +157,11 @@ namespace NorneTec.MailRelay.Manager.ViewModels
                 var wildcard = Model.Name == "*" ? "\"*\" matches every domain that no other entry matches."
                     : Model.Name.StartsWith("*.", StringComparison.Ordinal)
                         ? "\"" + Model.Name + "\" matches all sub domains of " + Model.Name.Substring(2) + "." : "";
-                string field;
-                if (IsLocal) field = "Mail for this domain is accepted and written to the drop folder (IIS local domain).";
-                else if (Model.Route == RouteType.Pickup) field = "Mail for this domain is written to the review folder instead of being delivered - e.g. for a staging system.";
-                else field = "Mail for this domain is delivered by the selected route; relaying to it can be allowed below.";
-                return (wildcard + " " + field).Trim();
+                string text;
+                if (IsLocal) text = "Mail for this domain is accepted and written to the drop folder (IIS local domain).";
+                else if (Model.Route == RouteType.Folder) text = "Mail for this domain is written to the review folder instead of being delivered - e.g. for a staging system.";
+                else text = "Mail for this domain is delivered by the selected route; relaying to it can be allowed below.";
+                return (wildcard + " " + text).Trim();
             }
         }
 

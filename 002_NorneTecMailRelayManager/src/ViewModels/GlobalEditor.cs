@@ -173,9 +173,9 @@ namespace NorneTec.MailRelay.Manager.ViewModels
 
             AdminPipeAccounts = new StringListEditor(
                 model.AdminPipeAccounts, changed,
-                nameExample: @"IIS APPPOOL\NorneTec MailRelay · CONTOSO\MailAdmins",
-                hint: "No additional accounts: only SYSTEM and Administrators can use the admin channel.",
-                validator: CheckAccount);
+                placeholder: @"IIS APPPOOL\NorneTec MailRelay · CONTOSO\MailAdmins",
+                emptyText: "No additional accounts: only SYSTEM and Administrators can use the admin channel.",
+                check: CheckAccount);
 
             Plugins = new ObservableCollection<PluginItem>(model.Plugins.Items.Select(p => new PluginItem(p, changed)));
             // Mirrors the plugin list back into the model and refreshes HasPlugins, which has no

@@ -153,17 +153,17 @@ namespace NorneTec.MailRelay.Manager.ViewModels
             }
             var config = _shell.Config.SavedConfig;
             // The virtual server's own drop, then every domain's that delivers to a folder;
-            // review domains that copy by Bcc show their folder as a review folder.
+            // remote domains routed to a folder show it as a review folder.
             foreach (var vs in config.VirtualServers)
             {
                 Add("Drop", vs.Name, vs.Folders.Drop);
                 foreach (var d in vs.Domains)
                 {
-                    // Review domains never add a drop entry; they show only as review folders, and
-                    // only when they route by Bcc.
-                    if (d.Type != DomainType.Review && !string.IsNullOrWhiteSpace(d.Folder))
+                    // Remote domains never add a drop entry; they show only as review folders, and
+                    // only when they route to a folder.
+                    if (d.Type != DomainType.Remote && !string.IsNullOrWhiteSpace(d.Folder))
                         Add("Drop", d.Name + " (" + vs.Name + ")", d.Folder);
-                    if (d.Type == DomainType.Review && d.Route == RouteType.Bcc)
+                    if (d.Type == DomainType.Remote && d.Route == RouteType.Folder)
                         Add("Review", d.Name + " (" + vs.Name + ")", d.Folder);
                 }
             }
@@ -284,7 +284,7 @@ namespace NorneTec.MailRelay.Manager.ViewModels
                 () => MimeMessage.Load(item.Path),
                 m => { if (ReferenceEquals(item, _selected)) Message = m; },
                 ex => { if (ReferenceEquals(item, _selected)) PreviewError = "The message could not be read: " + ex.Message; },
-                silently: true);   // selecting rows should not flash a spinner
+                silent: true);   // selecting rows should not flash a spinner
         }
 
         private void Open()

@@ -54,12 +54,12 @@ namespace NorneTec.MailRelay.Manager.ViewModels
 
         public bool IsHeader => Model.Target == RewriteTarget.Header;
         /// <summary>
-        /// Match is only used by Replace and Delete; Set and Add ignore it.
+        /// Match is only used by Replace and Remove; Set and Add ignore it.
         /// </summary>
-        public bool UsesMatch => Model.Action == RewriteAction.Replace || Model.Action == RewriteAction.Delete;
-        public bool UsesValue => Model.Action != RewriteAction.Delete;
+        public bool UsesMatch => Model.Action == RewriteAction.Replace || Model.Action == RewriteAction.Remove;
+        public bool UsesValue => Model.Action != RewriteAction.Remove;
 
-        public string TargetText => Model.Target == RewriteTarget.Header ? "Header " + (string.IsNullOrEmpty(Model.Header) ? "(name?)" : Model.Header) : Model.Target == RewriteTarget.MailFrom ? "Envelope sender (MAIL FROM)" : "Envelope recipients (RCPT TO)";
+        public string TargetText => Model.Target == RewriteTarget.Header ? "Header " + (string.IsNullOrEmpty(Model.Header) ? "(name?)" : Model.Header) : Model.Target == RewriteTarget.EnvelopeSender ? "Envelope sender (MAIL FROM)" : "Envelope recipients (RCPT TO)";
         public string SenderText => !string.IsNullOrEmpty(Model.SenderFilter) ? Model.SenderFilter : "all senders";
         public string Summary
         {
@@ -71,7 +71,7 @@ namespace NorneTec.MailRelay.Manager.ViewModels
                 {
                     case RewriteAction.Set: return "set to \"" + Model.Value + "\"";
                     case RewriteAction.Add: return "add \"" + Model.Value + "\"";
-                    case RewriteAction.Delete: return string.IsNullOrEmpty(Model.Match) ? "remove" : "remove where " + what;
+                    case RewriteAction.Remove: return string.IsNullOrEmpty(Model.Match) ? "remove" : "remove where " + what;
                     default: return "replace " + what + " with \"" + Model.Value + "\"";
                 }
             }
