@@ -59,7 +59,7 @@ namespace NorneTec.MailRelay.Tests
             return this;
         }
 
-        public Smtp Connect() => new Smtp(Port);
+        public Smtp Connect(string from = null) => new Smtp(Port, from);
 
         /// <summary>Waits until a file matching the pattern is in the folder, and returns it.</summary>
         public string WaitForFile(string folder, string pattern = "*", int seconds = 15)
@@ -103,9 +103,9 @@ namespace NorneTec.MailRelay.Tests
         public Stream Stream;
         private StreamReader _reader;
 
-        public Smtp(int port)
+        public Smtp(int port, string from = null)
         {
-            Client = new TcpClient();
+            Client = from == null ? new TcpClient() : new TcpClient(new IPEndPoint(IPAddress.Parse(from), 0));
             Client.Connect(IPAddress.Loopback, port);
             Client.ReceiveTimeout = 20000;
             Stream = Client.GetStream();

@@ -60,6 +60,10 @@ namespace NorneTec.MailRelay.Protection
             }
         }
 
+        /// <summary>Known triplets, and how many of them have passed (protection.stats).</summary>
+        public int Count { get { lock (_entries) return _entries.Count; } }
+        public int Passed { get { lock (_entries) return _entries.Values.Count(e => e.Passed); } }
+
         /// <summary>True when the triplet may pass; false defers it. A minutes value of 0 or less turns greylisting off.</summary>
         public bool Check(IPAddress ip, string sender, string recipient, int minutes, DateTime nowUtc)
         {

@@ -18,7 +18,9 @@ namespace NorneTec.MailRelay.Protection
         public static readonly WindowsProtectionDns Instance = new WindowsProtectionDns();
 
         // Created on first use, so a machine without DNS configuration fails the query, not the service.
-        private readonly Lazy<LookupClient> _client = new Lazy<LookupClient>(() => new LookupClient());
+        // The servers come from the system configuration (resolv.conf off Windows); the default
+        // discovery skips loopback interfaces and so finds none where only a loopback resolver runs.
+        private readonly Lazy<LookupClient> _client = new Lazy<LookupClient>(() => new LookupClient(NameServer.ResolveNameServersNative().ToArray()));
 
         private WindowsProtectionDns() { }
 
