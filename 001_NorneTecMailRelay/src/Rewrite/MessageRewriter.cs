@@ -111,10 +111,11 @@ namespace NorneTec.MailRelay.Rewrite
             // An "@" after the first character means an exact address: compared whole and
             // case-insensitively, with no domain logic.
             if (at > 0) return string.Equals(pattern, address, StringComparison.OrdinalIgnoreCase);
-            // "@domain.com" and "domain.com" are the same condition; a lone "@" leaves an empty
-            // domain and matches nothing.
+            // "@domain.com" and "domain.com" are the same condition and take in subdomains; a lone
+            // "@" leaves an empty domain and matches nothing.
             string domain = at == 0 ? pattern.Substring(1) : pattern;
-            return domain.Length > 0 && Address.DomainMatches(domain, Address.Domain(address));
+            return domain.Length > 0 && (Address.DomainMatches(domain, Address.Domain(address))
+                || Address.DomainMatches("*." + domain, Address.Domain(address)));
         }
 
         private static bool SenderMatches(string filter, string sender)
