@@ -51,7 +51,7 @@ namespace NorneTec.MailRelay.Tests
                         Assert.StartsWith("421 4.7.0 Too many concurrent connections from [127.0.0.1]", second.Greeting);
                         first.Send("QUIT");
                     }
-                    Thread.Sleep(300);
+                    Thread.Sleep(500);
                     using (var third = relay.Connect())
                     {
                         Assert.StartsWith("250 2.6.0", third.SendMail("a@example.org", new[] { "b@relay.test" }, "one"));
