@@ -487,9 +487,9 @@ namespace NorneTec.MailRelay.WebAdmin
                 // forbidden.
                 if (!System.IO.Path.IsPathRooted(expanded)) return false;
                 // GetFullPath resolves ".." segments, so "C:\Data\..\Windows" is compared as
-                // "C:\Windows". Trailing backslashes are trimmed so the result matches the trimmed
+                // "C:\Windows". Trailing separators are trimmed so the result matches the trimmed
                 // roots.
-                full = System.IO.Path.GetFullPath(expanded).TrimEnd('\\');
+                full = System.IO.Path.GetFullPath(expanded).TrimEnd(System.IO.Path.DirectorySeparatorChar);
             }
             catch (Exception)
             {
@@ -517,7 +517,7 @@ namespace NorneTec.MailRelay.WebAdmin
                     // "System32\LogFiles\SMTP", is allowed for logs.
                     string logFiles = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "LogFiles");
                     if (IsSameOrBelow(full, logFiles) &&
-                        !string.Equals(full, logFiles.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))
+                        !string.Equals(full, logFiles.TrimEnd(System.IO.Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase))
                         continue;
                 }
                 reason = "inside " + root.Item2;
@@ -528,14 +528,14 @@ namespace NorneTec.MailRelay.WebAdmin
 
         private static bool IsSameOrBelow(string path, string root)
         {
-            string trimmed = root.TrimEnd('\\');
-            // A root that is only backslashes would become empty and match every path, so it
+            string trimmed = root.TrimEnd(System.IO.Path.DirectorySeparatorChar);
+            // A root that is only separators would become empty and match every path, so it
             // matches nothing instead.
             if (trimmed.Length == 0) return false;
             // The separator is appended before StartsWith, so "C:\WindowsApps" is not treated as
             // being below "C:\Windows", while "C:\Windows\Temp" is.
             return string.Equals(path, trimmed, StringComparison.OrdinalIgnoreCase) ||
-                   path.StartsWith(trimmed + @"\", StringComparison.OrdinalIgnoreCase);
+                   path.StartsWith(trimmed + System.IO.Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
         }
 
         // Locations that must never become a mail queue or drop folder. Item3 = part of the Windows
@@ -550,7 +550,7 @@ namespace NorneTec.MailRelay.WebAdmin
                 if (string.IsNullOrWhiteSpace(p)) return;
                 try
                 {
-                    roots.Add(Tuple.Create(System.IO.Path.GetFullPath(ConfigStore.Expand(p)).TrimEnd('\\'),
+                    roots.Add(Tuple.Create(System.IO.Path.GetFullPath(ConfigStore.Expand(p)).TrimEnd(System.IO.Path.DirectorySeparatorChar),
                                            description, winRoot));
                 }
                 catch (Exception) { }
@@ -589,8 +589,8 @@ namespace NorneTec.MailRelay.WebAdmin
             // Queue folders are compared after expansion and full-path resolution, so "D:\Queue\"
             // and "D:\Queue" are the same folder. If resolution fails, the trimmed text is
             // compared as written.
-            try { return System.IO.Path.GetFullPath(ConfigStore.Expand(path)).TrimEnd('\\'); }
-            catch (Exception) { return path.Trim().TrimEnd('\\'); }
+            try { return System.IO.Path.GetFullPath(ConfigStore.Expand(path)).TrimEnd(System.IO.Path.DirectorySeparatorChar); }
+            catch (Exception) { return path.Trim().TrimEnd(System.IO.Path.DirectorySeparatorChar); }
         }
 
         // A host name, a host name with port, or a bracketed IP address with optional port.

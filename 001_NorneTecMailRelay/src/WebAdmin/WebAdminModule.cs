@@ -578,15 +578,15 @@ namespace NorneTec.MailRelay.WebAdmin
                 return null;
             try
             {
-                // The trailing backslash makes the prefix test match only whole folder names, so
+                // The trailing separator makes the prefix test match only whole folder names, so
                 // "C:\spool" cannot match "C:\spool2\x".
-                string baseFull = Path.GetFullPath(directory).TrimEnd('\\') + "\\";
+                string baseFull = Path.GetFullPath(directory).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                 string combined = Path.GetFullPath(Path.Combine(baseFull, name));
                 // The combined path must also be longer than the base, so a name that resolves to
                 // the folder itself is rejected.
                 if (!combined.StartsWith(baseFull, StringComparison.OrdinalIgnoreCase) || combined.Length <= baseFull.Length) return null;
                 // No separators were present, so anything extra is only the filename portion.
-                if (combined.IndexOf('\\', baseFull.Length) >= 0) return null;
+                if (combined.IndexOf(Path.DirectorySeparatorChar, baseFull.Length) >= 0) return null;
                 // A reparse point could point outside the folder; nonexistent paths pass, and
                 // callers check existence again themselves.
                 if (File.Exists(combined) && (File.GetAttributes(combined) & FileAttributes.ReparsePoint) != 0) return null; // no reparse escapes
