@@ -57,9 +57,11 @@ namespace NorneTec.MailRelay.Migration
             try
             {
                 string expanded = Environment.ExpandEnvironmentVariables(path.Trim());
-                // Requires "X:\" or "X:/" form, which rules out relative paths, UNC paths and
-                // device paths such as "\\?\".
-                if (expanded.Length < 3 || !char.IsLetter(expanded[0]) || expanded[1] != ':' || (expanded[2] != '\\' && expanded[2] != '/'))
+                // Requires "X:\" or "X:/" form (off Windows a path from the root "/"), which rules
+                // out relative paths, UNC paths and device paths such as "\\?\".
+                if (OperatingSystem.IsWindows()
+                        ? expanded.Length < 3 || !char.IsLetter(expanded[0]) || expanded[1] != ':' || (expanded[2] != '\\' && expanded[2] != '/')
+                        : !expanded.StartsWith("/", StringComparison.Ordinal))
                     return false;
                 // A doubled separator after the drive would let GetFullPath or the file system
                 // resolve to a UNC or device path.

@@ -390,9 +390,10 @@ namespace NorneTec.MailRelay.Migration
             try
             {
                 var list = IisIpSecurity.Decode(raw);
-                // A decoded grant-by-default value overrides the mode passed in. Without one, the
-                // caller's default is kept.
-                if (list.GrantByDefault.HasValue) target.Mode = list.GrantByDefault.Value ? AccessListMode.AllExceptListed : AccessListMode.OnlyListed;
+                // A decoded list overrides the mode passed in; without one, the caller's default is
+                // kept. Entries in the grant lists (true) mean only these are allowed, entries in
+                // the deny lists (false) mean all except these.
+                if (list.GrantByDefault.HasValue) target.Mode = list.GrantByDefault.Value ? AccessListMode.OnlyListed : AccessListMode.AllExceptListed;
                 target.Entries.AddRange(list.Entries);
                 // Entries starting with "*" are treated as domain-name patterns.
                 if (list.Entries.Any(e => e.StartsWith("*", StringComparison.Ordinal))) warn(what + ": domain name entries need reverse DNS lookups for every connection.");
