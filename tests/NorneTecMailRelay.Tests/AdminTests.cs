@@ -73,7 +73,7 @@ namespace NorneTec.MailRelay.Tests
                 Assert.Equal("Message not found (already delivered?).", Run(relay, "queue.get", "id", "nosuch").Error);
 
                 Assert.Equal("The message is retried now.", Run(relay, "queue.retry", "id", first.Id).Message);
-                WaitFor(() => Run(relay, "queue.get", "id", first.Id).Detail.Info.Attempts == 2);
+                WaitFor(() => Run(relay, "queue.get", "id", first.Id).Detail.Info is var i && i.Attempts == 2 && i.State == QueueItemState.Retry);
 
                 Assert.Equal("Message deleted.", Run(relay, "queue.delete", "id", first.Id, "ndr", "false").Message);
                 Assert.Equal("Message deleted.", Run(relay, "queue.delete", "id", second.Id, "ndr", "true").Message);
@@ -140,7 +140,7 @@ namespace NorneTec.MailRelay.Tests
                 using (var smtp = relay.Connect()) Assert.StartsWith("421", smtp.Greeting);
                 string file = Path.Combine(relay.Folder("pickup"), "m.eml");
                 File.WriteAllText(file, "x-sender: a@example.org\r\nx-receiver: b@relay.test\r\nSubject: p\r\n\r\nbody\r\n");
-                Thread.Sleep(4000);
+                Thread.Sleep(1500);
                 Assert.True(File.Exists(file));
 
                 Assert.Equal("Virtual server resumed.", Run(relay, "server.resume", "server", "1").Message);
