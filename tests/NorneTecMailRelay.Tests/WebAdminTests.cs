@@ -33,6 +33,7 @@ namespace NorneTec.MailRelay.Tests
                     Run(relay, "config.validate", "xml", ConfigStore.ToXml(relay.Config)).Error);
                 relay.Server.Folders.Drop = relay.Folder("drop");
                 Assert.Equal("OK", Run(relay, "config.validate", "xml", ConfigStore.ToXml(relay.Config)).Message);
+                Assert.Equal("OK", Run(relay, "config.validate", "xml", ConfigStore.ToXml(RelayConfig.CreateDefault())).Message);
 
                 relay.Server.Name = "Saved";
                 Assert.Equal("Configuration saved and reloaded.", Run(relay, "config.save", "xml", ConfigStore.ToXml(relay.Config)).Message);

@@ -24,8 +24,9 @@ namespace NorneTec.MailRelay.Configuration
 
         private static readonly XmlSerializer Serializer = new XmlSerializer(typeof(RelayConfig));
 
-        /// <summary>The machine-wide configuration file, %ProgramData%\NorneTec\MailRelay\MailRelay.config.</summary>
-        public static string ConfigPath { get; set; } = Path.Combine(Expand(DefaultDataDirectory), "MailRelay.config");
+        /// <summary>The machine-wide configuration file, %ProgramData%\NorneTec\MailRelay\Config\MailRelay.config: in a
+        /// folder of its own, because ConfigValidator refuses mail and log folders inside the configuration folder.</summary>
+        public static string ConfigPath { get; set; } = Path.Combine(Expand(DefaultDataDirectory), "Config", "MailRelay.config");
 
         /// <summary>Reads the file (a missing file gives the defaults). XML errors carry the cause in InnerException.</summary>
         public static RelayConfig Load(string path = null)
