@@ -103,9 +103,9 @@ namespace NorneTec.MailRelay.Tests
         public Stream Stream;
         private StreamReader _reader;
 
-        public Smtp(int port)
+        public Smtp(int port, IPAddress from = null)
         {
-            Client = new TcpClient();
+            Client = from == null ? new TcpClient() : new TcpClient(new IPEndPoint(from, 0));
             Client.Connect(IPAddress.Loopback, port);
             Client.ReceiveTimeout = 20000;
             Stream = Client.GetStream();

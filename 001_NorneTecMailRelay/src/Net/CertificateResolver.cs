@@ -15,10 +15,9 @@ namespace NorneTec.MailRelay.Net
         public static X509Certificate2 Resolve(CertificateRef reference, bool requirePrivateKey = true)
         {
             if (reference == null || reference.IsEmpty) return null;
-            using (var store = new X509Store(StoreName.My, StoreLocation.LocalMachine))
+            // OpenExistingOnly fails instead of creating the store when it doesn't exist.
+            using (var store = CertificateStore.Open(OpenFlags.OpenExistingOnly))
             {
-                // OpenExistingOnly fails instead of creating the store when it doesn't exist.
-                store.Open(OpenFlags.OpenExistingOnly);
                 DateTime now = DateTime.Now;
                 IEnumerable<X509Certificate2> candidates = store.Certificates.Cast<X509Certificate2>();
                 if (!string.IsNullOrWhiteSpace(reference.Thumbprint))
@@ -46,9 +45,8 @@ namespace NorneTec.MailRelay.Net
         /// <summary>Every certificate with a private key in the machine's personal store, ordered by subject.</summary>
         public static List<X509Certificate2> ListMachineCertificates()
         {
-            using (var store = new X509Store(StoreName.My, StoreLocation.LocalMachine))
+            using (var store = CertificateStore.Open(OpenFlags.OpenExistingOnly))
             {
-                store.Open(OpenFlags.OpenExistingOnly);
                 return store.Certificates.Cast<X509Certificate2>().Where(c => c.HasPrivateKey).OrderBy(c => c.Subject).ToList();
             }
         }

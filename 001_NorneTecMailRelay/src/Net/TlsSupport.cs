@@ -64,6 +64,7 @@ namespace NorneTec.MailRelay.Net
             {
                 case TlsProtocolOption.Tls12:        return SslProtocols.Tls12;
                 case TlsProtocolOption.Tls12And13:   return IsTls13Available ? (Tls13 | SslProtocols.Tls12) : SslProtocols.Tls12;
+                case TlsProtocolOption.RequireTls13: return Tls13;
                 default:                             return SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12;
             }
         }
