@@ -96,7 +96,7 @@ namespace NorneTec.MailRelay.Tests
             using (var relay = new TestRelay((c, vs) =>
             {
                 vs.Messages.MaxMessageSizeKB = 1;
-                vs.Messages.MaxSessionSizeKB = 1;
+                vs.Messages.MaxSessionSizeKB = 3;
                 vs.Messages.MaxRecipientsPerMessage = 2;
                 vs.Messages.MaxMessagesPerConnection = 1;
             }).Start())
@@ -112,7 +112,11 @@ namespace NorneTec.MailRelay.Tests
                     Assert.StartsWith("452 4.5.3", s.Send("RCPT TO:<d@relay.test>"));
                     Assert.StartsWith("354", s.Send("DATA"));
                     Assert.StartsWith("552 5.3.4", s.Send("Subject: big\r\n\r\n" + new string('x', 2000) + "\r\n."));
-                    // The refused 2 KB still count towards the session's 1 KB.
+                    s.Send("MAIL FROM:<a@example.org>");
+                    s.Send("RCPT TO:<b@relay.test>");
+                    s.Raw("BDAT 2000 LAST\r\n" + new string('x', 2000));
+                    Assert.StartsWith("552 5.3.4", s.Read());
+                    // The refused 4 KB still count towards the session's 3 KB.
                     Assert.StartsWith("421 4.7.0 Session size limit exceeded", s.Send("MAIL FROM:<a@example.org>"));
                     Assert.Equal("", s.Read());
                 }
