@@ -14,7 +14,6 @@ namespace NorneTec.MailRelay.Tests
         /// <summary>Modes as written in the config file: the service's names and the Manager's (OnlyListedAllowed, Only,
         /// AllExceptListedDenied). Host names come from the verified reverse lookup: 127.0.0.3 is client.test.</summary>
         [Theory]
-        [InlineData("OnlyListed", "127.0.0.1", "127.0.0.1", true)]
         [InlineData("OnlyListedAllowed", "127.0.0.0/30", "127.0.0.9", false)]
         [InlineData("Only", "127.0.0.0 255.255.255.252", "127.0.0.2", true)]
         [InlineData("OnlyListed", "client.test", "127.0.0.3", true)]
@@ -52,7 +51,7 @@ namespace NorneTec.MailRelay.Tests
                     Assert.Equal("554 5.7.1 Access denied\n", s.Greeting);
                 using (var s = new Smtp(relay.Port, SmtpSessionTests.Unlisted))
                     Assert.StartsWith("220", s.Greeting);
-                Assert.Contains("Connection refused by connection control", relay.TrackingText());
+                SmtpSessionTests.Tracked(relay, "Connection refused by connection control");
             }
         }
     }

@@ -27,8 +27,8 @@ namespace NorneTec.MailRelay.Tests
                 string second = SmtpSessionTests.DropText(relay, "second");
                 foreach (string r in new[] { "c", "d", "e" }) Assert.Contains("x-receiver: " + r + "@relay.test", second);
                 Assert.DoesNotContain("Bcc:", second);
-                SmtpSessionTests.Until(() => Directory.GetFiles(relay.Folder("pickup")).Length == 0, "pickup folder empty");
-                Assert.Equal(2, relay.TrackingText().Split('\n').Count(l => l.Contains("\"Pickup\"")));
+                SmtpSessionTests.Tracked(relay, "\"Pickup\"", 2);
+                Assert.Empty(Directory.GetFiles(relay.Folder("pickup")));
             }
         }
 
@@ -41,7 +41,7 @@ namespace NorneTec.MailRelay.Tests
                 string bdr = relay.WaitForFile(relay.Folder("badmail"), "pickup-*-none.bdr");
                 Assert.Contains("No recipients", File.ReadAllText(bdr));
                 Assert.Contains("lost", File.ReadAllText(Path.ChangeExtension(bdr, ".bad")));
-                SmtpSessionTests.Until(() => relay.TrackingText().Contains("\"Badmail\""), "Badmail event");
+                SmtpSessionTests.Tracked(relay, "\"Badmail\"");
             }
         }
 
@@ -63,9 +63,9 @@ namespace NorneTec.MailRelay.Tests
                 File.WriteAllText(Path.Combine(pickup, "b.eml." + QueuedMessage.NewId() + ".mrwork"), "x-receiver: b@relay.test\r\nSubject: s\r\n\r\nnot queued\r\n");
                 relay.Start();
                 SmtpSessionTests.DropText(relay, "not queued");
-                SmtpSessionTests.Until(() => Directory.GetFiles(pickup).Length == 0, "pickup folder empty");
-                Assert.DoesNotContain(Directory.GetFiles(relay.Folder("drop")), f => File.ReadAllText(f).Contains("already queued"));
-                Assert.Equal(1, relay.TrackingText().Split('\n').Count(l => l.Contains("\"Pickup\"")));
+                SmtpSessionTests.Tracked(relay, "\"Pickup\"");
+                Assert.Empty(Directory.GetFiles(pickup));
+                Assert.DoesNotContain(Directory.GetFiles(relay.Folder("drop"), "*.eml"), f => File.ReadAllText(f).Contains("already queued"));
             }
         }
     }

@@ -23,11 +23,15 @@ namespace NorneTec.MailRelay.Tests
             }
         }
 
-        /// <summary>The drop file whose text contains the marker.</summary>
+        /// <summary>Waits until that many tracking lines contain the text (events are written just after the reply).</summary>
+        internal static void Tracked(TestRelay relay, string text, int count = 1)
+            => Until(() => relay.TrackingText().Split('\n').Count(l => l.Contains(text)) == count, count + " x " + text);
+
+        /// <summary>The drop file whose text contains the marker (*.eml: a file is written as .eml.tmp, then renamed).</summary>
         internal static string DropText(TestRelay relay, string marker)
         {
             string text = null;
-            Until(() => (text = Directory.Exists(relay.Folder("drop")) ? Directory.GetFiles(relay.Folder("drop"))
+            Until(() => (text = Directory.Exists(relay.Folder("drop")) ? Directory.GetFiles(relay.Folder("drop"), "*.eml")
                 .Select(File.ReadAllText).FirstOrDefault(t => t.Contains(marker)) : null) != null, "drop file with " + marker);
             return text;
         }
@@ -161,7 +165,7 @@ namespace NorneTec.MailRelay.Tests
                     s.Send("MAIL FROM:<a@example.org>");
                     Assert.StartsWith("250 2.1.5", s.Send("RCPT TO:<x@remote.example>"));
                 }
-                Assert.Contains("\"Relay denied\"", relay.TrackingText());
+                Tracked(relay, "\"Relay denied\"");
             }
         }
 
@@ -196,7 +200,7 @@ namespace NorneTec.MailRelay.Tests
                 string text = DropText(relay, "body in BDAT");
                 Assert.Contains("with ESMTP id " + id + ";", text);
                 Assert.Contains("Subject: chunked", text);
-                Assert.Contains("\"id\":\"" + id + "\"", relay.TrackingText());
+                Tracked(relay, "\"event\":\"Receive\",\"id\":\"" + id + "\"");
             }
             using (var relay = new TestRelay((c, vs) => vs.Access.BareLineFeeds = BareLineFeedHandling.Normalize).Start())
             using (var s = relay.Connect())
@@ -214,12 +218,12 @@ namespace NorneTec.MailRelay.Tests
             {
                 Assert.StartsWith("503 5.5.2", s.Send("ETRN etrn.test"));
                 Assert.StartsWith("250 2.6.0", s.SendMail("a@example.org", new[] { "u@etrn.test" }, "held"));
-                Until(() => relay.TrackingText().Contains("Held for remote triggered delivery"), "held");
+                Tracked(relay, "Held for remote triggered delivery");
                 Assert.StartsWith("458 4.5.4", s.Send("ETRN #queue"));
                 Assert.StartsWith("459 4.7.1", s.Send("ETRN other.test"));
                 Assert.StartsWith("253 2.0.0 OK, 1 pending messages for node etrn.test started", s.Send("ETRN etrn.test"));
                 // Released, the message goes to the smart host - this relay - and is received a second time.
-                Until(() => relay.TrackingText().Split('\n').Count(l => l.Contains("\"Receive\"")) == 2, "second Receive");
+                Tracked(relay, "\"Receive\"", 2);
                 for (int i = 3; i <= 10; i++) s.Send("ETRN other.test");
                 Assert.StartsWith("458 4.7.0", s.Send("ETRN etrn.test"));
             }

@@ -27,21 +27,23 @@ namespace NorneTec.MailRelay.Tests
             finally { Environment.SetEnvironmentVariable("MAILRELAY_USERS_FILE", null); File.Delete(file); }
         }
 
-        /// <summary>Runs the body with a self-signed relay.test certificate in CurrentUser\My.</summary>
-        private static void WithCertificate(Action<X509Certificate2> body)
+        /// <summary>Runs the body with a self-signed certificate in CurrentUser\My, named uniquely so that no other
+        /// certificate in the store matches its subject.</summary>
+        private static void WithCertificate(Action<X509Certificate2, string> body)
         {
+            string name = Guid.NewGuid().ToString("N") + ".relay.test";
             using (RSA rsa = RSA.Create(2048))
             {
-                var req = new CertificateRequest("CN=relay.test", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+                var req = new CertificateRequest("CN=" + name, rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
                 var san = new SubjectAlternativeNameBuilder();
-                san.AddDnsName("relay.test");
+                san.AddDnsName(name);
                 req.CertificateExtensions.Add(san.Build());
                 using (X509Certificate2 cert = req.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(30)))
                 using (var store = new X509Store(StoreName.My, StoreLocation.CurrentUser))
                 {
                     store.Open(OpenFlags.ReadWrite);
                     store.Add(cert);
-                    try { body(cert); }
+                    try { body(cert, name); }
                     finally { store.Remove(cert); }
                 }
             }
@@ -57,9 +59,9 @@ namespace NorneTec.MailRelay.Tests
         [Fact]
         public void StartTlsWithStoreCertificateThenAuthPlain()
         {
-            WithUsers(() => WithCertificate(cert =>
+            WithUsers(() => WithCertificate((cert, name) =>
             {
-                var relay = new TestRelay((c, vs) => { vs.Access.ServerCertificate.Subject = "relay.test"; vs.Access.AllowBasic = true; });
+                var relay = new TestRelay((c, vs) => { vs.Access.ServerCertificate.Subject = name; vs.Access.AllowBasic = true; });
                 // The Manager's older name for the STARTTLS listener mode must offer STARTTLS too.
                 File.WriteAllText(relay.ConfigPath, File.ReadAllText(relay.ConfigPath).Replace("Tls=\"StartTls\"", "Tls=\"Provided\""));
                 using (relay.Start())
@@ -81,10 +83,10 @@ namespace NorneTec.MailRelay.Tests
                     string text = SmtpSessionTests.DropText(relay, "over tls");
                     Assert.Contains(" with ESMTPSA id ", text);
                     Assert.Contains("(using TLSv1.", text);
-                    Assert.Contains("\"user\":\"alice\"", relay.TrackingText());
+                    SmtpSessionTests.Tracked(relay, "\"user\":\"alice\"");
                 }
                 // Commands pipelined behind STARTTLS end the connection before any handshake.
-                relay = new TestRelay((c, vs) => vs.Access.ServerCertificate.Subject = "relay.test");
+                relay = new TestRelay((c, vs) => vs.Access.ServerCertificate.Subject = name);
                 using (relay.Start())
                 using (var s = relay.Connect())
                 {
@@ -99,7 +101,7 @@ namespace NorneTec.MailRelay.Tests
         [Fact]
         public void ImplicitTlsListenerHonoursRequireTls13()
         {
-            WithCertificate(cert =>
+            WithCertificate((cert, name) =>
             {
                 int port = TestRelay.FreePort();
                 using (var relay = new TestRelay((c, vs) =>
