@@ -18,7 +18,8 @@ namespace NorneTec.MailRelay.Tests
                 Assert.Contains("x-sender: alice@example.org", text);
                 Assert.Contains("x-receiver: bob@relay.test", text);
                 Assert.Contains("Hello", text);
-                Assert.Contains("\"Receive\"", relay.TrackingText());
+                // The Receive event is written after the reply, so it may come a moment later.
+                AdminTests.WaitFor(() => relay.TrackingText().Contains("\"Receive\""));
             }
         }
     }
