@@ -3,9 +3,11 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
+using DnsClient;
 
 namespace NorneTec.MailRelay.Net
 {
@@ -17,8 +19,9 @@ namespace NorneTec.MailRelay.Net
         public override string ToString() => Host + " (" + Preference + ")";
     }
 
-    /// <summary>DNS queries through dnsapi.dll, the system resolver (the cache and the system's DNS configuration applied). .NET's own
-    /// query API can't return MX or TXT records (Dns.GetHostEntry takes a host name, not a query type).</summary>
+    /// <summary>DNS queries through dnsapi.dll, the system resolver (the cache and the system's DNS configuration applied); off Windows
+    /// through DnsClient with the system's DNS configuration (resolv.conf). .NET's own query API can't return MX or TXT records
+    /// (Dns.GetHostEntry takes a host name, not a query type).</summary>
     public static class DnsResolver
     {
         /// <summary>Items of an MX lookup's outcome: records (servers order by preference then shuffled), or NameError for NXDOMAIN,
@@ -83,7 +86,8 @@ namespace NorneTec.MailRelay.Net
             IntPtr list = IntPtr.Zero;
             try
             {
-                int status = DnsQuery(domain, DNS_TYPE_MX, DNS_QUERY_STANDARD, IntPtr.Zero, out list, IntPtr.Zero);
+                int status = OperatingSystem.IsWindows() ? DnsQuery(domain, DNS_TYPE_MX, DNS_QUERY_STANDARD, IntPtr.Zero, out list, IntPtr.Zero)
+                    : QueryManaged(domain, QueryType.MX, result.Records, null);
                 if (status == DNS_ERROR_RCODE_NAME_ERROR) { result.NameError = true; return result; }
                 // A name with no MX records is not an error; the empty record list is returned to
                 // the caller.
@@ -128,7 +132,7 @@ namespace NorneTec.MailRelay.Net
         /// <summary>True for a "null MX" (RFC 7505): "." as the exchange, meaning the domain doesn't accept mail.</summary>
         public static bool IsNullMx(string exchange) => string.IsNullOrEmpty((exchange ?? "").Trim().TrimEnd('.'));
 
-        /// <summary>Queries TXT records at `name` (the _mta-sts.&lt;domain&gt; label for MTA-STS discovery). Production goes through dnsapi.dll;
+        /// <summary>Queries TXT records at `name` (the _mta-sts.&lt;domain&gt; label for MTA-STS discovery). Production goes through dnsapi.dll (DnsClient off Windows);
         /// the integration test replaces it through <see cref="TxtOverride"/>.</summary>
         /// <remarks>Record layout from dnsapi.h: pNext and pName, then wType, wDataLength, flags, dwTtl and dwReserved, then the data; for TXT
         /// the data is dwStringCount followed by an array of string pointers.</remarks>
@@ -143,7 +147,8 @@ namespace NorneTec.MailRelay.Net
             IntPtr list = IntPtr.Zero;
             try
             {
-                int status = DnsQuery(name, DNS_TYPE_TEXT, DNS_QUERY_STANDARD, IntPtr.Zero, out list, IntPtr.Zero);
+                int status = OperatingSystem.IsWindows() ? DnsQuery(name, DNS_TYPE_TEXT, DNS_QUERY_STANDARD, IntPtr.Zero, out list, IntPtr.Zero)
+                    : QueryManaged(name, QueryType.TXT, null, result.Records);
                 if (status == DNS_ERROR_RCODE_NAME_ERROR) { result.NameError = true; return result; }
                 if (status == DNS_INFO_NO_RECORDS) return result;
                 if (status != 0)
@@ -185,6 +190,20 @@ namespace NorneTec.MailRelay.Net
                 if (list != IntPtr.Zero) DnsRecordListFree(list, 1);
             }
             return result;
+        }
+
+        /// <summary>Off Windows: the query through DnsClient, answered as a dnsapi status (0 or NXDOMAIN; other errors throw). The MX
+        /// or TXT answers are added to the given list; the native list stays empty. The servers are the system's (resolv.conf as
+        /// .NET reads it), loopback interfaces included, which DnsClient's own discovery skips.</summary>
+        private static int QueryManaged(string name, QueryType type, List<MxRecord> mx, List<string> txt)
+        {
+            IPAddress[] servers = NetworkInterface.GetAllNetworkInterfaces().SelectMany(n => n.GetIPProperties().DnsAddresses).Distinct().ToArray();
+            IDnsQueryResponse response = new LookupClient(servers).Query(name, type);
+            if (response.Header.ResponseCode == DnsHeaderResponseCode.NotExistentDomain) return DNS_ERROR_RCODE_NAME_ERROR;
+            if (response.HasError) throw new InvalidOperationException(response.ErrorMessage);
+            mx?.AddRange(response.Answers.MxRecords().Select(r => new MxRecord { Host = r.Exchange.Value.Trim().TrimEnd('.'), Preference = r.Preference }));
+            txt?.AddRange(response.Answers.TxtRecords().Take(64).Select(r => string.Concat(r.Text)));
+            return 0;
         }
 
         /// <summary>IP literals and, for a name, every address A or AAAA records have for it; v4 entries first. Errors propagate so callers
