@@ -93,30 +93,33 @@ namespace NorneTec.MailRelay.Ldap
             }
             // Without credentials the bind uses the service account's own Windows identity.
             var conn = cred == null ? new LdapConnection(id) : new LdapConnection(id, cred);
-            conn.AuthType = AuthType.Negotiate;           // Windows authentication (SPNEGO): Kerberos or NTLM
-            conn.Timeout = Timeout;
-            conn.SessionOptions.ProtocolVersion = 3;
-            // Referrals are not followed, so a search never waits on a second server.
-            conn.SessionOptions.ReferralChasing = ReferralChasingOptions.None;
-            if (_cfg.UseSsl)
-                conn.SessionOptions.SecureSocketLayer = true;   // LDAPS: encrypted from the start
-            else
-            {
-                // Sign and seal the (non-TLS) LDAP session, so neither bind
-                // credentials nor lookups cross the network in plain text.
-                conn.SessionOptions.Signing = true;
-                conn.SessionOptions.Sealing = true;
-            }
             try
             {
+                // Off Windows OpenLDAP's client offers neither SPNEGO nor signing/sealing: a simple bind
+                // with the BindUser as a DN (LDAPS protects it where configured).
+                bool windows = OperatingSystem.IsWindows();
+                conn.AuthType = windows ? AuthType.Negotiate : AuthType.Basic;   // Windows authentication (SPNEGO): Kerberos or NTLM
+                conn.Timeout = Timeout;
+                conn.SessionOptions.ProtocolVersion = 3;
+                // Referrals are not followed, so a search never waits on a second server.
+                conn.SessionOptions.ReferralChasing = ReferralChasingOptions.None;
+                if (_cfg.UseSsl)
+                    conn.SessionOptions.SecureSocketLayer = true;   // LDAPS: encrypted from the start
+                else if (windows)
+                {
+                    // Sign and seal the (non-TLS) LDAP session, so neither bind
+                    // credentials nor lookups cross the network in plain text.
+                    conn.SessionOptions.Signing = true;
+                    conn.SessionOptions.Sealing = true;
+                }
                 conn.Bind();
                 // An empty search base is taken from the rootDSE on every new connection.
                 _baseDn = string.IsNullOrWhiteSpace(_cfg.BaseDn) ? DefaultNamingContext(conn) : _cfg.BaseDn.Trim();
             }
             catch
             {
-                // A failed bind or rootDSE query disposes the connection so _conn is only set once
-                // it is usable.
+                // A failed option, bind or rootDSE query disposes the connection so _conn is only set
+                // once it is usable.
                 conn.Dispose();
                 throw;
             }
