@@ -742,6 +742,7 @@ namespace NorneTec.MailRelay.Delivery
                 // and expiry.
                 var notice = Inject("", to, text, true, delay ? "DSN" : "NDR");      // empty sender: never bounces with a bounce
                 Track(delay ? "Dsn" : "Ndr", msg, recipients.Select(r => r.Address).ToList(), null, "Report " + notice.Id + " to " + string.Join(", ", to));
+                if (!delay) _host.Counters.Ndr();
             }
             catch (Exception ex)
             {

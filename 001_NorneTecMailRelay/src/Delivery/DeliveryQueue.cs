@@ -45,7 +45,7 @@ namespace NorneTec.MailRelay.Delivery
         }
 
         private static string SecurityKey(OutboundSecurityConfig s)
-            => s == null ? "" : s.Auth + ";" + s.UserName + ";" + s.Tls + ";" + s.ImplicitTls + ";" + s.ClientCertificate?.ToString() + ";" + s.PinnedThumbprints + ";" + s.OAuth2?.ClientId + ";" + s.OAuth2?.Mailbox;
+            => s == null ? "" : s.Auth + ";" + s.UserName + ";" + s.CredentialCertificateCheck + ";" + s.Tls + ";" + s.ImplicitTls + ";" + s.ClientCertificate?.ToString() + ";" + s.PinnedThumbprints + ";" + s.OAuth2?.ClientId + ";" + s.OAuth2?.Mailbox;
 
         public override string ToString()
         {

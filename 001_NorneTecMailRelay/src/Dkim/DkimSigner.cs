@@ -79,7 +79,7 @@ namespace NorneTec.MailRelay.Dkim
         public static RSA LoadPrivateKey(DkimKeyConfig key)
         {
             var xml = ConfigStore.UnprotectSecret(key.ProtectedPrivateKey);
-            var rsa = new RSACng();
+            var rsa = RSA.Create();
             rsa.FromXmlString(xml);
             return rsa;
         }
@@ -175,7 +175,7 @@ namespace NorneTec.MailRelay.Dkim
         {
             if (keySize != 1024 && keySize != 2048 && keySize != 3072 && keySize != 4096)
                 throw new ArgumentException("Key size must be 2048, 3072 or 4096.");
-            using (var rsa = new RSACng(keySize))
+            using (var rsa = RSA.Create(keySize))
             {
                 privateKeyXml = rsa.ToXmlString(true);
                 var prm = rsa.ExportParameters(false);
