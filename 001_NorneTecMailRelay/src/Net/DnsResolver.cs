@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Net;
-using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
@@ -193,12 +192,11 @@ namespace NorneTec.MailRelay.Net
         }
 
         /// <summary>Off Windows: the query through DnsClient, answered as a dnsapi status (0 or NXDOMAIN; other errors throw). The MX
-        /// or TXT answers are added to the given list; the native list stays empty. The servers are the system's (resolv.conf as
-        /// .NET reads it), loopback interfaces included, which DnsClient's own discovery skips.</summary>
+        /// or TXT answers are added to the given list; the native list stays empty. The servers are the system's (resolv.conf),
+        /// loopback included, which DnsClient's own discovery skips.</summary>
         private static int QueryManaged(string name, QueryType type, List<MxRecord> mx, List<string> txt)
         {
-            IPAddress[] servers = NetworkInterface.GetAllNetworkInterfaces().SelectMany(n => n.GetIPProperties().DnsAddresses).Distinct().ToArray();
-            IDnsQueryResponse response = new LookupClient(servers).Query(name, type);
+            IDnsQueryResponse response = new LookupClient(NameServer.ResolveNameServersNative().ToArray()).Query(name, type);
             if (response.Header.ResponseCode == DnsHeaderResponseCode.NotExistentDomain) return DNS_ERROR_RCODE_NAME_ERROR;
             if (response.HasError) throw new InvalidOperationException(response.ErrorMessage);
             mx?.AddRange(response.Answers.MxRecords().Select(r => new MxRecord { Host = r.Exchange.Value.Trim().TrimEnd('.'), Preference = r.Preference }));
