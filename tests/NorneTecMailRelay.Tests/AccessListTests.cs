@@ -17,6 +17,7 @@ namespace NorneTec.MailRelay.Tests
         [InlineData("OnlyListedAllowed", "127.0.0.0/30", "127.0.0.9", false)]
         [InlineData("Only", "127.0.0.0 255.255.255.252", "127.0.0.2", true)]
         [InlineData("OnlyListed", "client.test", "127.0.0.3", true)]
+        [InlineData("OnlyListed", "test", "127.0.0.3", true)]
         [InlineData("AllExceptListedDenied", "client.test", "127.0.0.3", false)]
         [InlineData("AllExceptListed", "127.0.0.0/30", "127.0.0.9", true)]
         public void RelayListGrantsPerEntryAndMode(string mode, string entry, string client, bool granted)

@@ -73,7 +73,9 @@ namespace NorneTec.MailRelay.Net
                 // Reverse lookups can return a fully qualified name with a trailing dot, which
                 // would defeat the comparison.
                 string host = hostName.TrimEnd('.');
-                foreach (string domain in _domains) if (Address.DomainMatches(domain, host)) return true;
+                // A plain name takes in its subdomains too, as the class documents.
+                foreach (string domain in _domains)
+                    if (Address.DomainMatches(domain, host) || Address.DomainMatches("*." + domain, host)) return true;
             }
             return false;
         }
