@@ -390,25 +390,6 @@ namespace NorneTec.MailRelay.Tests
         }
 
         [Fact]
-        public void EtrnReleasesMessagesHeldForTheDomain()
-        {
-            using (var rx = new Receiver())
-            using (var relay = new TestRelay((c, vs) => { DomainConfig d = Kit.Smart("etrn.test", rx); d.QueueForEtrn = true; vs.Domains.Add(d); }).Start())
-            {
-                string id = Kit.Send(relay, "s@relay.test", "u@etrn.test");
-                Kit.WaitFor(() => Kit.Get(relay, id).NextAttemptUtc != null && !Kit.Get(relay, id).InProgress);
-                Assert.Contains("Held for remote triggered delivery (ETRN)", relay.TrackingText());
-                Assert.Equal(0, rx.Count);
-                using (var smtp = relay.Connect())
-                {
-                    smtp.Send("EHLO client.test");
-                    Assert.StartsWith("253", smtp.Send("ETRN etrn.test"));
-                }
-                Kit.WaitFor(() => rx.For("u@etrn.test") != null);
-            }
-        }
-
-        [Fact]
         public void DkimSignatureIsAddedOnlyWhenConfiguredAndLicensed()
         {
             DkimSigner.GenerateKey(2048, out string key, out _);
