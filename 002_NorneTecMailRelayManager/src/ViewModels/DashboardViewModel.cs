@@ -227,6 +227,7 @@ namespace NorneTec.MailRelay.Manager.ViewModels
                 {
                     case TlsProtocolOption.Tls12Only: return "Configured: TLS 1.2 only";
                     case TlsProtocolOption.Tls12And13: return "Configured: TLS 1.2 and TLS 1.3";
+                    case TlsProtocolOption.RequireTls13: return "Configured: TLS 1.3 only";
                 }
                 return "Configured: Windows default (Schannel)";
             }
