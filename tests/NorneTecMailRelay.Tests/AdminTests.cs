@@ -22,16 +22,6 @@ namespace NorneTec.MailRelay.Tests
         internal static AdminResponse Run(TestRelay relay, string command, params string[] args)
             => relay.Engine.Execute(new AdminRequest(command, args));
 
-        internal static void WaitFor(Func<bool> condition, int seconds = 15)
-        {
-            DateTime end = DateTime.UtcNow.AddSeconds(seconds);
-            while (!condition())
-            {
-                if (DateTime.UtcNow > end) throw new TimeoutException();
-                Thread.Sleep(100);
-            }
-        }
-
         [Fact]
         public void StatusListsServerListenersAndPickupFolder()
         {
@@ -62,7 +52,7 @@ namespace NorneTec.MailRelay.Tests
                     smtp.SendMail("a@relay.test", new[] { "y@remote.test" }, "two", "Second");
                 }
                 List<QueueItemInfo> queue = null;
-                WaitFor(() => (queue = Run(relay, "queue.list").Queue).Count == 2 && queue.All(q => q.State == QueueItemState.Retry));
+                TestRelay.WaitFor(() => (queue = Run(relay, "queue.list").Queue).Count == 2 && queue.All(q => q.State == QueueItemState.Retry));
                 QueueItemInfo first = queue.Single(q => q.Subject == "First"), second = queue.Single(q => q.Subject == "Second");
                 Assert.Equal("x@remote.test", first.Recipients);
                 Assert.Empty(Run(relay, "queue.list", "server", "2").Queue);
@@ -73,7 +63,7 @@ namespace NorneTec.MailRelay.Tests
                 Assert.Equal("Message not found (already delivered?).", Run(relay, "queue.get", "id", "nosuch").Error);
 
                 Assert.Equal("The message is retried now.", Run(relay, "queue.retry", "id", first.Id).Message);
-                WaitFor(() => Run(relay, "queue.get", "id", first.Id).Detail.Info is var i && i.Attempts == 2 && i.State == QueueItemState.Retry);
+                TestRelay.WaitFor(() => Run(relay, "queue.get", "id", first.Id).Detail.Info is var i && i.Attempts == 2 && i.State == QueueItemState.Retry);
 
                 Assert.Equal("Message deleted.", Run(relay, "queue.delete", "id", first.Id, "ndr", "false").Message);
                 Assert.Equal("Message deleted.", Run(relay, "queue.delete", "id", second.Id, "ndr", "true").Message);
@@ -82,7 +72,7 @@ namespace NorneTec.MailRelay.Tests
                 string ndr = File.ReadAllText(relay.WaitForFile(relay.Folder("drop"), "*.eml"));
                 Assert.Contains("y@remote.test", ndr);
                 Assert.Contains("Deleted by the administrator", ndr);
-                WaitFor(() => Run(relay, "queue.list").Queue.Count == 0);
+                TestRelay.WaitFor(() => Run(relay, "queue.list").Queue.Count == 0);
                 Assert.Single(Directory.GetFiles(relay.Folder("drop"), "*.eml"));
             }
         }
@@ -99,7 +89,7 @@ namespace NorneTec.MailRelay.Tests
                 Assert.Equal("client.test", s.HeloName);
                 Assert.Equal("Session disconnected.", Run(relay, "session.kill", "id", s.Id).Message);
                 Assert.DoesNotContain("250", smtp.Read());
-                WaitFor(() => Run(relay, "sessions").Sessions.Count == 0);
+                TestRelay.WaitFor(() => Run(relay, "sessions").Sessions.Count == 0);
                 Assert.Equal("Session not found.", Run(relay, "session.kill", "id", s.Id).Error);
             }
         }
@@ -122,7 +112,7 @@ namespace NorneTec.MailRelay.Tests
 
                 relay.Server.Name = "Renamed";
                 ConfigStore.Save(relay.Config, relay.ConfigPath);
-                WaitFor(() => relay.Engine.Config.VirtualServers[0].Name == "Renamed");
+                TestRelay.WaitFor(() => relay.Engine.Config.VirtualServers[0].Name == "Renamed");
                 st = Run(relay, "status").Status;
                 Assert.Null(st.ConfigError);
                 Assert.Equal("Renamed", st.Servers.Single().Name);

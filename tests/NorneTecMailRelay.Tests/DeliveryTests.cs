@@ -140,20 +140,10 @@ namespace NorneTec.MailRelay.Tests
             }
         }
 
-        public static void WaitFor(Func<bool> done, int seconds = 20)
-        {
-            DateTime end = DateTime.UtcNow.AddSeconds(seconds);
-            while (!done())
-            {
-                if (DateTime.UtcNow > end) throw new TimeoutException("Condition not met in " + seconds + " s");
-                Thread.Sleep(50);
-            }
-        }
-
         /// <summary>Waits until the message has finished its n-th delivery pass; returns it, or null once it left the queue.</summary>
         public static QueuedMessage Passes(TestRelay relay, string id, int n)
         {
-            WaitFor(() => { QueuedMessage m = Get(relay, id); return m == null || (m.Attempts >= n && !m.InProgress); });
+            TestRelay.WaitFor(() => { QueuedMessage m = Get(relay, id); return m == null || (m.Attempts >= n && !m.InProgress); });
             return Get(relay, id);
         }
 
@@ -221,7 +211,7 @@ namespace NorneTec.MailRelay.Tests
                 string track = relay.TrackingText();
                 foreach (string e in new[] { "Deliver", "Fail", "Defer", "Ndr" }) Assert.Contains("\"" + e + "\"", track);
 
-                Kit.WaitFor(() => Kit.Drops(relay).Length == 1);
+                TestRelay.WaitFor(() => Kit.Drops(relay).Length == 1);
                 string ndr = Kit.Drops(relay)[0];
                 Assert.Contains("x-receiver: s@relay.test", ndr);
                 Assert.Contains("Content-Type: multipart/report; report-type=delivery-status", ndr);
@@ -338,7 +328,7 @@ namespace NorneTec.MailRelay.Tests
                 Assert.NotNull(mx.For("u@direct.test"));
                 Assert.Null(smart.For("u@direct.test"));
                 Assert.NotNull(smart.For("u@down.test"));
-                Kit.WaitFor(() => Kit.Drops(relay).Length == 1);
+                TestRelay.WaitFor(() => Kit.Drops(relay).Length == 1);
                 Assert.Contains("556 5.1.10 The domain nullmx.test does not accept mail (null MX)", Kit.Drops(relay)[0]);
             }
         }
@@ -372,7 +362,7 @@ namespace NorneTec.MailRelay.Tests
 
                 loaded.ReceivedUtc = DateTime.UtcNow.AddMinutes(-6);
                 Due(Kit.Retry(relay, id, 2), 7);
-                Kit.WaitFor(() => Kit.Drops(relay).Length == 1);
+                TestRelay.WaitFor(() => Kit.Drops(relay).Length == 1);
                 string dsn = Kit.Drops(relay)[0];
                 Assert.Contains("x-receiver: s@relay.test\r\n", dsn);
                 Assert.Contains("Final-Recipient: rfc822;busy@remote.test\r\nAction: delayed\r\nStatus: 4.2.1", dsn);
@@ -381,7 +371,7 @@ namespace NorneTec.MailRelay.Tests
                 Due(Kit.Retry(relay, id, 3), 11);
                 loaded.ReceivedUtc = DateTime.UtcNow.AddMinutes(-31);
                 Assert.Null(Kit.Retry(relay, id, 4));
-                Kit.WaitFor(() => Kit.Drops(relay).Length == 2);
+                TestRelay.WaitFor(() => Kit.Drops(relay).Length == 2);
                 string ndr = Kit.Drops(relay)[1];
                 Assert.Contains("x-receiver: s@relay.test\r\nx-receiver: copy@relay.test\r\n", ndr);
                 Assert.Contains("Action: failed\r\nStatus: 5.4.7\r\nDiagnostic-Code: smtp;550 5.4.7 Message expired after 30 minutes. Last error: 451 4.2.1", ndr);

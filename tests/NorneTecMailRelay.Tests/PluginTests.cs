@@ -45,13 +45,6 @@ namespace NorneTec.MailRelay.Tests
 
     public class PluginTests
     {
-        private static void Pro(Action test)
-        {
-            LicenseState.TestOverride = new LicenseInfo { Edition = Edition.Professional };
-            try { test(); }
-            finally { LicenseState.TestOverride = null; }
-        }
-
         /// <summary>Plugins from the test assembly (already loaded, so nothing is read from the plugins folder).</summary>
         private static TestRelay Relay(bool allowUnsigned, params PluginConfig[] plugins) => new TestRelay((c, vs) =>
         {
@@ -63,15 +56,13 @@ namespace NorneTec.MailRelay.Tests
         private static PluginConfig Plugin(string type, string servers = "") =>
             new PluginConfig { Type = type + ", NorneTec.MailRelay.Tests", Servers = servers };
 
-        private static string Drop(TestRelay relay) => File.ReadAllText(relay.WaitForFile(relay.Folder("drop"), "*.eml"));
-
         private static string ServiceLog(TestRelay relay) =>
             string.Concat(Directory.GetFiles(Path.Combine(relay.Config.Global.DataDirectory, "Logs")).Select(File.ReadAllText));
 
         [Fact]
         public void ManagedPluginVerdictsAndHeaderChangesApplyOnItsServers()
         {
-            Pro(() =>
+            TestRelay.Pro(() =>
             {
                 PluginConfig sample = Plugin("NorneTec.MailRelay.Tests.SamplePlugin", "1");
                 sample.Settings.Add(new NameValue { Name = "tag", Value = ConfigStore.ProtectSecret("secret-1"), Protected = true });
@@ -89,7 +80,7 @@ namespace NorneTec.MailRelay.Tests
                         smtp.Send("RSET");
                         Assert.StartsWith("250 2.6.0", smtp.SendMail("a@example.org", new[] { "b@relay.test" }, "body", "Hi\r\nX-Drop: 1"));
                     }
-                    string text = Drop(relay);
+                    string text = relay.DropText();
                     Assert.Contains("X-Plugin: secret-1\r\n", text);
                     Assert.DoesNotContain("X-Drop", text);
                 }
@@ -99,7 +90,7 @@ namespace NorneTec.MailRelay.Tests
         [Fact]
         public void SlowPluginIsBypassedAfterTenSecondsAndItsChangesDropped()
         {
-            Pro(() =>
+            TestRelay.Pro(() =>
             {
                 using (var relay = Relay(true, Plugin("NorneTec.MailRelay.Tests.SlowPlugin")))
                 using (var smtp = relay.Connect())
@@ -107,7 +98,7 @@ namespace NorneTec.MailRelay.Tests
                     var sw = Stopwatch.StartNew();
                     Assert.StartsWith("250 2.6.0", smtp.SendMail("a@example.org", new[] { "b@relay.test" }, "body"));
                     Assert.InRange(sw.ElapsedMilliseconds, 9500, 14000);
-                    Assert.DoesNotContain("X-Slow", Drop(relay));
+                    Assert.DoesNotContain("X-Slow", relay.DropText());
                     Assert.Contains("OnMessage timed out after 10 s", ServiceLog(relay));
                 }
             });
@@ -116,7 +107,7 @@ namespace NorneTec.MailRelay.Tests
         [Fact]
         public void UnsignedUnlicensedAndScriptPluginsLeaveMailFlowing()
         {
-            Pro(() =>
+            TestRelay.Pro(() =>
             {
                 // Authenticode needs Windows: without AllowUnsigned the plugin is not loaded. A script plugin
                 // loads, but Windows PowerShell is missing, so the message is accepted unchanged.

@@ -19,13 +19,6 @@ namespace NorneTec.MailRelay.Tests
     /// <summary>Protection through the running engine; clients come from 127.0.0.x (DNS answers: tests/sandbox/dnsmasq.conf).</summary>
     public class ProtectionTests
     {
-        private static void Pro(Action test)
-        {
-            LicenseState.TestOverride = new LicenseInfo { Edition = Edition.Professional };
-            try { test(); }
-            finally { LicenseState.TestOverride = null; }
-        }
-
         /// <summary>Protection on, no relay right for 127.0.0.1 (that would exempt it), no greeting delay or tarpit.</summary>
         private static TestRelay Protected(Action<ProtectionConfig> configure, string dataDir = null) => new TestRelay((c, vs) =>
         {
@@ -35,12 +28,10 @@ namespace NorneTec.MailRelay.Tests
             configure(vs.Protection);
         }).Start();
 
-        private static string Drop(TestRelay relay) => File.ReadAllText(relay.WaitForFile(relay.Folder("drop"), "*.eml"));
-
         [Fact]
         public void ConnectionAndMessageRatesAreLimitedPerClient()
         {
-            Pro(() =>
+            TestRelay.Pro(() =>
             {
                 using (var relay = Protected(p => { p.MaxConnectionsPerIp = 1; p.MaxConnectionsPerMinute = 3; p.MaxMessagesPerHour = 1; }))
                 {
@@ -66,7 +57,7 @@ namespace NorneTec.MailRelay.Tests
         [Fact]
         public void EarlyTalkersAreRefusedUnknownCommandsTarpittedAndExemptClientsSpared()
         {
-            Pro(() =>
+            TestRelay.Pro(() =>
             {
                 using (var relay = Protected(p => { p.GreetingDelaySeconds = 1; p.TarpitSeconds = 1; p.Exempt.Add("127.0.0.1"); }))
                 {
@@ -141,7 +132,7 @@ namespace NorneTec.MailRelay.Tests
         [Fact]
         public void BlockListHitsAreTaggedAndReverseDnsMismatchesRejected()
         {
-            Pro(() =>
+            TestRelay.Pro(() =>
             {
                 using (var relay = Protected(p =>
                 {
@@ -156,7 +147,7 @@ namespace NorneTec.MailRelay.Tests
                         Assert.StartsWith("220", verified.Greeting);
                     using (var listed = relay.Connect("127.0.0.2"))
                         Assert.StartsWith("250 2.6.0", listed.SendMail("a@example.org", new[] { "b@relay.test" }, "listed"));
-                    Assert.Contains("X-MailRelay-Protection: relay.test; dnsbl=bl.test (127.0.0.2)", Drop(relay));
+                    Assert.Contains("X-MailRelay-Protection: relay.test; dnsbl=bl.test (127.0.0.2)", relay.DropText());
                 }
             });
         }
@@ -164,7 +155,7 @@ namespace NorneTec.MailRelay.Tests
         [Fact]
         public void SpfFailureIsRejectedAndResultTaggedReplacingTheClientsCopy()
         {
-            Pro(() =>
+            TestRelay.Pro(() =>
             {
                 using (var relay = Protected(p => p.SpfCheck = ProtectionAction.Reject))
                 using (var smtp = relay.Connect())
@@ -178,7 +169,7 @@ namespace NorneTec.MailRelay.Tests
                 {
                     Assert.StartsWith("250 2.6.0", smtp.SendMail("a@sender.test", new[] { "b@relay.test" }, "body",
                         "Hi\r\nX-MailRelay-Protection: relay.test; spf=pass (forged)"));
-                    string text = Drop(relay);
+                    string text = relay.DropText();
                     Assert.Contains("X-MailRelay-Protection: relay.test; spf=pass (sender.test)\r\n", text);
                     Assert.Single(Regex.Matches(text, "X-MailRelay-Protection"));
                 }
@@ -188,7 +179,7 @@ namespace NorneTec.MailRelay.Tests
         [Fact]
         public void GreylistDefersNewTripletsAndIsKeptAcrossRestarts()
         {
-            Pro(() =>
+            TestRelay.Pro(() =>
             {
                 string saved;
                 using (var relay = Protected(p => p.GreylistingMinutes = 1))
@@ -243,7 +234,7 @@ namespace NorneTec.MailRelay.Tests
                 ProtectionStats lite = Stats("1");
                 Assert.False(lite.Licensed);
                 Assert.False(lite.Servers.Single().Active);
-                Pro(() =>
+                TestRelay.Pro(() =>
                 {
                     Assert.StartsWith("451", Rcpt());
                     ProtectionStats st = Stats("1");

@@ -30,7 +30,7 @@ namespace NorneTec.MailRelay.Tests
                 Assert.Equal(prefix, Path.GetFileName(Assert.Single(files)).Substring(0, 2));
                 List<string> lines = null;
                 // The reply to QUIT reaches the client just before its line reaches the log.
-                SmtpSessionTests.Until(() => (lines = File.ReadAllLines(files[0]).Where(l => !l.StartsWith("#")).ToList()).Count == 7, "7 lines");
+                TestRelay.WaitFor(() => (lines = File.ReadAllLines(files[0]).Where(l => !l.StartsWith("#")).ToList()).Count == 7, "7 lines");
                 Assert.Contains(lines, l => l.Contains(start) && l.Contains(mail));
                 foreach (string verb in new[] { "EHLO", "RCPT", "DATA", "QUIT" }) Assert.Contains(lines, l => l.Contains(verb));
                 if (format == "W3C") Assert.Contains("#Fields: date time c-ip", File.ReadAllText(files[0]));

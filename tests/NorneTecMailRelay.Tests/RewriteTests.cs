@@ -10,17 +10,8 @@ namespace NorneTec.MailRelay.Tests
     /// <summary>Header and envelope rules and redirect (test) mode, for SMTP and the pickup folder.</summary>
     public class RewriteTests
     {
-        private static void Pro(Action test)
-        {
-            LicenseState.TestOverride = new LicenseInfo { Edition = Edition.Professional };
-            try { test(); }
-            finally { LicenseState.TestOverride = null; }
-        }
-
         private static RewriteRule Rule(RewriteTarget target, RewriteAction action, string header, string match, string value, string filter = "")
             => new RewriteRule { Target = target, Action = action, Header = header, Match = match, Value = value, SenderFilter = filter };
-
-        private static string Drop(TestRelay relay) => File.ReadAllText(relay.WaitForFile(relay.Folder("drop"), "*.eml"));
 
         private static string ServiceLog(TestRelay relay) =>
             string.Concat(Directory.GetFiles(Path.Combine(relay.Config.Global.DataDirectory, "Logs")).Select(File.ReadAllText));
@@ -28,7 +19,7 @@ namespace NorneTec.MailRelay.Tests
         [Fact]
         public void SmtpMessageIsRewrittenByHeaderAndEnvelopeRules()
         {
-            Pro(() =>
+            TestRelay.Pro(() =>
             {
                 using (var relay = new TestRelay((c, vs) => vs.Rewrite.Rules.AddRange(new[]
                 {
@@ -43,7 +34,7 @@ namespace NorneTec.MailRelay.Tests
                 using (var smtp = relay.Connect())
                 {
                     Assert.StartsWith("250 2.6.0", smtp.SendMail("alice@example.org", new[] { "bob@relay.test" }, "body", "Hello there\r\nX-Secret: s"));
-                    string text = Drop(relay);
+                    string text = relay.DropText();
                     Assert.Contains("x-sender: alice@relay.test\r\n", text);
                     Assert.Contains("x-receiver: bob@relay.test\r\nx-receiver: copy@relay.test\r\n", text);
                     Assert.Contains("X-Test: 1\r\n", text);
@@ -60,7 +51,7 @@ namespace NorneTec.MailRelay.Tests
         [Fact]
         public void PickupMessageIsRedirectedExceptForListedDomainsAndTheirSubdomains()
         {
-            Pro(() =>
+            TestRelay.Pro(() =>
             {
                 using (var relay = new TestRelay((c, vs) =>
                 {
@@ -71,7 +62,7 @@ namespace NorneTec.MailRelay.Tests
                 {
                     File.WriteAllText(Path.Combine(relay.Folder("pickup"), "m.eml"), "x-sender: a@example.org\r\nx-receiver: a@relay.test\r\n"
                         + "x-receiver: keep@sub.relay.test\r\nx-receiver: x@example.com\r\nFrom: a@example.org\r\nSubject: Report\r\n\r\nbody\r\n");
-                    string text = Drop(relay);
+                    string text = relay.DropText();
                     Assert.Contains("x-receiver: a@relay.test\r\nx-receiver: test@relay.test\r\n", text);
                     Assert.Contains("X-Original-To: x@example.com\r\n", text);
                     Assert.Contains("Subject: [TEST] Report\r\n", text);
@@ -92,7 +83,7 @@ namespace NorneTec.MailRelay.Tests
             using (var smtp = relay.Connect())
             {
                 Assert.StartsWith("250 2.6.0", smtp.SendMail("alice@example.org", new[] { "bob@relay.test" }, "body"));
-                string text = Drop(relay);
+                string text = relay.DropText();
                 Assert.Contains("x-receiver: bob@relay.test\r\nReceived:", text);
                 Assert.DoesNotContain("X-Original-To", text);
                 Assert.Contains("redirect (test) mode is configured but needs a Professional license", ServiceLog(relay));

@@ -13,25 +13,15 @@ namespace NorneTec.MailRelay.Tests
     {
         internal static readonly IPAddress Unlisted = IPAddress.Parse("127.0.0.2");
 
-        internal static void Until(Func<bool> done, string what, int seconds = 15)
-        {
-            DateTime end = DateTime.UtcNow.AddSeconds(seconds);
-            while (!done())
-            {
-                if (DateTime.UtcNow > end) throw new TimeoutException(what);
-                Thread.Sleep(100);
-            }
-        }
-
         /// <summary>Waits until that many tracking lines contain the text (events are written just after the reply).</summary>
         internal static void Tracked(TestRelay relay, string text, int count = 1)
-            => Until(() => relay.TrackingText().Split('\n').Count(l => l.Contains(text)) == count, count + " x " + text);
+            => TestRelay.WaitFor(() => relay.TrackingText().Split('\n').Count(l => l.Contains(text)) == count, count + " x " + text);
 
         /// <summary>The drop file whose text contains the marker (*.eml: a file is written as .eml.tmp, then renamed).</summary>
         internal static string DropText(TestRelay relay, string marker)
         {
             string text = null;
-            Until(() => (text = Directory.Exists(relay.Folder("drop")) ? Directory.GetFiles(relay.Folder("drop"), "*.eml")
+            TestRelay.WaitFor(() => (text = Directory.Exists(relay.Folder("drop")) ? Directory.GetFiles(relay.Folder("drop"), "*.eml")
                 .Select(File.ReadAllText).FirstOrDefault(t => t.Contains(marker)) : null) != null, "drop file with " + marker);
             return text;
         }
@@ -240,12 +230,12 @@ namespace NorneTec.MailRelay.Tests
                     Assert.StartsWith("220", first.Greeting);
                     Assert.StartsWith("421 4.3.2 Too many connections", second.Greeting);
                 }
-                Until(() => !relay.Engine.Servers[0].Sessions.Any(), "session end");
+                TestRelay.WaitFor(() => !relay.Engine.Servers[0].Sessions.Any(), "session end");
                 Assert.True(relay.Engine.Execute(new AdminRequest("server.pause", "server", "1")).Ok);
                 using (var s = relay.Connect())
                     Assert.StartsWith("421 4.3.2 relay.test Service not available", s.Greeting);
                 relay.Engine.Execute(new AdminRequest("server.resume", "server", "1"));
-                Until(() => !relay.Engine.Servers[0].Sessions.Any(), "session end");
+                TestRelay.WaitFor(() => !relay.Engine.Servers[0].Sessions.Any(), "session end");
                 using (var s = relay.Connect())
                     Assert.StartsWith("220", s.Greeting);
             }

@@ -19,7 +19,7 @@ namespace NorneTec.MailRelay.Tests
                 Assert.Contains("x-receiver: bob@relay.test", text);
                 Assert.Contains("Hello", text);
                 // The Receive event is written after the reply, so it may come a moment later.
-                AdminTests.WaitFor(() => relay.TrackingText().Contains("\"Receive\""));
+                TestRelay.WaitFor(() => relay.TrackingText().Contains("\"Receive\""));
             }
         }
     }

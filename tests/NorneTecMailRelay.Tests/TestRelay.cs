@@ -7,6 +7,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using NorneTec.MailRelay.Configuration;
+using NorneTec.MailRelay.Licensing;
 using NorneTec.MailRelay.Server;
 using Xunit;
 
@@ -72,6 +73,28 @@ namespace NorneTec.MailRelay.Tests
                 Thread.Sleep(100);
             }
             throw new TimeoutException("No " + pattern + " in " + folder);
+        }
+
+        /// <summary>The text of the (first) message in the drop folder, once it is there.</summary>
+        public string DropText() => File.ReadAllText(WaitForFile(Folder("drop"), "*.eml"));
+
+        /// <summary>Waits until the condition holds; throws naming what was awaited.</summary>
+        public static void WaitFor(Func<bool> done, string what = "condition", int seconds = 20)
+        {
+            DateTime end = DateTime.UtcNow.AddSeconds(seconds);
+            while (!done())
+            {
+                if (DateTime.UtcNow > end) throw new TimeoutException(what + " not met in " + seconds + " s");
+                Thread.Sleep(50);
+            }
+        }
+
+        /// <summary>Runs a test as the Professional edition (LicenseState.TestOverride), reset afterwards.</summary>
+        public static void Pro(Action test)
+        {
+            LicenseState.TestOverride = new LicenseInfo { Edition = Edition.Professional };
+            try { test(); }
+            finally { LicenseState.TestOverride = null; }
         }
 
         public string TrackingText()

@@ -101,8 +101,8 @@ namespace NorneTec.MailRelay.Tests
                 Assert.Equal("Invalid day (expected yyyyMMdd).", Run(relay, "tracking.query", "day", "2024-01-01").Error);
 
                 LogFileInfo log = null;
-                WaitFor(() => (log = AdminData.Parse<List<LogFileInfo>>(Run(relay, "log.list", "server", "1").Data).FirstOrDefault()) != null);
-                WaitFor(() => (Run(relay, "log.read", "server", "1", "file", log.Name).Data ?? "").Contains("QUIT"));
+                TestRelay.WaitFor(() => (log = AdminData.Parse<List<LogFileInfo>>(Run(relay, "log.list", "server", "1").Data).FirstOrDefault()) != null);
+                TestRelay.WaitFor(() => (Run(relay, "log.read", "server", "1", "file", log.Name).Data ?? "").Contains("QUIT"));
                 Assert.Contains("#Fields:", Run(relay, "log.read", "server", "1", "file", log.Name, "tail", "1000").Data);
                 Assert.Equal("Invalid file name.", Run(relay, "log.read", "server", "1", "file", "../" + log.Name).Error);
 
