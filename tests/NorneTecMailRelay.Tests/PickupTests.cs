@@ -8,20 +8,13 @@ namespace NorneTec.MailRelay.Tests
 {
     public class PickupTests
     {
-        private static void Drop(TestRelay relay, string name, string text)
-        {
-            string tmp = Path.Combine(relay.Folder("pickup"), name + ".tmp");
-            File.WriteAllText(tmp, text);
-            File.Move(tmp, Path.Combine(relay.Folder("pickup"), name));
-        }
-
         [Fact]
         public void PickupFilesAreQueuedWithEnvelopeLinesOrHeaderRecipients()
         {
             using (var relay = new TestRelay().Start())
             {
-                Drop(relay, "m1.eml", "x-sender: a@example.org\r\nx-receiver: <b@relay.test>\r\nSubject: p1\r\n\r\nfirst\r\n");
-                Drop(relay, "m2.eml", "From: a@example.org\r\nTo: c@relay.test\r\nCc: \"D, x\" <d@relay.test>\r\nBcc: e@relay.test\r\nSubject: p2\r\n\r\nsecond\r\n");
+                relay.Pickup("m1.eml", "x-sender: a@example.org\r\nx-receiver: <b@relay.test>\r\nSubject: p1\r\n\r\nfirst\r\n");
+                relay.Pickup("m2.eml", "From: a@example.org\r\nTo: c@relay.test\r\nCc: \"D, x\" <d@relay.test>\r\nBcc: e@relay.test\r\nSubject: p2\r\n\r\nsecond\r\n");
                 string first = SmtpSessionTests.DropText(relay, "first");
                 Assert.StartsWith("x-sender: a@example.org\r\nx-receiver: b@relay.test\r\nReceived: from mail pickup service by relay.test", first);
                 string second = SmtpSessionTests.DropText(relay, "second");
@@ -37,7 +30,7 @@ namespace NorneTec.MailRelay.Tests
         {
             using (var relay = new TestRelay().Start())
             {
-                Drop(relay, "none.eml", "Subject: nobody\r\n\r\nlost\r\n");
+                relay.Pickup("none.eml", "Subject: nobody\r\n\r\nlost\r\n");
                 string bdr = relay.WaitForFile(relay.Folder("badmail"), "pickup-*-none.bdr");
                 Assert.Contains("No recipients", File.ReadAllText(bdr));
                 Assert.Contains("lost", File.ReadAllText(Path.ChangeExtension(bdr, ".bad")));

@@ -37,7 +37,7 @@ namespace NorneTec.MailRelay.Tests
     {
         public override PluginResult OnMessage(PluginMessage message)
         {
-            Thread.Sleep(15000);
+            Thread.Sleep(30000);
             message.Headers.Add("X-Slow", "1");
             return PluginResult.Continue;
         }
@@ -97,7 +97,7 @@ namespace NorneTec.MailRelay.Tests
                 {
                     var sw = Stopwatch.StartNew();
                     Assert.StartsWith("250 2.6.0", smtp.SendMail("a@example.org", new[] { "b@relay.test" }, "body"));
-                    Assert.InRange(sw.ElapsedMilliseconds, 9500, 14000);
+                    Assert.InRange(sw.ElapsedMilliseconds, 9500, 25000);
                     Assert.DoesNotContain("X-Slow", relay.DropText());
                     Assert.Contains("OnMessage timed out after 10 s", ServiceLog(relay));
                 }

@@ -60,7 +60,7 @@ namespace NorneTec.MailRelay.Tests
                     vs.Rewrite.RedirectExceptions.Add("relay.test");
                 }).Start())
                 {
-                    File.WriteAllText(Path.Combine(relay.Folder("pickup"), "m.eml"), "x-sender: a@example.org\r\nx-receiver: a@relay.test\r\n"
+                    relay.Pickup("m.eml", "x-sender: a@example.org\r\nx-receiver: a@relay.test\r\n"
                         + "x-receiver: keep@sub.relay.test\r\nx-receiver: x@example.com\r\nFrom: a@example.org\r\nSubject: Report\r\n\r\nbody\r\n");
                     string text = relay.DropText();
                     Assert.Contains("x-receiver: a@relay.test\r\nx-receiver: test@relay.test\r\n", text);

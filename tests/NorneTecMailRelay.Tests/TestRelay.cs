@@ -72,7 +72,16 @@ namespace NorneTec.MailRelay.Tests
                 if (path != null) return path;
                 Thread.Sleep(100);
             }
-            throw new TimeoutException("No " + pattern + " in " + folder);
+            throw new TimeoutException("No " + pattern + " in " + folder + "; tracking log: " + TrackingText());
+        }
+
+        /// <summary>Puts a file into the pickup folder as a writer should: written under .tmp, then renamed
+        /// (off Windows nothing keeps the watcher from taking a file that is still being written).</summary>
+        public void Pickup(string name, string text)
+        {
+            string tmp = Path.Combine(Folder("pickup"), name + ".tmp");
+            File.WriteAllText(tmp, text);
+            File.Move(tmp, Path.Combine(Folder("pickup"), name));
         }
 
         /// <summary>The text of the (first) message in the drop folder, once it is there.</summary>
