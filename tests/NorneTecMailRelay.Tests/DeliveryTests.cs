@@ -14,7 +14,6 @@ using NorneTec.MailRelay.Admin;
 using NorneTec.MailRelay.Configuration;
 using NorneTec.MailRelay.Delivery;
 using NorneTec.MailRelay.Dkim;
-using NorneTec.MailRelay.Licensing;
 using NorneTec.MailRelay.MtaSts;
 using NorneTec.MailRelay.OAuth;
 using NorneTec.MailRelay.Queue;
@@ -170,7 +169,6 @@ namespace NorneTec.MailRelay.Tests
             return Directory.Exists(dir) ? Directory.GetFiles(dir, "*.eml").OrderBy(File.GetCreationTimeUtc).Select(File.ReadAllText).ToArray() : new string[0];
         }
 
-        public static void Pro(bool on) { LicenseState.TestOverride = on ? new LicenseInfo { Edition = Edition.Professional } : null; }
     }
 
     public class DeliveryTests
@@ -302,12 +300,12 @@ namespace NorneTec.MailRelay.Tests
                     string id = Kit.Send(relay, "s@relay.test", "u@remote.test");
                     Assert.Contains("Cannot connect to 127.0.0.1:" + closed, Kit.Passes(relay, id, 1).LastError);
                     Assert.Equal(0, rx.Count);
-                    Kit.Pro(true);
+                    TestRelay.Pro(true);
                     Assert.Null(Kit.Retry(relay, id, 2));
                     Assert.NotNull(rx.For("u@remote.test"));
                     Assert.True(SmartHostSelector.IsDown("127.0.0.1:" + closed, DateTime.UtcNow));
                 }
-                finally { Kit.Pro(false); SmartHostSelector.Reset(); }
+                finally { TestRelay.Pro(false); SmartHostSelector.Reset(); }
             }
         }
 
@@ -393,12 +391,12 @@ namespace NorneTec.MailRelay.Tests
             {
                 try
                 {
-                    Kit.Pro(true);
+                    TestRelay.Pro(true);
                     Kit.Passes(relay, Kit.Send(relay, "s@relay.test", "pro@remote.test"), 1);
-                    Kit.Pro(false);
+                    TestRelay.Pro(false);
                     Kit.Passes(relay, Kit.Send(relay, "s@relay.test", "lite@remote.test"), 1);
                 }
-                finally { Kit.Pro(false); }
+                finally { TestRelay.Pro(false); }
                 Assert.StartsWith("DKIM-Signature: v=1; a=rsa-sha256;", rx.For("pro@remote.test").Data);
                 Assert.Contains("d=relay.test; s=mailrelay;", rx.For("pro@remote.test").Data);
                 Assert.DoesNotContain("DKIM-Signature", rx.For("lite@remote.test").Data);
@@ -425,7 +423,7 @@ namespace NorneTec.MailRelay.Tests
             {
                 try
                 {
-                    Kit.Pro(true);
+                    TestRelay.Pro(true);
                     MtaStsService.Fetcher = policies;
                     string id = Kit.Send(relay, "s@relay.test", "u@sts-enforce.test", "u@sts-other.test", "u@sts-testing.test");
                     QueuedMessage m = Kit.Passes(relay, id, 1);
@@ -439,7 +437,7 @@ namespace NorneTec.MailRelay.Tests
                     Assert.Equal(3, policies.Fetches);
                     Assert.Equal(1, rx.Count);
                 }
-                finally { Kit.Pro(false); MtaStsService.Fetcher = new HttpsMtaStsFetcher(); MtaStsService.ClearCache(); }
+                finally { TestRelay.Pro(false); MtaStsService.Fetcher = new HttpsMtaStsFetcher(); MtaStsService.ClearCache(); }
             }
         }
 
@@ -476,7 +474,7 @@ namespace NorneTec.MailRelay.Tests
             {
                 try
                 {
-                    Kit.Pro(true);
+                    TestRelay.Pro(true);
                     Kit.Passes(relay, Kit.Send(relay, "s@relay.test", "one@remote.test"), 1);
                     Kit.Passes(relay, Kit.Send(relay, "s@relay.test", "two@remote.test"), 1);
                     Assert.Equal("relay@example.test", rx.For("one@remote.test").User);
@@ -489,7 +487,7 @@ namespace NorneTec.MailRelay.Tests
                     Assert.NotNull(rx.For("three@remote.test"));
                     Assert.Equal(2, requests);
                 }
-                finally { Kit.Pro(false); OAuthTokenProvider.ClearCache(); http.Stop(); }
+                finally { TestRelay.Pro(false); OAuthTokenProvider.ClearCache(); http.Stop(); }
             }
         }
     }

@@ -9,7 +9,6 @@ using MimeKit;
 using MimeKit.Cryptography;
 using NorneTec.MailRelay.Admin;
 using NorneTec.MailRelay.Configuration;
-using NorneTec.MailRelay.Licensing;
 using NorneTec.MailRelay.Net;
 using Org.BouncyCastle.Crypto;
 using Xunit;
@@ -21,9 +20,8 @@ namespace NorneTec.MailRelay.Tests
     {
         private static void Pro(Action test)
         {
-            LicenseState.TestOverride = new LicenseInfo { Edition = Edition.Professional };
-            try { test(); }
-            finally { LicenseState.TestOverride = null; DnsResolver.TxtOverride = null; }
+            try { TestRelay.Pro(test); }
+            finally { DnsResolver.TxtOverride = null; }
         }
 
         /// <summary>Returns the given key record for every DKIM key lookup.</summary>

@@ -1,7 +1,5 @@
 using System;
 using System.Diagnostics;
-using System.IO;
-using System.Linq;
 using NorneTec.MailRelay.Admin;
 using NorneTec.MailRelay.Configuration;
 using Xunit;
@@ -72,8 +70,7 @@ namespace NorneTec.MailRelay.Tests
             using (var relay = Relay(rx, TestRelay.FreePort()))
             {
                 Assert.StartsWith("250", Rcpt(relay, "nobody@example.test"));
-                string log = string.Concat(Directory.GetFiles(Path.Combine(relay.Dir, "data", "Logs")).Select(File.ReadAllText));
-                Assert.Contains("LDAP routing: lookup failed, recipients are accepted without directory check", log);
+                Assert.Contains("LDAP routing: lookup failed, recipients are accepted without directory check", relay.ServiceLogText());
             }
         }
     }

@@ -1,11 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Threading;
 using NorneTec.MailRelay.Configuration;
-using NorneTec.MailRelay.Licensing;
 using NorneTec.MailRelay.Plugins;
 using Xunit;
 
@@ -56,8 +54,6 @@ namespace NorneTec.MailRelay.Tests
         private static PluginConfig Plugin(string type, string servers = "") =>
             new PluginConfig { Type = type + ", NorneTec.MailRelay.Tests", Servers = servers };
 
-        private static string ServiceLog(TestRelay relay) =>
-            string.Concat(Directory.GetFiles(Path.Combine(relay.Config.Global.DataDirectory, "Logs")).Select(File.ReadAllText));
 
         [Fact]
         public void ManagedPluginVerdictsAndHeaderChangesApplyOnItsServers()
@@ -99,7 +95,7 @@ namespace NorneTec.MailRelay.Tests
                     Assert.StartsWith("250 2.6.0", smtp.SendMail("a@example.org", new[] { "b@relay.test" }, "body"));
                     Assert.InRange(sw.ElapsedMilliseconds, 9500, 25000);
                     Assert.DoesNotContain("X-Slow", relay.DropText());
-                    Assert.Contains("OnMessage timed out after 10 s", ServiceLog(relay));
+                    Assert.Contains("OnMessage timed out after 10 s", relay.ServiceLogText());
                 }
             });
         }
@@ -123,16 +119,16 @@ namespace NorneTec.MailRelay.Tests
                 using (var smtp = relay.Connect())
                 {
                     Assert.Equal(1, PluginHost.Current.Count);
-                    Assert.Contains("not loaded: Unable to load shared library 'wintrust.dll'", ServiceLog(relay));
+                    Assert.Contains("not loaded: Unable to load shared library 'wintrust.dll'", relay.ServiceLogText());
                     Assert.StartsWith("250 2.6.0", smtp.SendMail("a@example.org", new[] { "blocked@relay.test" }, "body"));
-                    Assert.Contains("Plugin script:filter.ps1: script failed", ServiceLog(relay));
+                    Assert.Contains("Plugin script:filter.ps1: script failed", relay.ServiceLogText());
                 }
             });
             using (var relay = Relay(true, Plugin("NorneTec.MailRelay.Tests.SamplePlugin")))
             using (var smtp = relay.Connect())
             {
                 Assert.Null(PluginHost.Current);
-                Assert.Contains("Plugins are configured but need a Professional license; they are not loaded.", ServiceLog(relay));
+                Assert.Contains("Plugins are configured but need a Professional license; they are not loaded.", relay.ServiceLogText());
                 Assert.StartsWith("250 2.6.0", smtp.SendMail("a@example.org", new[] { "blocked@relay.test" }, "body"));
             }
         }

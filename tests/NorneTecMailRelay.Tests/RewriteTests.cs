@@ -1,8 +1,5 @@
 using System;
-using System.IO;
-using System.Linq;
 using NorneTec.MailRelay.Configuration;
-using NorneTec.MailRelay.Licensing;
 using Xunit;
 
 namespace NorneTec.MailRelay.Tests
@@ -13,8 +10,6 @@ namespace NorneTec.MailRelay.Tests
         private static RewriteRule Rule(RewriteTarget target, RewriteAction action, string header, string match, string value, string filter = "")
             => new RewriteRule { Target = target, Action = action, Header = header, Match = match, Value = value, SenderFilter = filter };
 
-        private static string ServiceLog(TestRelay relay) =>
-            string.Concat(Directory.GetFiles(Path.Combine(relay.Config.Global.DataDirectory, "Logs")).Select(File.ReadAllText));
 
         [Fact]
         public void SmtpMessageIsRewrittenByHeaderAndEnvelopeRules()
@@ -43,7 +38,7 @@ namespace NorneTec.MailRelay.Tests
                     Assert.DoesNotContain("X-Secret", text);
                     Assert.DoesNotContain("X-Other", text);
                     Assert.Contains("header X-Test set; header X-Added added; header Subject replaced; header X-Secret removed (1); "
-                        + "envelope sender alice@example.org -> alice@relay.test; recipient added: copy@relay.test", ServiceLog(relay));
+                        + "envelope sender alice@example.org -> alice@relay.test; recipient added: copy@relay.test", relay.ServiceLogText());
                 }
             });
         }
@@ -86,7 +81,7 @@ namespace NorneTec.MailRelay.Tests
                 string text = relay.DropText();
                 Assert.Contains("x-receiver: bob@relay.test\r\nReceived:", text);
                 Assert.DoesNotContain("X-Original-To", text);
-                Assert.Contains("redirect (test) mode is configured but needs a Professional license", ServiceLog(relay));
+                Assert.Contains("redirect (test) mode is configured but needs a Professional license", relay.ServiceLogText());
             }
         }
     }

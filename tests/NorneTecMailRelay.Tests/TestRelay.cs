@@ -101,14 +101,24 @@ namespace NorneTec.MailRelay.Tests
         /// <summary>Runs a test as the Professional edition (LicenseState.TestOverride), reset afterwards.</summary>
         public static void Pro(Action test)
         {
-            LicenseState.TestOverride = new LicenseInfo { Edition = Edition.Professional };
+            Pro(true);
             try { test(); }
-            finally { LicenseState.TestOverride = null; }
+            finally { Pro(false); }
         }
+
+        /// <summary>Switches the Professional edition on or off (LicenseState.TestOverride).</summary>
+        public static void Pro(bool on) { LicenseState.TestOverride = on ? new LicenseInfo { Edition = Edition.Professional } : null; }
 
         public string TrackingText()
         {
             string dir = Folder("tracking");
+            return Directory.Exists(dir) ? string.Concat(Directory.GetFiles(dir).Select(File.ReadAllText)) : "";
+        }
+
+        /// <summary>The service log (data/Logs) as far as it is written.</summary>
+        public string ServiceLogText()
+        {
+            string dir = Path.Combine(Config.Global.DataDirectory, "Logs");
             return Directory.Exists(dir) ? string.Concat(Directory.GetFiles(dir).Select(File.ReadAllText)) : "";
         }
 
