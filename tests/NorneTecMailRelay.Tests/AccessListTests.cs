@@ -1,4 +1,3 @@
-using System.IO;
 using System.Net;
 using System.Threading.Tasks;
 using NorneTec.MailRelay.Configuration;
@@ -11,23 +10,22 @@ namespace NorneTec.MailRelay.Tests
     {
         private static readonly IPAddress Named = IPAddress.Parse("127.0.0.3");
 
-        /// <summary>Modes as written in the config file: the service's names and the Manager's (OnlyListedAllowed, Only,
-        /// AllExceptListedDenied). Host names come from the verified reverse lookup: 127.0.0.3 is client.test.</summary>
+        /// <summary>Entries as IP range, address and mask, host name or domain. Host names come from the verified reverse
+        /// lookup: 127.0.0.3 is client.test.</summary>
         [Theory]
-        [InlineData("OnlyListedAllowed", "127.0.0.0/30", "127.0.0.9", false)]
-        [InlineData("Only", "127.0.0.0 255.255.255.252", "127.0.0.2", true)]
-        [InlineData("OnlyListed", "client.test", "127.0.0.3", true)]
-        [InlineData("OnlyListed", "test", "127.0.0.3", true)]
-        [InlineData("AllExceptListedDenied", "client.test", "127.0.0.3", false)]
-        [InlineData("AllExceptListed", "127.0.0.0/30", "127.0.0.9", true)]
-        public void RelayListGrantsPerEntryAndMode(string mode, string entry, string client, bool granted)
+        [InlineData(AccessListMode.OnlyListed, "127.0.0.0/30", "127.0.0.9", false)]
+        [InlineData(AccessListMode.OnlyListed, "127.0.0.0 255.255.255.252", "127.0.0.2", true)]
+        [InlineData(AccessListMode.OnlyListed, "client.test", "127.0.0.3", true)]
+        [InlineData(AccessListMode.OnlyListed, "test", "127.0.0.3", true)]
+        [InlineData(AccessListMode.AllExceptListed, "client.test", "127.0.0.3", false)]
+        [InlineData(AccessListMode.AllExceptListed, "127.0.0.0/30", "127.0.0.9", true)]
+        public void RelayListGrantsPerEntryAndMode(AccessListMode mode, string entry, string client, bool granted)
         {
             ClientNameResolver.ReverseOverride = ip => Task.FromResult(ip.Equals(Named) ? "client.test" : null);
             ClientNameResolver.ForwardOverride = name => Task.FromResult(new[] { Named });
             try
             {
-                var relay = new TestRelay((c, vs) => { vs.Access.Relay.Entries[0] = entry; vs.Access.Relay.Mode = AccessListMode.OnlyListed; });
-                File.WriteAllText(relay.ConfigPath, File.ReadAllText(relay.ConfigPath).Replace("<Relay Mode=\"OnlyListed\"", "<Relay Mode=\"" + mode + "\""));
+                var relay = new TestRelay((c, vs) => { vs.Access.Relay.Entries[0] = entry; vs.Access.Relay.Mode = mode; });
                 using (relay.Start())
                 using (var s = new Smtp(relay.Port, IPAddress.Parse(client)))
                 {

@@ -62,8 +62,6 @@ namespace NorneTec.MailRelay.Tests
             WithUsers(() => WithCertificate((cert, name) =>
             {
                 var relay = new TestRelay((c, vs) => { vs.Access.ServerCertificate.Subject = name; vs.Access.AllowBasic = true; });
-                // The Manager's older name for the STARTTLS listener mode must offer STARTTLS too.
-                File.WriteAllText(relay.ConfigPath, File.ReadAllText(relay.ConfigPath).Replace("Tls=\"StartTls\"", "Tls=\"Provided\""));
                 using (relay.Start())
                 using (var s = new Smtp(relay.Port, SmtpSessionTests.Unlisted))
                 {

@@ -1,13 +1,9 @@
 namespace NorneTec.MailRelay.Configuration
 {
-    // Where two names stand for one idea, the second is an alias: XmlSerializer writes the first name and
-    // reads both, so files written with either name load the same value.
-
-    /// <summary>StartTls offers STARTTLS when a certificate is configured (Provided is the same value).</summary>
+    /// <summary>StartTls offers STARTTLS when a certificate is configured.</summary>
     public enum ListenerTlsMode
     {
         StartTls = 0,
-        Provided = StartTls,
         Implicit = 1,
         None = 2
     }
@@ -15,10 +11,7 @@ namespace NorneTec.MailRelay.Configuration
     public enum AccessListMode
     {
         OnlyListed = 0,
-        OnlyListedAllowed = OnlyListed,
-        Only = OnlyListed,
-        AllExceptListed = 1,
-        AllExceptListedDenied = AllExceptListed
+        AllExceptListed = 1
     }
 
     /// <summary>Reject refuses DATA with bare CR or LF (SMTP smuggling protection); Normalize turns them into CRLF.</summary>
@@ -48,15 +41,9 @@ namespace NorneTec.MailRelay.Configuration
     {
         Opportunistic = 0,
         None = 1,
-        Off = None,
         Required = 2,
-        Require = Required,
         RequiredVerifyName = 3,
-        RequiredCertificateValidation = RequiredVerifyName,
-        Verified = RequiredVerifyName,
-        RequiredPinned = 4,
-        Pinned = RequiredPinned,
-        Dane = RequiredPinned
+        RequiredPinned = 4
     }
 
     public enum OutboundAuth

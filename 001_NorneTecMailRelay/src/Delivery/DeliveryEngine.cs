@@ -499,7 +499,7 @@ namespace NorneTec.MailRelay.Delivery
             Auth = s.Auth, UserName = s.UserName, ProtectedPassword = s.ProtectedPassword, OAuth2 = s.OAuth2,
             ClientCertificate = s.ClientCertificate, PinnedThumbprints = s.PinnedThumbprints, ImplicitTls = false,
             CredentialCertificateCheck = s.CredentialCertificateCheck,
-            Tls = s.Tls == TlsPolicy.RequiredPinned ? TlsPolicy.RequiredPinned : TlsPolicy.RequiredCertificateValidation
+            Tls = s.Tls == TlsPolicy.RequiredPinned ? TlsPolicy.RequiredPinned : TlsPolicy.RequiredVerifyName
         };
 
         private async Task DeliverGroupAsync(QueuedMessage msg, Route route, List<QueuedRecipient> recipients, List<QueuedRecipient> newlyFailed, CancellationToken ct)

@@ -370,7 +370,7 @@ namespace NorneTec.MailRelay.Migration
             if (!tls && !basic && !ntlm && string.IsNullOrWhiteSpace(user)) return null;
             var security = new OutboundSecurityConfig
             {
-                Tls = tls ? TlsPolicy.Require : TlsPolicy.Off,
+                Tls = tls ? TlsPolicy.Required : TlsPolicy.None,
                 Auth = ntlm ? OutboundAuth.Integrated : basic ? OutboundAuth.Basic : OutboundAuth.None,
                 UserName = basic || ntlm ? user ?? "" : "",
             };

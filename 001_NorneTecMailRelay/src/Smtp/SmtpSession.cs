@@ -531,7 +531,7 @@ namespace NorneTec.MailRelay.Smtp
         /// STARTTLS is offered only once, only on listeners configured for it, and only when a
         /// certificate exists.
         /// </summary>
-        private bool CanStartTls => _ssl == null && _binding.Tls == ListenerTlsMode.Provided && _host.GetServerCertificate() != null;
+        private bool CanStartTls => _ssl == null && _binding.Tls == ListenerTlsMode.StartTls && _host.GetServerCertificate() != null;
         /// <summary>
         /// Basic AUTH is allowed over TLS always. Without TLS it is allowed only if neither
         /// RequireTlsForBasic nor RequireTls is set.

@@ -42,14 +42,14 @@ namespace NorneTec.MailRelay.Manager.ViewModels
 
         public bool IsOnlyListed
         {
-            get => Model.Mode == AccessListMode.OnlyListedAllowed;
-            set { if (value) SetMode(AccessListMode.OnlyListedAllowed); }
+            get => Model.Mode == AccessListMode.OnlyListed;
+            set { if (value) SetMode(AccessListMode.OnlyListed); }
         }
 
         public bool IsAllExceptListed
         {
-            get => Model.Mode == AccessListMode.AllExceptListedDenied;
-            set { if (value) SetMode(AccessListMode.AllExceptListedDenied); }
+            get => Model.Mode == AccessListMode.AllExceptListed;
+            set { if (value) SetMode(AccessListMode.AllExceptListed); }
         }
 
         private void SetMode(AccessListMode mode)
@@ -69,7 +69,7 @@ namespace NorneTec.MailRelay.Manager.ViewModels
                 // An empty list means opposite things in the two modes: nobody is allowed or
                 // everybody is allowed.
                 if (Entries.Count > 0) return "";
-                return Model.Mode == AccessListMode.OnlyListedAllowed
+                return Model.Mode == AccessListMode.OnlyListed
                     ? "The list is empty: no computer is granted."
                     : "The list is empty: all computers are granted.";
             }

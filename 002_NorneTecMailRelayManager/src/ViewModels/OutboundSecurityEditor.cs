@@ -163,7 +163,7 @@ namespace NorneTec.MailRelay.Manager.ViewModels
             }
         }
 
-        public bool IsPinned => Model.Tls == TlsPolicy.Pinned;
+        public bool IsPinned => Model.Tls == TlsPolicy.RequiredPinned;
         public bool UsesTls => Model.Tls != TlsPolicy.None;
 
         public CredentialCertificateCheck CredentialCheck
@@ -216,9 +216,9 @@ namespace NorneTec.MailRelay.Manager.ViewModels
                         return "TLS is never used. Mail and credentials are sent in clear text - only for legacy servers in a trusted network.";
                     case TlsPolicy.Required:
                         return "TLS is required; delivery is deferred when the server does not offer STARTTLS. Any server certificate is accepted (like IIS \"TLS encryption\").";
-                    case TlsPolicy.Verified:
+                    case TlsPolicy.RequiredVerifyName:
                         return "TLS is required and the server certificate must be valid and match the host name. Recommended for smart hosts such as Exchange Online.";
-                    case TlsPolicy.Pinned:
+                    case TlsPolicy.RequiredPinned:
                         return "TLS is required and the server certificate must match one of the pinned thumbprints below (SHA-1 or SHA-256, separated by ';').";
                     default:
                         return "STARTTLS is used when the remote server offers it. Certificate errors are logged but tolerated (behavior of most mail servers).";

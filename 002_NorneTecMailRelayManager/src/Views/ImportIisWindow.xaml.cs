@@ -80,7 +80,7 @@ namespace NorneTec.MailRelay.Manager.Views
                 Name = s.Name,
                 Listeners = string.Join(", ", s.Bindings.Select(b => b.ToString())),
                 Domains = string.Join(", ", s.Domains.Select(d => d.Name + " (" + d.Type + ")")),
-                Relay = (s.Access.Relay.Mode == AccessListMode.Only ? "Only: " : "All except: ")
+                Relay = (s.Access.Relay.Mode == AccessListMode.OnlyListed ? "Only: " : "All except: ")
                     + (s.Access.Relay.Entries.Count == 0 ? "(none)" : string.Join(", ", s.Access.Relay.Entries)),
                 SmartHost = s.Delivery.SmartHost
             }).ToList();
