@@ -97,25 +97,30 @@ namespace NorneTec.MailRelay.Tests
         }
 
         [Fact]
-        public void ImplicitTlsListenerHonoursRequireTls13()
+        public void ImplicitTlsListenerHonoursTls13Options()
         {
             WithCertificate((cert, name) =>
             {
-                int port = TestRelay.FreePort();
-                using (var relay = new TestRelay((c, vs) =>
+                // RequireTls13 refuses TLS 1.2; Tls12And13 offers TLS 1.3 too (off Windows it comes from OpenSSL).
+                foreach (TlsProtocolOption option in new[] { TlsProtocolOption.RequireTls13, TlsProtocolOption.Tls12And13 })
                 {
-                    vs.Access.ServerCertificate.Thumbprint = cert.Thumbprint;
-                    vs.Bindings.Add(new BindingConfig { Address = "127.0.0.1", Port = port, Tls = ListenerTlsMode.Implicit });
-                    c.Global.TlsProtocols = TlsProtocolOption.RequireTls13;
-                }).Start())
-                {
-                    using (var tcp = new TcpClient("127.0.0.1", port))
-                        Assert.ThrowsAny<Exception>(() => Handshake(tcp.GetStream(), SslProtocols.Tls12));
-                    using (var tcp = new TcpClient("127.0.0.1", port))
-                    using (SslStream ssl = Handshake(tcp.GetStream(), SslProtocols.Tls13))
+                    int port = TestRelay.FreePort();
+                    using (var relay = new TestRelay((c, vs) =>
                     {
-                        Assert.Equal(SslProtocols.Tls13, ssl.SslProtocol);
-                        Assert.StartsWith("220 relay.test ESMTP", new StreamReader(ssl).ReadLine());
+                        vs.Access.ServerCertificate.Thumbprint = cert.Thumbprint;
+                        vs.Bindings.Add(new BindingConfig { Address = "127.0.0.1", Port = port, Tls = ListenerTlsMode.Implicit });
+                        c.Global.TlsProtocols = option;
+                    }).Start())
+                    {
+                        if (option == TlsProtocolOption.RequireTls13)
+                            using (var tcp = new TcpClient("127.0.0.1", port))
+                                Assert.ThrowsAny<Exception>(() => Handshake(tcp.GetStream(), SslProtocols.Tls12));
+                        using (var tcp = new TcpClient("127.0.0.1", port))
+                        using (SslStream ssl = Handshake(tcp.GetStream(), SslProtocols.Tls13))
+                        {
+                            Assert.Equal(SslProtocols.Tls13, ssl.SslProtocol);
+                            Assert.StartsWith("220 relay.test ESMTP", new StreamReader(ssl).ReadLine());
+                        }
                     }
                 }
             });

@@ -25,6 +25,8 @@ namespace NorneTec.MailRelay.Net
 
         private static bool DetectTls13()
         {
+            // Off Windows TLS 1.3 comes from the system's OpenSSL, not SCHANNEL.
+            if (!OperatingSystem.IsWindows()) return true;
             try
             {
                 // 20348 is the first build counted as Server 2022.
