@@ -33,6 +33,8 @@ namespace NorneTec.MailRelay.Protection
 
         private readonly string _path;
         private readonly Dictionary<string, Entry> _entries = new Dictionary<string, Entry>(StringComparer.Ordinal);
+        // Servers sharing this instance save it together on stop and reload; they write the one .tmp file one at a time.
+        private readonly object _saveLock = new object();
 
         private Greylist(string path)
         {
@@ -105,12 +107,15 @@ namespace NorneTec.MailRelay.Protection
                 }
                 Directory.CreateDirectory(Path.GetDirectoryName(_path));
                 string tmp = _path + ".tmp";
-                using (var fs = new FileStream(tmp, FileMode.Create, FileAccess.Write, FileShare.None))
+                lock (_saveLock)
                 {
-                    Serializer.WriteObject(fs, snapshot);
-                    fs.Flush(true);
+                    using (var fs = new FileStream(tmp, FileMode.Create, FileAccess.Write, FileShare.None))
+                    {
+                        Serializer.WriteObject(fs, snapshot);
+                        fs.Flush(true);
+                    }
+                    File.Move(tmp, _path, true);
                 }
-                File.Move(tmp, _path, true);
             }
             catch (Exception ex) { ServiceLog.Warn("Greylist " + _path + " could not be saved.", ex); }
         }
