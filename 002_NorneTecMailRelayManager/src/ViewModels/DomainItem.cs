@@ -157,11 +157,11 @@ namespace NorneTec.MailRelay.Manager.ViewModels
                 var wildcard = Model.Name == "*" ? "\"*\" matches every domain that no other entry matches."
                     : Model.Name.StartsWith("*.", StringComparison.Ordinal)
                         ? "\"" + Model.Name + "\" matches all sub domains of " + Model.Name.Substring(2) + "." : "";
-                string text;
-                if (IsLocal) text = "Mail for this domain is accepted and written to the drop folder (IIS local domain).";
-                else if (Model.Route == RouteType.Folder) text = "Mail for this domain is written to the review folder instead of being delivered - e.g. for a staging system.";
-                else text = "Mail for this domain is delivered by the selected route; relaying to it can be allowed below.";
-                return (wildcard + " " + text).Trim();
+                string field;
+                if (IsLocal) field = "Mail for this domain is accepted and written to the drop folder (IIS local domain).";
+                else if (Model.Route == RouteType.Folder) field = "Mail for this domain is written to the review folder instead of being delivered - e.g. for a staging system.";
+                else field = "Mail for this domain is delivered by the selected route; relaying to it can be allowed below.";
+                return (wildcard + " " + field).Trim();
             }
         }
 
