@@ -123,6 +123,7 @@ namespace NorneTec.MailRelay.Tests
         [InlineData("192.0.2.7", "v=spf1 a:err.t -all", SpfResult.TempError)]
         [InlineData("2001:db8::1", "v=spf1 ip6:2001:db8::/32 -all", SpfResult.Pass)]
         [InlineData("192.0.2.7", "v=spf1 ip6:2001:db8::/32 ip4:192.0.2.0/31 -all", SpfResult.Fail)]
+        [InlineData("192.0.2.7", "v=spf1 ip6:::ffff:192.0.2.0/120 -all", SpfResult.Pass)]
         public void SpfEvaluationFollowsRfc7208Limits(string ip, string policy, SpfResult expected)
         {
             var dns = new FakeDns { Policy = policy };

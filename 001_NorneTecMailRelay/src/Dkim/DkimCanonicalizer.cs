@@ -90,10 +90,11 @@ namespace NorneTec.MailRelay.Dkim
             {
                 // The first empty line ends the header block; anything after it is ignored.
                 if (line.Length == 0) { if (current != null) result.Add(current); current = null; break; }
-                if ((line[0] == ' ' || line[0] == '\t') && current != null)
+                if (line[0] == ' ' || line[0] == '\t')
                 {
-                    // A continuation folds the line onto the value with a CRLF.
-                    current.Value += "\r\n" + line;
+                    // A continuation folds the line onto the value with a CRLF; the continuation
+                    // of a dropped line is dropped with it.
+                    if (current != null) current.Value += "\r\n" + line;
                     continue;
                 }
                 if (current != null) result.Add(current);

@@ -331,7 +331,9 @@ namespace NorneTec.MailRelay.Perf
 
         internal void DropCounters()
         {
-            lock (_sync) { _set = null; }
+            // No lock: Disable runs this for every server, also from inside another server's
+            // creation lock, and two such creations failing at once would wait for each other.
+            _set = null;
         }
 
         private void Add(string name, long value)

@@ -381,6 +381,8 @@ namespace NorneTec.MailRelay.Protection {
 
         internal static bool InNetwork(IPAddress ip, IPAddress network, int prefix) {
             ip = WindowsProtectionDns.Normalize(ip);
+            // An IPv4-mapped network is compared as IPv4, so its prefix loses the 96 mapping bits.
+            if (network.IsIPv4MappedToIPv6) prefix = Math.Max(0, prefix - 96);
             network = WindowsProtectionDns.Normalize(network);
             // A v4 client never matches a v6 network and vice versa.
             if (ip.AddressFamily != network.AddressFamily) return false;

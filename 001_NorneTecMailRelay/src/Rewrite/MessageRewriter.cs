@@ -305,14 +305,14 @@ namespace NorneTec.MailRelay.Rewrite
             foreach (string addr in redirected.Select(x => x.Address).Distinct(StringComparer.OrdinalIgnoreCase).Take(1000))
                 headers.Add("X-Original-To", addr);
 
-            string prefix = HeaderBlock.CleanValue(cfg.RedirectSubjectPrefix);
+            // Converted like the stored header text, so a non-ASCII prefix is found again and not
+            // added twice.
+            string prefix = ToHeaderText(HeaderBlock.CleanValue(cfg.RedirectSubjectPrefix));
             if (prefix.Length > 0)
             {
                 var subject = headers.Get("Subject").FirstOrDefault();
-                // The prefix check compares cleaned config text with the stored ISO-8859-1 value,
-                // so non-ASCII prefixes can miss and get added again.
-                if (subject == null) headers.Add("Subject", ToHeaderText(prefix));
-                else if (!subject.Value.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)) headers.Prefix(subject, ToHeaderText(prefix));
+                if (subject == null) headers.Add("Subject", prefix);
+                else if (!subject.Value.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)) headers.Prefix(subject, prefix);
             }
         }
     }

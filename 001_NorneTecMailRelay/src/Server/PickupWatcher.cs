@@ -185,7 +185,6 @@ namespace NorneTec.MailRelay.Server
                     File.Move(file, target);
                     ServiceLog.Info("Pickup recovery: " + original + " was not queued before the last stop; it is picked up again.");
                 }
-                catch (IOException) { }
                 catch (Exception ex) { ServiceLog.Warn("Pickup recovery of " + file + " failed", ex); }
             }
         }

@@ -749,17 +749,27 @@ namespace NorneTec.MailRelay.Smtp
             string temp = _host.Delivery.Store.NewTempPath(id);
             await ReplyAsync(354, "Start mail input; end with <CRLF>.<CRLF>", ct).ConfigureAwait(false);
             DataReadResult result; long size;
-            using (FileStream fs = new FileStream(temp, FileMode.Create, FileAccess.Write, FileShare.None, 65536, useAsync: true))
+            try
             {
-                // The Received and protection headers are written ahead of the client data, so
-                // they become the topmost header fields of the stored message.
-                byte[] prefix = MessagePrefix(id);
-                await fs.WriteAsync(prefix, 0, prefix.Length, ct).ConfigureAwait(false);
-                long maxBytes = Cfg.Messages.MaxMessageSizeKB * 1024;
-                (result, size) = await _io.ReadDataAsync(fs, maxBytes, Cfg.Access.BareLineFeeds == BareLineFeedHandling.Normalize, ct).ConfigureAwait(false);
-                // Flush(true) forces the data through the OS cache to disk before the message is
-                // queued and 250 is sent.
-                await fs.FlushAsync(ct).ConfigureAwait(false); fs.Flush(true);
+                using (FileStream fs = new FileStream(temp, FileMode.Create, FileAccess.Write, FileShare.None, 65536, useAsync: true))
+                {
+                    // The Received and protection headers are written ahead of the client data, so
+                    // they become the topmost header fields of the stored message.
+                    byte[] prefix = MessagePrefix(id);
+                    await fs.WriteAsync(prefix, 0, prefix.Length, ct).ConfigureAwait(false);
+                    long maxBytes = Cfg.Messages.MaxMessageSizeKB * 1024;
+                    (result, size) = await _io.ReadDataAsync(fs, maxBytes, Cfg.Access.BareLineFeeds == BareLineFeedHandling.Normalize, ct).ConfigureAwait(false);
+                    // Flush(true) forces the data through the OS cache to disk before the message is
+                    // queued and 250 is sent.
+                    await fs.FlushAsync(ct).ConfigureAwait(false); fs.Flush(true);
+                }
+            }
+            catch (Exception)
+            {
+                // A timeout, a dropped connection or a shutdown ends the session here; the partial
+                // spool file goes with it.
+                TryDelete(temp);
+                throw;
             }
             // The size is counted even when the message is then refused for size, bare line feeds
             // or a hop count.

@@ -227,6 +227,11 @@ namespace NorneTec.MailRelay.Smtp
                     _hasCtx = true;
                 }
 
+                // The COMPLETE statuses need CompleteAuthToken on the output token before it is
+                // copied and sent, so it runs while the buffer is still allocated.
+                bool completeNeeded = status == SEC_I_COMPLETE_NEEDED || status == SEC_I_COMPLETE_AND_CONTINUE;
+                int cs = completeNeeded ? CompleteAuthToken(_ctx, ref outBufDesc) : SEC_E_OK;
+
                 // The output token is read back from the buffer the package filled in. It is
                 // copied and freed even when the status is an error.
                 var outRetHdr = (SecBuffer)Marshal.PtrToStructure(outBufPtr, typeof(SecBuffer));
@@ -241,11 +246,10 @@ namespace NorneTec.MailRelay.Smtp
                     FreeContextBuffer(outRetHdr.pvBuffer);
                 }
 
-                // The COMPLETE statuses need CompleteAuthToken before the token is sent. The
-                // status is then folded into OK or CONTINUE so the checks below cover it.
-                if (status == SEC_I_COMPLETE_NEEDED || status == SEC_I_COMPLETE_AND_CONTINUE)
+                // After a completion the status is folded into OK or CONTINUE so the checks below
+                // cover it.
+                if (completeNeeded)
                 {
-                    int cs = CompleteAuthToken(_ctx, ref outBufDesc);
                     if (cs != SEC_E_OK)
                     {
                         throw new Win32Exception(cs,
