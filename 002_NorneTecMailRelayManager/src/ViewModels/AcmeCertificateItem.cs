@@ -29,6 +29,8 @@ namespace NorneTec.MailRelay.Manager.ViewModels
             {
                 Model.Enabled = value;
                 OnPropertyChanged(nameof(Enabled));
+                OnPropertyChanged(nameof(StateText));
+                OnPropertyChanged(nameof(Tone));
             }
         }
 

@@ -107,7 +107,7 @@ namespace NorneTec.MailRelay.Manager.ViewModels
             get => Acme?.Enabled ?? false;
             // Without a loaded configuration there is nothing to store the flag in, so the change
             // is ignored.
-            set { if (Acme == null) return; Acme.Enabled = value; OnPropertyChanged(nameof(Enabled)); }
+            set { if (Acme == null) return; Acme.Enabled = value; OnPropertyChanged(nameof(Enabled)); Config.MarkChanged(); }
         }
 
         public bool IsProduction
@@ -132,7 +132,7 @@ namespace NorneTec.MailRelay.Manager.ViewModels
             get => Acme?.DirectoryUrl ?? "";
             // The directory URL is trimmed before it is stored, so the production and staging
             // checks compare against the exact constants.
-            set { if (Acme == null) return; Acme.DirectoryUrl = (value ?? "").Trim(); NotifyDirectory(); }
+            set { if (Acme == null) return; Acme.DirectoryUrl = (value ?? "").Trim(); NotifyDirectory(); Config.MarkChanged(); }
         }
 
         private void SetDirectory(string url)

@@ -87,6 +87,7 @@ namespace NorneTec.MailRelay.Manager.ViewModels
                 _working = value;
                 OnPropertyChanged(nameof(Working));
                 OnPropertyChanged(nameof(Global));
+                OnPropertyChanged(nameof(HasConfig));
             }
         }
 

@@ -54,6 +54,7 @@ namespace NorneTec.MailRelay.Manager.ViewModels
                 OnPropertyChanged(nameof(TypeText));
                 OnPropertyChanged(nameof(IsRemote));
                 OnPropertyChanged(nameof(IsLocal));
+                OnPropertyChanged(nameof(IsSmartHostRoute));
                 OnPropertyChanged(nameof(RouteText));
                 OnPropertyChanged(nameof(ShowFolder));
                 OnPropertyChanged(nameof(FolderLabel));

@@ -84,11 +84,13 @@ namespace NorneTec.MailRelay.Manager.ViewModels
 
     internal sealed class PluginItem : ObservableObject
     {
+        private readonly Action _changed;
         private NameValueItem _selectedSetting;
 
         public PluginItem(PluginConfig model, Action changed)
         {
             Model = model;
+            _changed = changed;
             Settings = new ObservableCollection<NameValueItem>(model.Settings.Select(s => new NameValueItem(s, changed)));
             // The model list is rebuilt from the observable collection on every add, remove or
             // move, so the two always hold the same items in the same order.
@@ -108,19 +110,19 @@ namespace NorneTec.MailRelay.Manager.ViewModels
         public bool Enabled
         {
             get { return Model.Enabled; }
-            set { Model.Enabled = value; OnPropertyChanged(nameof(Enabled)); }
+            set { Model.Enabled = value; OnPropertyChanged(nameof(Enabled)); _changed.Invoke(); }
         }
 
         public string Type
         {
             get { return Model.Type; }
-            set { Model.Type = (value ?? "").Trim(); OnPropertyChanged(nameof(Type)); OnPropertyChanged(nameof(Kind)); }
+            set { Model.Type = (value ?? "").Trim(); OnPropertyChanged(nameof(Type)); OnPropertyChanged(nameof(Kind)); _changed.Invoke(); }
         }
 
         public string Servers
         {
             get { return Model.Servers; }
-            set { Model.Servers = (value ?? "").Trim(); OnPropertyChanged(nameof(Servers)); OnPropertyChanged(nameof(ServersText)); }
+            set { Model.Servers = (value ?? "").Trim(); OnPropertyChanged(nameof(Servers)); OnPropertyChanged(nameof(ServersText)); _changed.Invoke(); }
         }
 
         public string Kind
@@ -162,11 +164,13 @@ namespace NorneTec.MailRelay.Manager.ViewModels
             "S-1-1-0", "S-1-5-11", "S-1-5-32-545"
         };
 
+        private readonly Action _changed;
         private PluginItem _selectedPlugin;
 
         public GlobalEditor(GlobalSettings model, Action changed)
         {
             Model = model;
+            _changed = changed;
             // Later code reads Model.Plugins without checking for null, so it is created here when
             // missing.
             if (model.Plugins == null) model.Plugins = new PluginsConfig();
@@ -226,7 +230,7 @@ namespace NorneTec.MailRelay.Manager.ViewModels
         public bool AllowUnsigned
         {
             get { return Model.Plugins.AllowUnsigned; }
-            set { Model.Plugins.AllowUnsigned = value; OnPropertyChanged(nameof(AllowUnsigned)); }
+            set { Model.Plugins.AllowUnsigned = value; OnPropertyChanged(nameof(AllowUnsigned)); _changed.Invoke(); }
         }
 
         /// <summary>

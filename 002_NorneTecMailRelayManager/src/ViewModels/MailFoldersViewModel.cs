@@ -320,12 +320,13 @@ namespace NorneTec.MailRelay.Manager.ViewModels
             try
             {
                 bool moved = FileHelpers.DeleteToRecycleBin(item.Path);
-                // The index is taken before removal so the row that moves into that place becomes
-                // selected, or the last row when the deleted one was last.
-                int i = Files.IndexOf(item);
+                // The index in the sorted, filtered view is taken before removal so the visible row
+                // that moves into that place becomes selected, or the last one when the deleted one was last.
+                int i = View.Cast<MailFileItem>().ToList().IndexOf(item);
                 Files.Remove(item);
                 UpdateCount();
-                Selected = Files.Count == 0 ? null : Files[Math.Min(i, Files.Count - 1)];
+                var rows = View.Cast<MailFileItem>().ToList();
+                Selected = rows.Count == 0 ? null : rows[Math.Min(Math.Max(i, 0), rows.Count - 1)];
                 _shell.StatusMessage = moved ? "Message moved to the recycle bin." : "Message deleted permanently.";
             }
             catch (Exception ex) { _shell.Dialogs.Error("The message could not be deleted", ex.Message); }

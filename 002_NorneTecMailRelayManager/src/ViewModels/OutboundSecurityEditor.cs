@@ -101,7 +101,7 @@ namespace NorneTec.MailRelay.Manager.ViewModels
         public string UserName
         {
             get => Model.UserName;
-            set { Model.UserName = (value ?? "").Trim(); OnPropertyChanged(); }
+            set { Model.UserName = (value ?? "").Trim(); OnPropertyChanged(); _changed(); }
         }
 
         public bool HasStoredPassword => !string.IsNullOrEmpty(Model.ProtectedPassword);

@@ -207,6 +207,8 @@ namespace NorneTec.MailRelay.Manager.ViewModels
             // servers" entry at index 0 when that server is gone.
             _serverFilter = ServerFilters.FirstOrDefault(f => f.Id == current) ?? ServerFilters[0];
             OnPropertyChanged("SelectedServerFilter");
+            // A fallback to all servers shows the rows that the old filter hid.
+            if (_serverFilter.Id != current) ApplyFilter();
         }
 
         public void Activate()

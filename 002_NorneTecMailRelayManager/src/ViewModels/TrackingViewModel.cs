@@ -284,8 +284,8 @@ internal sealed class TrackingViewModel : ObservableObject
         // Example: 25,000 matches out of 30,000 events gives "Showing the newest 20,000 of 25,000
         // matching events (30,000 total)".
         CountText = _all.Count == 0 ? HasDays ? "No events on this day." : "No tracking log yet."
-            : total == _all.Count ? $"{total:N0} events"
             : total > MaxShown ? $"Showing the newest {MaxShown:N0} of {total:N0} matching events ({_all.Count:N0} total)"
+            : total == _all.Count ? $"{total:N0} events"
             : $"{total:N0} of {_all.Count:N0} events";
         // Rows are rebuilt as new objects, so the old selection is never contained and is always
         // cleared when non-null.

@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using NorneTec.MailRelay.Manager.ViewModels;
@@ -8,20 +9,22 @@ namespace NorneTec.MailRelay.Manager.Views {
         public ServersView() {
             InitializeComponent();
             var tracker = new EditTracker(this, () => DataContext as ConfigViewModel, Page.Servers);
+            PropertyChangedEventHandler scroll = (s2, e2) => {
+                // Switching tab or tree node shows a different editor, which should start at
+                // its top.
+                if (e2.PropertyName == "Tab" || e2.PropertyName == "SelectedNode")
+                    EditorScroll.ScrollToTop();
+            };
             DataContextChanged += (s, e) => {
+                // The old view model loses the handler, so it does not keep this view alive and a
+                // view model seen again has the handler once.
+                if (e.OldValue is ConfigViewModel old) old.PropertyChanged -= scroll;
                 var cfg = DataContext as ConfigViewModel;
                 if (cfg == null) return;
                 // The check keeps the tracker from being added twice when the same ConfigViewModel
                 // is assigned again.
                 if (!cfg.Probes.Contains(tracker)) cfg.Probes.Add(tracker);
-                // A handler is added on every DataContext change and never removed, so a view
-                // model seen twice scrolls through two handlers.
-                cfg.PropertyChanged += (s2, e2) => {
-                    // Switching tab or tree node shows a different editor, which should start at
-                    // its top.
-                    if (e2.PropertyName == "Tab" || e2.PropertyName == "SelectedNode")
-                        EditorScroll.ScrollToTop();
-                };
+                cfg.PropertyChanged += scroll;
             };
         }
 
