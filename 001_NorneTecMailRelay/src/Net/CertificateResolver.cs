@@ -19,7 +19,7 @@ namespace NorneTec.MailRelay.Net
             using (var store = CertificateStore.Open(OpenFlags.OpenExistingOnly))
             {
                 DateTime now = DateTime.Now;
-                IEnumerable<X509Certificate2> candidates = store.Certificates.Cast<X509Certificate2>();
+                IEnumerable<X509Certificate2> candidates = store.Certificates;
                 if (!string.IsNullOrWhiteSpace(reference.Thumbprint))
                 {
                     string tp = Normalize(reference.Thumbprint);
@@ -47,7 +47,7 @@ namespace NorneTec.MailRelay.Net
         {
             using (var store = CertificateStore.Open(OpenFlags.OpenExistingOnly))
             {
-                return store.Certificates.Cast<X509Certificate2>().Where(c => c.HasPrivateKey).OrderBy(c => c.Subject).ToList();
+                return store.Certificates.Where(c => c.HasPrivateKey).OrderBy(c => c.Subject).ToList();
             }
         }
 

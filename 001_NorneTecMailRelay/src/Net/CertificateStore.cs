@@ -31,7 +31,7 @@ namespace NorneTec.MailRelay.Net
         public List<X509Certificate2> List()
         {
             using (var store = Open(OpenFlags.OpenExistingOnly))
-                return store.Certificates.Cast<X509Certificate2>().ToList();
+                return store.Certificates.ToList();
         }
 
         public void Remove(X509Certificate2 cert)

@@ -157,22 +157,22 @@ namespace NorneTec.MailRelay.Net
                 }
                 // For example, with 8-byte pointers wType is at offset 16 and the TXT data at
                 // offset 32.
-                int NodePtrAndType = 2 * IntPtr.Size;       // wType, after pNext and pName
-                int ValueEndOffset = NodePtrAndType + 16;   // the data, after wType, wDataLength, flags, dwTtl and dwReserved
+                int typeOffset = 2 * IntPtr.Size;           // wType, after pNext and pName
+                int dataOffset = typeOffset + 16;           // the data, after wType, wDataLength, flags, dwTtl and dwReserved
                 int collected = 0;                      // paranoia: cap the total size of character-strings data
                 // At most 64 records are collected, and the loop follows pNext through the first
                 // field of each record.
                 for (IntPtr p = list; p != IntPtr.Zero && result.Records.Count < 64; p = Marshal.ReadIntPtr(p))
                 {
-                    if (Marshal.ReadInt16(p, NodePtrAndType) != DNS_TYPE_TEXT) continue;     // a query can return other, unrequested types
-                    int atvCount = Marshal.ReadInt32(p, ValueEndOffset);
+                    if (Marshal.ReadInt16(p, typeOffset) != DNS_TYPE_TEXT) continue;         // a query can return other, unrequested types
+                    int stringCount = Marshal.ReadInt32(p, dataOffset);
                     // On 64-bit, the 4-byte string count is padded to 8 bytes before the pointer
                     // array; on 32-bit there is no padding.
-                    IntPtr atv = p + ValueEndOffset + IntPtr.Size;      // after dwStringCount, padded to pointer size
+                    IntPtr strings = p + dataOffset + IntPtr.Size;      // after dwStringCount, padded to pointer size
                     var sb = new System.Text.StringBuilder();
                     // Each record is capped at 256 strings whatever count the native data claims.
-                    for (int i = 0; i < atvCount && i < 256; i++)
-                        sb.Append(Marshal.PtrToStringUni(Marshal.ReadIntPtr(atv, i * IntPtr.Size)) ?? "");
+                    for (int i = 0; i < stringCount && i < 256; i++)
+                        sb.Append(Marshal.PtrToStringUni(Marshal.ReadIntPtr(strings, i * IntPtr.Size)) ?? "");
                     collected += sb.Length;
                     // The record that crosses the cap is dropped, and so are all the records after
                     // it.

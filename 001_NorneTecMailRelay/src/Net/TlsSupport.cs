@@ -9,9 +9,6 @@ namespace NorneTec.MailRelay.Net
     /// .NET won't negotiate TLS 1.3 unless all three allow it.</summary>
     public static class TlsSupport
     {
-        /// <summary>TLS 1.3's <see cref="SslProtocols"/> value (0x3000): the .NET Framework 4.7.2 enum doesn't have it.</summary>
-        public const SslProtocols Tls13 = (SslProtocols)(3 << 12);
-
         /// <summary>True if Windows and .NET Framework support TLS 1.3 *and* SCHANNEL isn't disabled for it.
         /// Set at first use, not afterwards, so every caller gets the same answer.</summary>
         public static bool IsTls13Available => Tls13Lazy.Value;
@@ -65,17 +62,16 @@ namespace NorneTec.MailRelay.Net
             switch (option)
             {
                 case TlsProtocolOption.Tls12:        return SslProtocols.Tls12;
-                case TlsProtocolOption.Tls12And13:   return IsTls13Available ? (Tls13 | SslProtocols.Tls12) : SslProtocols.Tls12;
-                case TlsProtocolOption.RequireTls13: return Tls13;
+                case TlsProtocolOption.Tls12And13:   return IsTls13Available ? (SslProtocols.Tls13 | SslProtocols.Tls12) : SslProtocols.Tls12;
+                case TlsProtocolOption.RequireTls13: return SslProtocols.Tls13;
                 default:                             return SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12;
             }
         }
 
-        /// <summary>TLS version name(s) for the log lines; TLS 1.3 has no enum member here, so ToString would only give its number.</summary>
+        /// <summary>TLS version name(s) for the log lines.</summary>
         public static string Describe(SslProtocols p)
         {
-            // Compared before the switch because Tls13 has no enum member to use as a case label.
-            if (p == Tls13) return "TLSv1.3";
+            if (p == SslProtocols.Tls13) return "TLSv1.3";
             switch (p)
             {
                 case SslProtocols.Tls11: return "TLSv1.1";

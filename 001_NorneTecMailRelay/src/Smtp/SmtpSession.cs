@@ -40,6 +40,8 @@ namespace NorneTec.MailRelay.Smtp
         private const int MaxCommandLine = 4096;
         /// <summary>Longest accepted line (base64) during SMTP AUTH, NTLM Type 1/3 messages need several kilobytes.</summary>
         private const int MaxAuthLine = 96 * 1024;
+        /// <summary>Maximum number of NTLM/GSSAPI token exchange rounds in one SMTP AUTH before it is answered with 501.</summary>
+        private const int MaxSaslRounds = 10;
         /// <summary>Maximum number of successfully started ETRN/TURN batches per TCP session (RFC 1985 queue bombing),
         /// prevents re-releasing the same queued messages thousands of times.</summary>
         private const int MaxEtrnPerSession = 10;
@@ -439,7 +441,7 @@ namespace NorneTec.MailRelay.Smtp
         {
             // Only the header block, up to 1 MiB, is read. A null result leaves the file
             // unchanged.
-            HeaderBlock headers = HeaderBlock.ReadFromFile(temp, 1048576);
+            HeaderBlock headers = HeaderBlock.ReadFromFile(temp, HeaderBlock.DefaultMaxHeaderBytes);
             if (headers == null)
                 return;
             // The session's own protection header can only be field 1, because MessagePrefix
@@ -874,7 +876,7 @@ namespace NorneTec.MailRelay.Smtp
                 if (_protActive && headers.Count(ProtectionHeader) > (_wroteProtectionHeader ? 1 : 0))
                 {
                     try { StripForeignProtectionHeaders(temp); }
-                    catch (Exception ex) { ServiceLog.Warn("Cannot remove client-supplied X-" + "MailRelay-Protection headers", ex); }
+                    catch (Exception ex) { ServiceLog.Warn("Cannot remove client-supplied " + ProtectionHeader + " headers", ex); }
                 }
                 QueuedMessage msg = new QueuedMessage
                 {
@@ -1149,7 +1151,7 @@ namespace NorneTec.MailRelay.Smtp
                     byte[] token = DecodeBase64Bytes(line);
                     // An empty or undecodable token ends the exchange with 501, and the session
                     // continues.
-                    if (token == null || token.Length == 0 || rounds >= MaxEtrnPerSession)
+                    if (token == null || token.Length == 0 || rounds >= MaxSaslRounds)
                     { await ReplyAsync(501, "5.5.2 Invalid authentication data", ct).ConfigureAwait(false); return true; }
                     byte[] output;
                     try { output = await Task.Run(() => ctx.Step(token)).ConfigureAwait(false); }
@@ -1174,7 +1176,6 @@ namespace NorneTec.MailRelay.Smtp
                     await ReplyAsync(334, Convert.ToBase64String(output), ct).ConfigureAwait(false);
                     line = await ReadSaslLineAsync(ct).ConfigureAwait(false);
                     if (line == null) return false;
-                    output = null;
                     rounds++;
                 }
 

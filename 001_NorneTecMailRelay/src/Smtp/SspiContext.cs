@@ -429,27 +429,27 @@ namespace NorneTec.MailRelay.Smtp
             // SecBuffers can point into it. The extra byte keeps the allocation non-zero when all
             // three lengths are zero. Example: a 16-byte trailer, 100 bytes of data and a block
             // size of 8 give 125 bytes.
-            IntPtr extra = Marshal.AllocHGlobal(secLen + data.Length + sizes.cbBlockSize + 1);
+            IntPtr messageBlock = Marshal.AllocHGlobal(secLen + data.Length + sizes.cbBlockSize + 1);
             IntPtr bufArray = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(SecBuffer)) * 3);
             try
             {
-                int esb = Marshal.SizeOf(typeof(SecBuffer));
+                int secBufferSize = Marshal.SizeOf(typeof(SecBuffer));
                 // The data goes after the header area, so the token buffer can be filled in place
                 // in front of it.
-                Marshal.Copy(data, 0, extra + secLen, data.Length);
-                Marshal.StructureToPtr(new SecBuffer { BufferType = SECBUFFER_TOKEN, cbBuffer = secLen, pvBuffer = extra }, bufArray, false);
-                Marshal.StructureToPtr(new SecBuffer { BufferType = SECBUFFER_DATA, cbBuffer = data.Length, pvBuffer = extra + secLen }, bufArray + esb, false);
-                Marshal.StructureToPtr(new SecBuffer { BufferType = SECBUFFER_PADDING, cbBuffer = sizes.cbBlockSize, pvBuffer = extra + secLen + data.Length }, bufArray + 2 * esb, false);
+                Marshal.Copy(data, 0, messageBlock + secLen, data.Length);
+                Marshal.StructureToPtr(new SecBuffer { BufferType = SECBUFFER_TOKEN, cbBuffer = secLen, pvBuffer = messageBlock }, bufArray, false);
+                Marshal.StructureToPtr(new SecBuffer { BufferType = SECBUFFER_DATA, cbBuffer = data.Length, pvBuffer = messageBlock + secLen }, bufArray + secBufferSize, false);
+                Marshal.StructureToPtr(new SecBuffer { BufferType = SECBUFFER_PADDING, cbBuffer = sizes.cbBlockSize, pvBuffer = messageBlock + secLen + data.Length }, bufArray + 2 * secBufferSize, false);
                 // For the signing path only the first two buffers are passed, so the padding entry
                 // is written but never read.
-                SecBufferDesc desc = new SecBufferDesc { ulVersion = 0, cBuffers = bufCount, pBuffers = bufArray };
+                SecBufferDesc desc = new SecBufferDesc { ulVersion = SECBUFFER_VERSION, cBuffers = bufCount, pBuffers = bufArray };
                 int st = sign ? MakeSignature(_ctx, 0, ref desc, 0) : EncryptMessage(_ctx, SECQOP_WRAP_NO_ENCRYPT, ref desc, 0);
-                if (st != 0) throw new Win32Exception(st, "Wrap failed: 0x" + st.ToString("X8"));
+                if (st != SEC_E_OK) throw new Win32Exception(st, "Wrap failed: 0x" + st.ToString("X8"));
                 SecBuffer sig = (SecBuffer)Marshal.PtrToStructure(bufArray, typeof(SecBuffer));
-                SecBuffer mid = (SecBuffer)Marshal.PtrToStructure(bufArray + esb, typeof(SecBuffer));
+                SecBuffer mid = (SecBuffer)Marshal.PtrToStructure(bufArray + secBufferSize, typeof(SecBuffer));
                 // In the two-buffer case no padding buffer exists, and a default SecBuffer
                 // contributes zero bytes to the result.
-                SecBuffer pad = bufCount == 3 ? (SecBuffer)Marshal.PtrToStructure(bufArray + 2 * esb, typeof(SecBuffer)) : new SecBuffer();
+                SecBuffer pad = bufCount == 3 ? (SecBuffer)Marshal.PtrToStructure(bufArray + 2 * secBufferSize, typeof(SecBuffer)) : new SecBuffer();
                 // The wire form is header, then data, then padding, using the lengths the package
                 // wrote back. These can be shorter than the lengths that were offered.
                 var result = new byte[sig.cbBuffer + mid.cbBuffer + pad.cbBuffer];
@@ -461,7 +461,7 @@ namespace NorneTec.MailRelay.Smtp
             finally
             {
                 Marshal.FreeHGlobal(bufArray);
-                Marshal.FreeHGlobal(extra);
+                Marshal.FreeHGlobal(messageBlock);
             }
         }
 
@@ -488,20 +488,20 @@ namespace NorneTec.MailRelay.Smtp
         private byte[] UnwrapStream(byte[] token, bool signature)
         {
             IntPtr tokenPtr = Marshal.AllocHGlobal(token.Length);
-            int esb = Marshal.SizeOf(typeof(SecBuffer));
-            IntPtr bufArray = Marshal.AllocHGlobal(esb * 2);
+            int secBufferSize = Marshal.SizeOf(typeof(SecBuffer));
+            IntPtr bufArray = Marshal.AllocHGlobal(secBufferSize * 2);
             try
             {
                 Marshal.Copy(token, 0, tokenPtr, token.Length);
                 Marshal.StructureToPtr(new SecBuffer { BufferType = SECBUFFER_STREAM, cbBuffer = token.Length, pvBuffer = tokenPtr }, bufArray, false);
-                Marshal.StructureToPtr(new SecBuffer { BufferType = SECBUFFER_DATA, cbBuffer = 0, pvBuffer = IntPtr.Zero }, bufArray + esb, false);
-                SecBufferDesc desc = new SecBufferDesc { ulVersion = 0, cBuffers = 2, pBuffers = bufArray };
+                Marshal.StructureToPtr(new SecBuffer { BufferType = SECBUFFER_DATA, cbBuffer = 0, pvBuffer = IntPtr.Zero }, bufArray + secBufferSize, false);
+                SecBufferDesc desc = new SecBufferDesc { ulVersion = SECBUFFER_VERSION, cBuffers = 2, pBuffers = bufArray };
                 uint discarded;
                 int st = signature ? VerifySignature(_ctx, ref desc, 0, out discarded) : DecryptMessage(_ctx, ref desc, 0, out discarded);
-                if (st != 0) throw new Win32Exception(st, "Unwrap failed: 0x" + st.ToString("X8"));
+                if (st != SEC_E_OK) throw new Win32Exception(st, "Unwrap failed: 0x" + st.ToString("X8"));
                 // After the call the data buffer points inside tokenPtr, so it must be copied out
                 // before the finally block frees that memory.
-                SecBuffer data = (SecBuffer)Marshal.PtrToStructure(bufArray + esb, typeof(SecBuffer));
+                SecBuffer data = (SecBuffer)Marshal.PtrToStructure(bufArray + secBufferSize, typeof(SecBuffer));
                 // Math.Max guards against a negative length written back by the package.
                 byte[] result = new byte[Math.Max(0, data.cbBuffer)];
                 if (data.cbBuffer > 0 && data.pvBuffer != IntPtr.Zero) Marshal.Copy(data.pvBuffer, result, 0, data.cbBuffer);
@@ -517,19 +517,19 @@ namespace NorneTec.MailRelay.Smtp
         private byte[] VerifySplit(byte[] token, int sigLen)
         {
             IntPtr tokenPtr = Marshal.AllocHGlobal(token.Length);
-            int esb = Marshal.SizeOf(typeof(SecBuffer));
-            IntPtr bufArray = Marshal.AllocHGlobal(esb * 2);
+            int secBufferSize = Marshal.SizeOf(typeof(SecBuffer));
+            IntPtr bufArray = Marshal.AllocHGlobal(secBufferSize * 2);
             try
             {
                 Marshal.Copy(token, 0, tokenPtr, token.Length);
                 Marshal.StructureToPtr(new SecBuffer { BufferType = SECBUFFER_TOKEN, cbBuffer = sigLen, pvBuffer = tokenPtr }, bufArray, false);
                 // The data buffer points at the bytes after the signature. Example: a 116-byte
                 // token with a 16-byte signature leaves 100 bytes of data.
-                Marshal.StructureToPtr(new SecBuffer { BufferType = SECBUFFER_DATA, cbBuffer = token.Length - sigLen, pvBuffer = tokenPtr + sigLen }, bufArray + esb, false);
-                SecBufferDesc desc = new SecBufferDesc { ulVersion = 0, cBuffers = 2, pBuffers = bufArray };
+                Marshal.StructureToPtr(new SecBuffer { BufferType = SECBUFFER_DATA, cbBuffer = token.Length - sigLen, pvBuffer = tokenPtr + sigLen }, bufArray + secBufferSize, false);
+                SecBufferDesc desc = new SecBufferDesc { ulVersion = SECBUFFER_VERSION, cBuffers = 2, pBuffers = bufArray };
                 uint discarded;
                 int st = VerifySignature(_ctx, ref desc, 0, out discarded);
-                if (st != 0) throw new Win32Exception(st, "Unwrap failed: 0x" + st.ToString("X8"));
+                if (st != SEC_E_OK) throw new Win32Exception(st, "Unwrap failed: 0x" + st.ToString("X8"));
                 // The payload is copied from the managed token, which holds the same bytes that
                 // were verified.
                 byte[] payload = new byte[token.Length - sigLen];

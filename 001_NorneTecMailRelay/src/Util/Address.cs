@@ -1,11 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Text;
 using System.Text.RegularExpressions;
 
 namespace NorneTec.MailRelay.Util
 {
     /// <summary>
-    /// E-posta adresi çözümleme; RFC 822/5322 "quoted" yerel bölüm ve adres literalleri desteklenir.
+    /// E-mail address parsing; RFC 822/5322 "quoted" local parts and address literals are supported.
     /// </summary>
     public static class Address
     {
@@ -18,7 +20,7 @@ namespace NorneTec.MailRelay.Util
             @"^[^\s<>@,;:""\\]+@[^\s<>@,;:""\\\[\]]+$|^""[^""\x00-\x1f\x7f]*""@[^\s<>@]+$|^[^\s<>@]+@\[[0-9a-fA-F:.]+\]$",
             RegexOptions.Compiled | RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(100));
 
-        /// <summary>"&lt;user@host&gt; PARAM=value PARAM2" biçimini ayrıştırır.</summary>
+        /// <summary>Parses the "&lt;user@host&gt; PARAM=value PARAM2" form.</summary>
         public static bool TryParsePath(string text, out string address, out Dictionary<string, string> parameters)
         {
             address = null;
@@ -86,7 +88,7 @@ namespace NorneTec.MailRelay.Util
             return at < 0 ? (address ?? "") : address.Substring(0, at);
         }
 
-        /// <summary>"domain.com", "*.domain.com" veya "*" eşlemesi.</summary>
+        /// <summary>Matching of "domain.com", "*.domain.com" or "*".</summary>
         public static bool DomainMatches(string pattern, string domain)
         {
             pattern = (pattern ?? "").Trim().ToLowerInvariant();
@@ -99,13 +101,13 @@ namespace NorneTec.MailRelay.Util
             return pattern == domain;
         }
 
-        /// <summary>From/To/CC başlık metninden adres listesi (tırnak ve parantez içindeki virgüller güvenli şekilde).</summary>
+        /// <summary>Address list from From/To/CC header text (commas inside quotes and parentheses are handled safely).</summary>
         public static List<string> ExtractFromHeader(string value)
         {
             var result = new List<string>();
             if (string.IsNullOrWhiteSpace(value)) return result;
-            // tırnak ve parantezleri izleyerek dolaş → üst düzeyde olmayan virgülleri koru
-            var sb = new System.Text.StringBuilder();
+            // walk the text tracking quotes and parentheses → keep commas that are not at the top level
+            var sb = new StringBuilder();
             bool inQuote = false;
             int depth = 0;
             var parts = new List<string>();
@@ -130,26 +132,26 @@ namespace NorneTec.MailRelay.Util
                 // The last angle-bracket pair wins, so brackets inside a display name do not hide
                 // the real address.
                 int lb = s.LastIndexOf('<'), rb = s.LastIndexOf('>');
-                string a;
-                if (lb >= 0 && rb > lb) a = s.Substring(lb + 1, rb - lb - 1).Trim();
+                string address;
+                if (lb >= 0 && rb > lb) address = s.Substring(lb + 1, rb - lb - 1).Trim();
                 else
                 {
-                    a = Regex.Replace(s, @"\([^)]*\)", "").Trim(); // yorumları sök
-                    int col = a.IndexOf(':');
+                    address = Regex.Replace(s, @"\([^)]*\)", "").Trim(); // strip comments
+                    int col = address.IndexOf(':');
                     // Strips a group label such as "team: a@b" only when the colon comes before
                     // the '@'.
-                    if (col >= 0 && a.IndexOf('@') > col) a = a.Substring(col + 1).Trim();
+                    if (col >= 0 && address.IndexOf('@') > col) address = address.Substring(col + 1).Trim();
                 }
                 // Segments that do not validate are dropped silently rather than failing the whole
                 // header.
-                if (IsValid(a)) result.Add(a);
+                if (IsValid(address)) result.Add(address);
             }
             return result;
         }
     }
 
     /// <summary>
-    /// Mail dosyasının ilk 1 MB'ından başlık çıkarma (Subject, To/CC/BCC, Message-Id, From, tarih).
+    /// Header extraction from the first 1 MB of a mail file (Subject, To/CC/BCC, Message-Id, From, date).
     /// </summary>
     public sealed class MimeHeaders
     {
@@ -160,7 +162,7 @@ namespace NorneTec.MailRelay.Util
         private readonly List<KeyValuePair<string, string>> _headers = new List<KeyValuePair<string, string>>();
         public string RawText { get; private set; } = "";
 
-        /// <summary>Katlanmamış tüm üstbilgiler (sıralı), aynı adlı birden çok olabilir.</summary>
+        /// <summary>All unfolded headers (in order); several can have the same name.</summary>
         public IReadOnlyList<KeyValuePair<string, string>> All { get { return _headers; } }
 
         public string this[string name]
@@ -188,27 +190,27 @@ namespace NorneTec.MailRelay.Util
                 if (string.Equals(kv.Key, name, StringComparison.OrdinalIgnoreCase)) yield return kv.Value;
         }
 
-        /// <summary>Dosyanın başından en fazla 1 MB okur, başlık bloğunu ayrıştırır.</summary>
+        /// <summary>Reads at most 1 MB from the start of the file and parses the header block.</summary>
         public static MimeHeaders ReadFromFile(string path)
         {
-            using (var fs = new System.IO.FileStream(path, System.IO.FileMode.Open,
-                System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite | System.IO.FileShare.Delete))
+            using (var fs = new FileStream(path, FileMode.Open,
+                FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
                 return Read(fs);
         }
 
-        public static MimeHeaders Read(System.IO.Stream stream, int maxBytes = 1048576)
+        public static MimeHeaders Read(Stream stream, int maxBytes = 1048576)
         {
-            var sb = new System.Text.StringBuilder();
+            var sb = new StringBuilder();
             // Latin-1 maps each byte to one char, so 8-bit header bytes survive undecoded and the
             // leaveOpen flag keeps the caller's stream usable.
-            var reader = new System.IO.StreamReader(stream, System.Text.Encoding.GetEncoding(28591), false, 8192, true);
+            var reader = new StreamReader(stream, Encoding.GetEncoding(28591), false, 8192, true);
             string line;
             while ((line = reader.ReadLine()) != null)
             {
                 sb.Append(line).Append("\r\n");
                 // maxBytes counts characters, which equal bytes under Latin-1; the limit is
                 // checked after appending, so one line may exceed it.
-                if (line.Length == 0 || sb.Length > maxBytes) break; // boş satır → gövde başlıyor
+                if (line.Length == 0 || sb.Length > maxBytes) break; // empty line → body starts
             }
             return Parse(sb.ToString());
         }
@@ -217,17 +219,16 @@ namespace NorneTec.MailRelay.Util
         {
             var h = new MimeHeaders { RawText = headerBlock };
             string name = null;
-            var value = new System.Text.StringBuilder();
-            foreach (string rawLine in headerBlock.Split(new[] { "\r\n", "\n" }, StringSplitOptions.None))
+            var value = new StringBuilder();
+            foreach (string line in headerBlock.Split(new[] { "\r\n", "\n" }, StringSplitOptions.None))
             {
-                string line = rawLine;
                 // The first empty line ends the header block, so body text is never parsed as
                 // headers.
                 if (line.Length == 0) break;
                 // A folded line before any header is dropped because name is still null.
                 if ((line[0] == ' ' || line[0] == '\t') && name != null)
                 {
-                    value.Append(' ').Append(line.Trim()); // katlama devamı
+                    value.Append(' ').Append(line.Trim()); // continuation of a folded line
                     continue;
                 }
                 // The previous header is stored only when the next line starts, which is why the
@@ -250,9 +251,9 @@ namespace NorneTec.MailRelay.Util
             return s.Length <= max ? s : s.Substring(0, max) + "...";
         }
 
-        private static readonly System.Text.RegularExpressions.Regex EncodedWord =
-            new System.Text.RegularExpressions.Regex(@"=\?([^?\s]+)\?([BbQq])\?([^?\s]*)\?=(\s+(?==\?))?",
-                System.Text.RegularExpressions.RegexOptions.Compiled);
+        private static readonly Regex EncodedWord =
+            new Regex(@"=\?([^?\s]+)\?([BbQq])\?([^?\s]*)\?=(\s+(?==\?))?",
+                RegexOptions.Compiled);
 
         public static string DecodeEncodedWords(string text)
         {
@@ -261,13 +262,13 @@ namespace NorneTec.MailRelay.Util
             {
                 try
                 {
-                    System.Text.Encoding enc;
+                    Encoding enc;
                     string cs = m.Groups[1].Value;
                     int star = cs.IndexOf('*'); // RFC 2231: charset*lang
                     // A language tag after '*' is cut off so "utf-8*en" resolves as "utf-8".
                     if (star > 0) cs = cs.Substring(0, star);
-                    try { enc = System.Text.Encoding.GetEncoding(cs); }
-                    catch (ArgumentException) { enc = System.Text.Encoding.UTF8; }
+                    try { enc = Encoding.GetEncoding(cs); }
+                    catch (ArgumentException) { enc = Encoding.UTF8; }
                     byte[] bytes;
                     if (m.Groups[2].Value.Equals("B", StringComparison.OrdinalIgnoreCase))
                         bytes = Convert.FromBase64String(m.Groups[3].Value);
@@ -288,7 +289,7 @@ namespace NorneTec.MailRelay.Util
             });
         }
 
-        /// <summary>RFC 2822 tarih biçimi ("ddd, dd MMM yyyy HH:mm:ss +hhmm") — gönderen yerelinde.</summary>
+        /// <summary>RFC 2822 date format ("ddd, dd MMM yyyy HH:mm:ss +hhmm") — in the sender's local time.</summary>
         public static string FormatDate(DateTime local)
         {
             TimeSpan off = TimeZoneInfo.Local.GetUtcOffset(local);

@@ -14,14 +14,14 @@ namespace NorneTec.MailRelay.Util
         public static string EventSource { get; set; } = "NorneTec.MailRelay";
         public static bool ConsoleEnabled { get { return _console; } }
 
-        /// <summary>Günlük satır azami uzunluğu (metin+detay).</summary>
+        /// <summary>Maximum length of a log line (text+detail).</summary>
         public const int MaxMessageLength = 8000;
 
         public static void Initialize(string directory, bool console)
         {
             _directory = directory;
             _console = console;
-            try { Directory.CreateDirectory(directory); } catch (Exception) { /* günlük devre dışı olur */ }
+            try { Directory.CreateDirectory(directory); } catch (Exception) { /* logging is disabled */ }
         }
 
         public static void Debug(string message) { Write(LogLevel.Debug, message, null); }
@@ -82,7 +82,7 @@ namespace NorneTec.MailRelay.Util
             }
         }
 
-        /// <summary>Denetim karakterlerini \x.. biçiminde kaçırır ve metni MaxMessageLength ile sınırlar.</summary>
+        /// <summary>Escapes control characters as \x.. and limits the text to MaxMessageLength.</summary>
         public static string Sanitize(string message)
         {
             if (string.IsNullOrEmpty(message)) return message ?? "";
@@ -101,8 +101,8 @@ namespace NorneTec.MailRelay.Util
                 // "...".
                 if ((sb != null ? sb.Length : i) > MaxMessageLength) break;
             }
-            string u = sb != null ? sb.ToString() : message;
-            return u.Length <= MaxMessageLength ? u : u.Substring(0, MaxMessageLength) + "...";
+            string escaped = sb != null ? sb.ToString() : message;
+            return escaped.Length <= MaxMessageLength ? escaped : escaped.Substring(0, MaxMessageLength) + "...";
         }
 
         public static void EventInfo(string message, int id = 100)
