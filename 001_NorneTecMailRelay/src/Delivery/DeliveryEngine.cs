@@ -65,7 +65,7 @@ namespace NorneTec.MailRelay.Delivery
             // Doubling is done in long and the limit is capped first, so a very large configured
             // limit cannot overflow int. For example, a limit of 3 gives max(4, 6) = 6 slots, and
             // a limit of 1 still gives 4.
-            return (int)Math.Max(4, Math.Min(1073741823L, (long)connectionLimit) * 2);
+            return (int)Math.Max(4, Math.Min(1073741823L, connectionLimit) * 2);
         }
 
         public void Start()
@@ -354,7 +354,7 @@ namespace NorneTec.MailRelay.Delivery
                 var delayAfter = TimeSpan.FromMinutes(local ? Cfg.Delivery.LocalDelayNotificationMinutes : Cfg.Delivery.RemoteDelayNotificationMinutes);
                 // A full ETRN hold: every pending recipient is held or routes with HoldForEtrn.
                 // Only then is the retry schedule skipped. Mixed batches fall through.
-                bool zHeld = routes != null && pending.All(r => held.Contains(r) || (routes.TryGetValue(r, out var rt) && rt.HoldForEtrn));
+                bool allHeld = routes != null && pending.All(r => held.Contains(r) || (routes.TryGetValue(r, out var rt) && rt.HoldForEtrn));
 
                 if (age >= expiry)
                 {
@@ -363,7 +363,7 @@ namespace NorneTec.MailRelay.Delivery
                     foreach (var r in pending) { r.State = RecipientState.Failed; r.LastError = "550 5.4.7 Message expired after " + FormatDuration(expiry) + ". Last error: " + (r.LastError ?? (held.Contains(r) ? "held for ETRN" : "-")); newlyFailed.Add(r); }
                     Track("Fail", msg, pending.Select(r => r.Address).ToList(), null, "Expired");
                 }
-                else if (zHeld)
+                else if (allHeld)
                 {
                     // Held messages are not retried; look at them again when they expire.
                     msg.NextAttemptUtc = msg.ReceivedUtc + expiry;
@@ -651,8 +651,6 @@ namespace NorneTec.MailRelay.Delivery
                     var res = attempt.Results.FirstOrDefault(x => x.Recipient == r);
                     if (res == null)                                          // session ended before this recipient got a result
                     {
-                        // A permanent session error from a smart host fails the recipient (on the
-                        // last host, or when it came inside the transaction); otherwise the next host is tried.
                         r.LastError = attempt.Error;
                         // A permanent session error from a smart host fails the recipient only on
                         // the last host or inside a transaction. Otherwise it is deferred to the
@@ -693,8 +691,8 @@ namespace NorneTec.MailRelay.Delivery
             {
                 // Increment, test, and back out if over the limit. This keeps the per-domain count
                 // correct without a lock when callers race.
-                int now = _perDomain.AddOrUpdate(domain, 1, (k, v) => v + 1);
-                if (now <= limit) return true;
+                int inUse = _perDomain.AddOrUpdate(domain, 1, (k, v) => v + 1);
+                if (inUse <= limit) return true;
                 _perDomain.AddOrUpdate(domain, 0, (k, v) => v - 1);
                 try { await Task.Delay(200, ct).ConfigureAwait(false); }
                 catch (OperationCanceledException) { _connections.Release(); return false; }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -51,7 +52,7 @@ namespace NorneTec.MailRelay.Delivery
         }
 
         public async Task<DeliveryAttempt> SendAsync(string host, int port, QueuedMessage msg, string envelopeSender,
-            System.Collections.Generic.IList<QueuedRecipient> recipients, CancellationToken ct)
+            IList<QueuedRecipient> recipients, CancellationToken ct)
         {
             var attempt = new DeliveryAttempt { RemoteHost = host + ":" + port };
             _envelopeSender = envelopeSender;
@@ -141,7 +142,7 @@ namespace NorneTec.MailRelay.Delivery
         }
 
         private async Task TransactAsync(TcpClient tcp, string host, IPAddress ip, int port, QueuedMessage msg,
-            string sender, System.Collections.Generic.IList<QueuedRecipient> recipients, DeliveryAttempt attempt,
+            string sender, IList<QueuedRecipient> recipients, DeliveryAttempt attempt,
             CancellationToken ct, bool withoutTls)
         {
             SmtpStream io = new SmtpStream(tcp.GetStream());
@@ -246,7 +247,7 @@ namespace NorneTec.MailRelay.Delivery
                     await QuitAsync(io, ip, port, ct).ConfigureAwait(false); return;
                 }
 
-                var accepted = new System.Collections.Generic.List<RecipientResult>();
+                var accepted = new List<RecipientResult>();
                 foreach (QueuedRecipient rcpt in recipients)
                 {
                     string line = "RCPT TO:<" + rcpt.Address + ">";
@@ -296,7 +297,7 @@ namespace NorneTec.MailRelay.Delivery
             if (ssl == null)
                 return policy != TlsPolicy.None || withoutTls || xoauth
                     ? (xoauth ? "XOAUTH2 tokens are only sent over TLS" : "Credentials are only sent over TLS") + ", but TLS is not available; credentials not sent"
-                    : (string)null;
+                    : null;
             // With TLS under policy None, the certificate is not checked before sending
             // credentials.
             if (policy == TlsPolicy.None) return null;
@@ -317,10 +318,10 @@ namespace NorneTec.MailRelay.Delivery
         }
 
         /// <summary>EHLO then falls back to HELO. Returns the EHLO extension keywords, or null on failure.</summary>
-        private async Task<System.Collections.Generic.Dictionary<string, string>> HelloAsync(SmtpStream io,
+        private async Task<Dictionary<string, string>> HelloAsync(SmtpStream io,
             IPAddress ip, int port, CancellationToken ct)
         {
-            var ext = new System.Collections.Generic.Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            var ext = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             if (!_useHelo)
             {
                 var ehlo = await CommandAsync(io, ip, port, "EHLO " + _heloName, ct).ConfigureAwait(false);
@@ -349,7 +350,7 @@ namespace NorneTec.MailRelay.Delivery
         }
 
         private async Task<bool> AuthenticateAsync(SmtpStream io, IPAddress ip, int port,
-            System.Collections.Generic.Dictionary<string, string> ext, DeliveryAttempt attempt, CancellationToken ct)
+            Dictionary<string, string> ext, DeliveryAttempt attempt, CancellationToken ct)
         {
             string mechs;
             ext.TryGetValue("AUTH", out mechs);
@@ -357,7 +358,7 @@ namespace NorneTec.MailRelay.Delivery
             // tokens only.
             mechs = " " + (mechs ?? "").ToUpperInvariant() + " ";
             string password;
-            try { password = NorneTec.MailRelay.Configuration.ConfigStore.UnprotectSecret(_security.ProtectedPassword); }
+            try { password = ConfigStore.UnprotectSecret(_security.ProtectedPassword); }
             catch (Exception ex) { attempt.Error = "The stored smart host password cannot be decrypted: " + ex.Message; return false; }
 
             SmtpReply r;
@@ -424,7 +425,7 @@ namespace NorneTec.MailRelay.Delivery
         /// otherwise AUTH NTLM.
         /// </summary>
         private async Task<bool> AuthenticateIntegratedAsync(SmtpStream io, string host, IPAddress ip, int port,
-            System.Collections.Generic.Dictionary<string, string> ext, DeliveryAttempt attempt, CancellationToken ct)
+            Dictionary<string, string> ext, DeliveryAttempt attempt, CancellationToken ct)
         {
             string mechs;
             ext.TryGetValue("AUTH", out mechs);
@@ -432,7 +433,7 @@ namespace NorneTec.MailRelay.Delivery
             string spnHost = host.Trim().Trim('[', ']');
             IPAddress literal;
             bool hostIsIp = IPAddress.TryParse(spnHost, out literal);
-            var errors = new System.Collections.Generic.List<string>();
+            var errors = new List<string>();
             bool tried = false;
             // GSSAPI is skipped for IP literals because Kerberos needs a host name in the SPN
             // "SMTP/host". NTLM is still tried after a GSSAPI failure.
@@ -520,7 +521,7 @@ namespace NorneTec.MailRelay.Delivery
 
         /// <summary>AUTH XOAUTH2: one command carrying all credentials, explicit error-challenge handling.</summary>
         private async Task<bool> AuthenticateOAuth2Async(SmtpStream io, IPAddress ip, int port,
-            System.Collections.Generic.Dictionary<string, string> ext, DeliveryAttempt attempt, CancellationToken ct)
+            Dictionary<string, string> ext, DeliveryAttempt attempt, CancellationToken ct)
         {
             if (!NorneTec.MailRelay.Licensing.LicenseState.Has(NorneTec.MailRelay.Licensing.ProFeature.OAuth2))
             {

@@ -70,12 +70,12 @@ namespace NorneTec.MailRelay.Delivery
     public sealed class Router
     {
         private readonly VirtualServerConfig _server;
-        private readonly System.Lazy<LdapRecipientResolver> _ldap;
+        private readonly Lazy<LdapRecipientResolver> _ldap;
 
         public Router(VirtualServerConfig server)
         {
             _server = server;
-            _ldap = new System.Lazy<LdapRecipientResolver>(() =>
+            _ldap = new Lazy<LdapRecipientResolver>(() =>
             {
                 if (server.Ldap == null || !server.Ldap.Enabled) return null;
                 return new LdapRecipientResolver(server.Ldap, null);

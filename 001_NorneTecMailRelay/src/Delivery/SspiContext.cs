@@ -347,35 +347,35 @@ namespace NorneTec.MailRelay.Delivery
             {
                 throw new InvalidOperationException("Invalid wrapped token.");
             }
-            IntPtr desc = Marshal.AllocHGlobal(wrapped.Length);
-            IntPtr descBuf = IntPtr.Zero;
+            IntPtr streamData = Marshal.AllocHGlobal(wrapped.Length);
+            IntPtr messageDesc = IntPtr.Zero;
             try
             {
-                Marshal.Copy(wrapped, 0, desc, wrapped.Length);
+                Marshal.Copy(wrapped, 0, streamData, wrapped.Length);
                 // SSPI splits the STREAM buffer in place and points the DATA buffer, index 1, into
-                // it. For that reason the copy is read before the desc block is freed in finally.
-                descBuf = BuildDesc(new[]
+                // it. For that reason the copy is read before the streamData block is freed in finally.
+                messageDesc = BuildDesc(new[]
                 {
-                    (SECBUFFER_STREAM, wrapped.Length, desc),
+                    (SECBUFFER_STREAM, wrapped.Length, streamData),
                     (SECBUFFER_DATA, 0, IntPtr.Zero),
                 });
                 // The sequence number is always 0, matching Wrap.
-                int status = DecryptMessage(_ctx, descBuf, 0, out _);
+                int status = DecryptMessage(_ctx, messageDesc, 0, out _);
                 if (status != SEC_E_OK)
                 {
                     throw new Win32Exception(status, $"DecryptMessage failed: {new Win32Exception(status).Message}");
                 }
-                // free is false because the DATA pointer lies inside the caller-allocated desc
+                // free is false because the DATA pointer lies inside the caller-allocated streamData
                 // block and was not allocated by SSPI.
-                return ReadBuffer(descBuf, 1, free: false);
+                return ReadBuffer(messageDesc, 1, free: false);
             }
             finally
             {
-                if (descBuf != IntPtr.Zero)
+                if (messageDesc != IntPtr.Zero)
                 {
-                    Marshal.FreeHGlobal(descBuf);
+                    Marshal.FreeHGlobal(messageDesc);
                 }
-                Marshal.FreeHGlobal(desc);
+                Marshal.FreeHGlobal(streamData);
             }
         }
 
@@ -409,20 +409,20 @@ namespace NorneTec.MailRelay.Delivery
             // The token buffer receives the signature, the data buffer holds a copy of the
             // payload, and the padding buffer is sized to one block. Math.Max(1, ...) avoids
             // zero-byte allocations when a size is 0.
-            IntPtr desc = Marshal.AllocHGlobal(Math.Max(1, cbSecurityTrailer));
-            IntPtr padding = Marshal.AllocHGlobal(Math.Max(1, payload.Length));
+            IntPtr tokenData = Marshal.AllocHGlobal(Math.Max(1, cbSecurityTrailer));
+            IntPtr payloadData = Marshal.AllocHGlobal(Math.Max(1, payload.Length));
             IntPtr paddingData = Marshal.AllocHGlobal(Math.Max(1, cbBlockSize));
-            IntPtr descBuf = IntPtr.Zero;
+            IntPtr messageDesc = IntPtr.Zero;
             try
             {
-                Marshal.Copy(payload, 0, padding, payload.Length);
-                descBuf = BuildDesc(new[]
+                Marshal.Copy(payload, 0, payloadData, payload.Length);
+                messageDesc = BuildDesc(new[]
                 {
-                    (SECBUFFER_TOKEN, cbSecurityTrailer, desc),
-                    (SECBUFFER_DATA, payload.Length, padding),
+                    (SECBUFFER_TOKEN, cbSecurityTrailer, tokenData),
+                    (SECBUFFER_DATA, payload.Length, payloadData),
                     (SECBUFFER_PADDING, cbBlockSize, paddingData),
                 });
-                int status = EncryptMessage(_ctx, SECQOP_WRAP_NO_ENCRYPT, descBuf, 0);
+                int status = EncryptMessage(_ctx, SECQOP_WRAP_NO_ENCRYPT, messageDesc, 0);
                 if (status != SEC_E_OK)
                 {
                     throw new Win32Exception(status, $"EncryptMessage failed: {new Win32Exception(status).Message}");
@@ -430,9 +430,9 @@ namespace NorneTec.MailRelay.Delivery
                 // EncryptMessage may shrink cbBuffer in each SecBuffer, so lengths are read back
                 // from the descriptor and not taken from the requested sizes. For example, a
                 // 16-byte trailer may come back as 12.
-                byte[] signature = ReadBuffer(descBuf, 0, free: false);
-                byte[] signedPayload = ReadBuffer(descBuf, 1, free: false);
-                byte[] pad = ReadBuffer(descBuf, 2, free: false);
+                byte[] signature = ReadBuffer(messageDesc, 0, free: false);
+                byte[] signedPayload = ReadBuffer(messageDesc, 1, free: false);
+                byte[] pad = ReadBuffer(messageDesc, 2, free: false);
                 // The result layout is signature, then payload, then padding. The peer's Unwrap
                 // passes this whole blob as one STREAM buffer.
                 byte[] output = new byte[signature.Length + signedPayload.Length + pad.Length];
@@ -443,12 +443,12 @@ namespace NorneTec.MailRelay.Delivery
             }
             finally
             {
-                if (descBuf != IntPtr.Zero)
+                if (messageDesc != IntPtr.Zero)
                 {
-                    Marshal.FreeHGlobal(descBuf);
+                    Marshal.FreeHGlobal(messageDesc);
                 }
-                Marshal.FreeHGlobal(desc);
-                Marshal.FreeHGlobal(padding);
+                Marshal.FreeHGlobal(tokenData);
+                Marshal.FreeHGlobal(payloadData);
                 Marshal.FreeHGlobal(paddingData);
             }
         }

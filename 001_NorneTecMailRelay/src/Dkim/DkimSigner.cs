@@ -11,9 +11,9 @@ using NorneTec.MailRelay.Util;
 namespace NorneTec.MailRelay.Dkim
 {
     /// <summary>
-    /// DKIM-Signatur voranstellen.
-    /// Signiert nur bei vorhandenem, passendem Schluessel — ohne werden Mails
-    /// nicht signiert. Algorithmus rsa-sha256, relaxed/relaxed.
+    /// Prepends a DKIM signature.
+    /// Signs only when a matching key exists — without one, mails are
+    /// not signed. Algorithm rsa-sha256, relaxed/relaxed.
     /// </summary>
     public static class DkimSigner
     {
@@ -46,7 +46,7 @@ namespace NorneTec.MailRelay.Dkim
             }
         }
 
-        /// <summary>Schluesselauswahl: aktiviert, mit Schluessel, laengste passende Domaene (auch Subdomaenen).</summary>
+        /// <summary>Key selection: enabled, has a key, longest matching domain (subdomains included).</summary>
         public static DkimKeyConfig SelectKey(DkimConfig cfg, string fromDomain)
         {
             if (cfg == null || string.IsNullOrEmpty(fromDomain)) return null;
@@ -61,7 +61,7 @@ namespace NorneTec.MailRelay.Dkim
                 .FirstOrDefault();
         }
 
-        /// <summary>Erneute Signatur unterdruecken, wenn d= und s= bereits passen.</summary>
+        /// <summary>Suppresses re-signing when d= and s= already match.</summary>
         public static bool AlreadySigned(IEnumerable<RawHeader> headers, string domain, string selector)
         {
             foreach (var sig in headers.Where(h => h.Name.Trim().Equals("DKIM-Signature", StringComparison.OrdinalIgnoreCase)))
@@ -134,7 +134,7 @@ namespace NorneTec.MailRelay.Dkim
             return sb.ToString();
         }
 
-        // h=-Liste auf Zeilen von hoechstens 70 Zeichen falten
+        // Folds the h= list into lines of at most 70 characters
         private static string FoldList(List<string> names)
         {
             var sb = new StringBuilder();
@@ -151,7 +151,7 @@ namespace NorneTec.MailRelay.Dkim
             return sb.ToString();
         }
 
-        /// <summary>Tag-Liste einer DKIM-Signatur; Leerraum in den Werten wird entfernt (RFC 6376, 3.2).</summary>
+        /// <summary>Tag list of a DKIM signature; whitespace in the values is removed (RFC 6376, 3.2).</summary>
         public static Dictionary<string, string> ParseTags(string value)
         {
             var d = new Dictionary<string, string>(StringComparer.Ordinal);
@@ -170,7 +170,7 @@ namespace NorneTec.MailRelay.Dkim
             return d;
         }
 
-        // ----- Schluesselerzeugung -----
+        // ----- Key generation -----
         public static void GenerateKey(int keySize, out string privateKeyXml, out string publicKeyBase64)
         {
             if (keySize != 1024 && keySize != 2048 && keySize != 3072 && keySize != 4096)
@@ -264,7 +264,7 @@ namespace NorneTec.MailRelay.Dkim
             return r;
         }
 
-        /// <summary>Einzeilige TXT-Zone-Form eines Schluessels.</summary>
+        /// <summary>Single-line TXT zone form of a key.</summary>
         public static string TxtRecord(string selector, string domain, string publicKeyBase64)
         {
             // The record is a single quoted string. A zone that limits strings to 255 characters

@@ -186,7 +186,7 @@ namespace NorneTec.MailRelay.MtaSts
                 var fi = new FileInfo(path);
                 // Allows a 64 KiB policy body plus 1 KiB of header (66560 bytes); larger files are
                 // ignored rather than read.
-                if (fi.Length > 64 * 1024 + 1024) return null;
+                if (fi.Length > HttpsMtaStsFetcher.MaxBytes + 1024) return null;
                 var text = File.ReadAllText(path, Encoding.UTF8);
                 int sep = text.IndexOf("\n\n", StringComparison.Ordinal);
                 if (sep < 0) return null;

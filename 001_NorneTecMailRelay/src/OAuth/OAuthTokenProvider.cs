@@ -1,8 +1,14 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Net;
+using System.Net.Security;
+using System.Runtime.Serialization;
+using System.Runtime.Serialization.Json;
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Text.RegularExpressions;
 using NorneTec.MailRelay.Configuration;
 using NorneTec.MailRelay.Net;
 
@@ -43,7 +49,7 @@ namespace NorneTec.MailRelay.OAuth
             req.ReadWriteTimeout = timeoutMs;
             // Accepts only certificates with no policy errors. This callback replaces any global
             // ServicePointManager validation for this request.
-            req.ServerCertificateValidationCallback = (s, c, ch, errors) => errors == System.Net.Security.SslPolicyErrors.None;
+            req.ServerCertificateValidationCallback = (s, c, ch, errors) => errors == SslPolicyErrors.None;
             // ASCII is enough because every value is put through Uri.EscapeDataString first.
             var body = Encoding.ASCII.GetBytes(formBody);
             req.ContentLength = body.Length;
@@ -106,10 +112,10 @@ namespace NorneTec.MailRelay.OAuth
             public DateTime ValidUntilUtc;
         }
 
-        private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, CachedToken> Cache =
-            new System.Collections.Concurrent.ConcurrentDictionary<string, CachedToken>();
-        private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, object> Locks =
-            new System.Collections.Concurrent.ConcurrentDictionary<string, object>();
+        private static readonly ConcurrentDictionary<string, CachedToken> Cache =
+            new ConcurrentDictionary<string, CachedToken>();
+        private static readonly ConcurrentDictionary<string, object> Locks =
+            new ConcurrentDictionary<string, object>();
 
         /// <summary>HTTP layer (inject a fake for tests).</summary>
         internal static ITokenHttpClient Http { get; set; } = new WebTokenHttpClient();
@@ -126,7 +132,7 @@ namespace NorneTec.MailRelay.OAuth
             if (!string.IsNullOrWhiteSpace(cfg.TokenEndpoint)) return cfg.TokenEndpoint.Trim();
             var tenant = (cfg.TenantId ?? "").Trim();
             // tenant id or domain only — never Host-header injection via a crafted value
-            if (!System.Text.RegularExpressions.Regex.IsMatch(tenant, @"^[A-Za-z0-9][A-Za-z0-9.\-]{0,253}$"))
+            if (!Regex.IsMatch(tenant, @"^[A-Za-z0-9][A-Za-z0-9.\-]{0,253}$"))
                 throw new InvalidOperationException("OAuth2: invalid or missing tenant id.");
             return "https://login.microsoftonline.com/" + tenant + "/oauth2/v2.0/token";
         }
@@ -226,7 +232,7 @@ namespace NorneTec.MailRelay.OAuth
                 int expiresIn = 3600;
                 // expires_in is matched as a number or a quoted number, so the model class has no
                 // member for it. It defaults to 3600 when missing, zero or unreadable.
-                var m = System.Text.RegularExpressions.Regex.Match(resp.Body, @"""expires_in""\s*:\s*""?(\d{1,9})");
+                var m = Regex.Match(resp.Body, @"""expires_in""\s*:\s*""?(\d{1,9})");
                 if (m.Success && int.TryParse(m.Groups[1].Value, out var e) && e > 0) expiresIn = e;
                 // A 5-minute safety margin. expires_in 3600 caches for 55 minutes, while 300 or
                 // less is not cached at all but the token is still returned.
@@ -243,7 +249,6 @@ namespace NorneTec.MailRelay.OAuth
             foreach (var key in Cache.Keys)
                 if (key.IndexOf("|" + (cfg?.ClientId ?? "").Trim() + "|", StringComparison.Ordinal) >= 0)
                 {
-                    CachedToken _;
                     Cache.TryRemove(key, out _);
                 }
         }
@@ -288,8 +293,8 @@ namespace NorneTec.MailRelay.OAuth
                 // ASCII is exact here because the signing input contains only base64url characters
                 // and '.'.
                 var sig = rsa.SignData(Encoding.ASCII.GetBytes(input),
-                    System.Security.Cryptography.HashAlgorithmName.SHA256,
-                    System.Security.Cryptography.RSASignaturePadding.Pkcs1);
+                    HashAlgorithmName.SHA256,
+                    RSASignaturePadding.Pkcs1);
                 return input + "." + Base64Url(sig);
             }
         }
@@ -312,16 +317,16 @@ namespace NorneTec.MailRelay.OAuth
             return Convert.FromBase64String(s);
         }
 
-        [System.Runtime.Serialization.DataContract]
+        [DataContract]
         private sealed class TokenResponse
         {
-            [System.Runtime.Serialization.DataMember(Name = "access_token")]
+            [DataMember(Name = "access_token")]
             public string AccessToken { get; set; }
-            [System.Runtime.Serialization.DataMember(Name = "token_type")]
+            [DataMember(Name = "token_type")]
             public string TokenType { get; set; }
-            [System.Runtime.Serialization.DataMember(Name = "error")]
+            [DataMember(Name = "error")]
             public string Error { get; set; }
-            [System.Runtime.Serialization.DataMember(Name = "error_description")]
+            [DataMember(Name = "error_description")]
             public string ErrorDescription { get; set; }
         }
 
@@ -332,7 +337,7 @@ namespace NorneTec.MailRelay.OAuth
             if (string.IsNullOrEmpty(body)) return null;
             try
             {
-                var ser = new System.Runtime.Serialization.Json.DataContractJsonSerializer(typeof(TokenResponse));
+                var ser = new DataContractJsonSerializer(typeof(TokenResponse));
                 using (var ms = new MemoryStream(Encoding.UTF8.GetBytes(body)))
                     return (TokenResponse)ser.ReadObject(ms);
             }
@@ -344,7 +349,7 @@ namespace NorneTec.MailRelay.OAuth
 
         private static string Hash(string s)
         {
-            using (var sha = System.Security.Cryptography.SHA256.Create())
+            using (var sha = SHA256.Create())
                 return Convert.ToBase64String(sha.ComputeHash(Encoding.UTF8.GetBytes(s ?? "")));
         }
 
