@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 
@@ -70,7 +71,7 @@ namespace NorneTec.MailRelay.Admin
         [DataMember] public string Version { get; set; }
         [DataMember] public string Edition { get; set; }
         [DataMember] public string Licensee { get; set; }
-        [DataMember] public System.DateTime StartedUtc { get; set; }
+        [DataMember] public DateTime StartedUtc { get; set; }
         [DataMember] public string MachineName { get; set; }
         [DataMember] public List<ServerStatusInfo> Servers { get; set; } = new List<ServerStatusInfo>();
         [DataMember] public bool Tls13Available { get; set; }
@@ -95,7 +96,7 @@ namespace NorneTec.MailRelay.Admin
         /// <summary>
         /// Null when no error has been recorded; it pairs with LastError.
         /// </summary>
-        [DataMember] public System.DateTime? LastErrorUtc { get; set; }
+        [DataMember] public DateTime? LastErrorUtc { get; set; }
     }
 
     [DataContract]
@@ -112,11 +113,11 @@ namespace NorneTec.MailRelay.Admin
         [DataMember] public int PendingCount { get; set; }
         [DataMember] public long SizeBytes { get; set; }
         [DataMember] public string Subject { get; set; }
-        [DataMember] public System.DateTime ReceivedUtc { get; set; }
+        [DataMember] public DateTime ReceivedUtc { get; set; }
         /// <summary>
         /// Null when no further attempt is scheduled.
         /// </summary>
-        [DataMember] public System.DateTime? NextAttemptUtc { get; set; }
+        [DataMember] public DateTime? NextAttemptUtc { get; set; }
         [DataMember] public int Attempts { get; set; }
         [DataMember] public string LastError { get; set; }
         [DataMember] public QueueItemState State { get; set; }
@@ -152,7 +153,7 @@ namespace NorneTec.MailRelay.Admin
         [DataMember] public int ServerId { get; set; }
         [DataMember] public string Remote { get; set; }
         [DataMember] public string Local { get; set; }
-        [DataMember] public System.DateTime StartedUtc { get; set; }
+        [DataMember] public DateTime StartedUtc { get; set; }
         [DataMember] public string User { get; set; }
         [DataMember] public string Tls { get; set; }
         [DataMember] public string HeloName { get; set; }
@@ -169,13 +170,13 @@ namespace NorneTec.MailRelay.Admin
         /// <summary>
         /// Null until a certificate exists.
         /// </summary>
-        [DataMember(Order = 4)] public System.DateTime? NotAfter { get; set; }
-        [DataMember(Order = 5)] public System.DateTime? LastAttemptUtc { get; set; }
+        [DataMember(Order = 4)] public DateTime? NotAfter { get; set; }
+        [DataMember(Order = 5)] public DateTime? LastAttemptUtc { get; set; }
         [DataMember(Order = 6)] public string LastResult { get; set; }
-        [DataMember(Order = 7)] public System.DateTime? NextCheckUtc { get; set; }
+        [DataMember(Order = 7)] public DateTime? NextCheckUtc { get; set; }
         [DataMember(Order = 8)] public bool Running { get; set; }
         [DataMember(Order = 9)] public bool Enabled { get; set; }
-        [DataMember(Order = 10)] public System.DateTime? LastSuccessUtc { get; set; }
+        [DataMember(Order = 10)] public DateTime? LastSuccessUtc { get; set; }
         [DataMember(Order = 11)] public int Failures { get; set; }
         /// <summary>
         /// Text of the last run, carried in the status message.

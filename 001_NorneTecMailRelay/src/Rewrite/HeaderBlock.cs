@@ -137,7 +137,7 @@ namespace NorneTec.MailRelay.Rewrite
         public IEnumerable<HeaderField> Get(string name) => Fields.Where(f => Is(f, name));
 
         /// <summary>Unfolded value of the first field with this name (trimmed), or null when absent.</summary>
-        public string First(string name) => Get(name) is IEnumerable<HeaderField> fs ? System.Linq.Enumerable.FirstOrDefault(fs)?.Value : null;
+        public string First(string name) => Get(name).FirstOrDefault()?.Value;
 
         /// <summary>
         /// Value safe for one header line: CR LF collapsed to spaces, other control characters dropped, 900 characters max

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -85,7 +86,7 @@ namespace NorneTec.MailRelay.Rewrite
             HeaderBlock headers = null;
             // Null here means the section could not be parsed within 1 MB (1048576 bytes); an
             // exception also leaves headers null.
-            try { headers = HeaderBlock.ReadFromFile(tempPath, 1048576); }
+            try { headers = HeaderBlock.ReadFromFile(tempPath, HeaderBlock.DefaultMaxHeaderBytes); }
             catch (Exception e) { ServiceLog.Warn("Message " + msg.Id + ": header section cannot be read for rewriting/plugins", e); }
             if (headers == null) ServiceLog.Warn("Message " + msg.Id + ": header section too large or unreadable; header rules and plugin header changes are skipped.");
 
@@ -94,7 +95,7 @@ namespace NorneTec.MailRelay.Rewrite
             // OriginalRecipient) and the restore paths need the untouched values.
             var originalRecipients = msg.Recipients.Select(Copy).ToList();
             string redirectedSender = null;
-            System.Collections.Generic.List<QueuedRecipient> redirectedRecipients = null;
+            List<QueuedRecipient> redirectedRecipients = null;
 
             try
             {
@@ -201,8 +202,8 @@ namespace NorneTec.MailRelay.Rewrite
                 // With an invalid target the message keeps no recipients at all, so neither
                 // delivery nor a bounce can reach the original recipients.
                 msg.Recipients = Address.IsValid(target)
-                    ? new System.Collections.Generic.List<QueuedRecipient> { new QueuedRecipient { Address = target } }
-                    : new System.Collections.Generic.List<QueuedRecipient>();
+                    ? new List<QueuedRecipient> { new QueuedRecipient { Address = target } }
+                    : new List<QueuedRecipient>();
             }
             return new SubmissionResult { Action = PluginAction.Defer, Plugin = "redirect mode", Text = "Message cannot be processed in redirect mode, try again later" };
         }

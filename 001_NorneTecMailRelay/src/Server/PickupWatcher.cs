@@ -269,15 +269,15 @@ namespace NorneTec.MailRelay.Server
                         MessageId = headers["Message-ID"],
                         EightBit = true
                     };
-                    SubmissionResult session = SubmissionPipeline.ProcessAsync(_host.Config, message, tempPath, null).GetAwaiter().GetResult();
-                    if (session.Action == PluginAction.Reject)
+                    SubmissionResult verdict = SubmissionPipeline.ProcessAsync(_host.Config, message, tempPath, null).GetAwaiter().GetResult();
+                    if (verdict.Action == PluginAction.Reject)
                     {
                         input.Dispose();
-                        MoveToBadmail(work, path, "Rejected by plugin " + session.Plugin + ": " + session.Text);
+                        MoveToBadmail(work, path, "Rejected by plugin " + verdict.Plugin + ": " + verdict.Text);
                         TryDelete(tempPath); tempPath = null;
                         return;
                     }
-                    if (session.Action == PluginAction.Defer)
+                    if (verdict.Action == PluginAction.Defer)
                     {
                         // Not "rejected", but deferred - the watcher picks it up again as soon as
                         // DeferRetry has passed
@@ -289,8 +289,8 @@ namespace NorneTec.MailRelay.Server
                         string restored = TryRestore(work, path);
                         if (restored != null)
                             lock (_deferredUntil) _deferredUntil[restored] = DateTime.UtcNow + DeferRetry;
-                        ServiceLog.Warn("Pickup " + Path.GetFileName(path) + " deferred" + (session.Plugin != null ? " by " + session.Plugin : "")
-                            + " (" + session.Text + "); retried in " + ((int)DeferRetry.TotalMinutes).ToString() + " minutes.", null);
+                        ServiceLog.Warn("Pickup " + Path.GetFileName(path) + " deferred" + (verdict.Plugin != null ? " by " + verdict.Plugin : "")
+                            + " (" + verdict.Text + "); retried in " + ((int)DeferRetry.TotalMinutes).ToString() + " minutes.", null);
                         return;
                     }
                     // All recipients stripped off - there is nothing left to forward
@@ -457,7 +457,7 @@ namespace NorneTec.MailRelay.Server
                 using (StreamWriter writer = new StreamWriter(fs, enc, 65536))
                 {
                     writer.Write("Received: from mail pickup service by " + _host.Fqdn + " (NorneTec MailRelay) id " + id + ";\r\n\t" + MimeHeaders.FormatDate(DateTime.Now) + "\r\n");
-                    bool inModifyBcc = false;
+                    bool inBcc = false;
                     foreach (string hl in headerLines)
                     {
                         // Continuation lines of a removed header go with it
@@ -465,13 +465,13 @@ namespace NorneTec.MailRelay.Server
                         {
                             // Continuation lines of a Bcc header are dropped together with the
                             // header itself.
-                            if (inModifyBcc) continue;
+                            if (inBcc) continue;
                             writer.Write(hl + "\r\n");
                             continue;
                         }
                         // Bcc only serves to find the recipients; it must not show up in the forwarded copy
-                        inModifyBcc = hl.StartsWith("Bcc:", StringComparison.OrdinalIgnoreCase);
-                        if (!inModifyBcc) writer.Write(hl + "\r\n");
+                        inBcc = hl.StartsWith("Bcc:", StringComparison.OrdinalIgnoreCase);
+                        if (!inBcc) writer.Write(hl + "\r\n");
                     }
                     writer.Write("\r\n");
                     while ((line = reader.ReadLine()) != null) writer.Write(line + "\r\n");

@@ -365,7 +365,7 @@ namespace NorneTec.MailRelay.Server
                 {
                     int error = Marshal.GetLastWin32Error();
                     handle.Dispose();
-                    throw new System.IO.IOException(
+                    throw new IOException(
                         "Cannot create the pipe instance " + fullName + ": "
                         + new Win32Exception(error).Message + " (" + error + ")");
                 }

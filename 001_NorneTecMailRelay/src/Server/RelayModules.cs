@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using NorneTec.MailRelay;
+using NorneTec.MailRelay.Util;
 
 namespace NorneTec.MailRelay.Server
 {
@@ -26,7 +26,7 @@ namespace NorneTec.MailRelay.Server
                     // One module whose constructor throws is logged and left out; the others still
                     // load.
                     try { found.Add((IRelayModule)Activator.CreateInstance(t)); }
-                    catch (Exception e) { MailRelay.Util.ServiceLog.Error("Module " + t.Name + " could not be created", e); }
+                    catch (Exception e) { ServiceLog.Error("Module " + t.Name + " could not be created", e); }
                 }
             }
             return found;
@@ -38,7 +38,7 @@ namespace NorneTec.MailRelay.Server
             {
                 // A failing module never stops the action from reaching the modules after it.
                 try { action(m); }
-                catch (Exception e) { MailRelay.Util.ServiceLog.Error("Module " + m.GetType().Name + ": " + what + " failed", e); }
+                catch (Exception e) { ServiceLog.Error("Module " + m.GetType().Name + ": " + what + " failed", e); }
             }
         }
     }

@@ -18,6 +18,7 @@ using NorneTec.MailRelay.Delivery;
 using NorneTec.MailRelay.Logging;
 using NorneTec.MailRelay.Net;
 using NorneTec.MailRelay.Smtp;
+using NorneTec.MailRelay.Util;
 
 namespace NorneTec.MailRelay.Server
 {
@@ -109,7 +110,7 @@ namespace NorneTec.MailRelay.Server
                     var listener = new TcpListener(addr, b.Port);
                     // DualMode lets a binding on [::] also accept IPv4 connections.
                     if (addr.Equals(IPAddress.IPv6Any))
-                        listener.Server.DualMode = true;   // [::]:port also accepts IPv4 connections
+                        listener.Server.DualMode = true;
                     // With exclusive use, a second program on the same address and port makes
                     // Start throw AddressAlreadyInUse, which the catch below reports.
                     listener.Server.ExclusiveAddressUse = true;
@@ -121,7 +122,7 @@ namespace NorneTec.MailRelay.Server
                     // The accept loop is not awaited; it ends on cancellation or when the listener
                     // is stopped.
                     var _ = AcceptLoopAsync(listener, b, _cts.Token);
-                    MailRelay.Util.ServiceLog.Info("Virtual server " + Config.Id + " (" + Config.Name + "): listening on " + what);
+                    ServiceLog.Info("Virtual server " + Config.Id + " (" + Config.Name + "): listening on " + what);
                 }
                 catch (Exception e)
                 {
@@ -132,7 +133,7 @@ namespace NorneTec.MailRelay.Server
                             ? " (the port is used by another program, e.g. the IIS SMTP service - stop and disable it)" : "");
                     lock (_listenerInfo) _listenerInfo.Add(what + " - ERROR: " + e.Message);
                     SetError(msg);
-                    MailRelay.Util.ServiceLog.Error("Virtual server " + Config.Id + ": " + msg);
+                    ServiceLog.Error("Virtual server " + Config.Id + ": " + msg);
                 }
             }
             // The pickup watcher only starts after delivery and the listeners are set up.
@@ -178,7 +179,7 @@ namespace NorneTec.MailRelay.Server
             // The count in the warning is read after the wait, so it only includes sessions still
             // registered.
             try { if (sessionTasks.Length > 0 && !Task.WaitAll(sessionTasks, SessionDrainTimeout))
-                MailRelay.Util.ServiceLog.Warn("Virtual server " + Config.Id + ": " + _sessionTasks.Count + " SMTP session(s) did not end within "
+                ServiceLog.Warn("Virtual server " + Config.Id + ": " + _sessionTasks.Count + " SMTP session(s) did not end within "
                     + (int)SessionDrainTimeout.TotalSeconds + " s; their messages are refused with 451."); } catch (Exception) { }
             // Delivery is stopped only after the sessions have ended, so no new message is handed
             // to a stopped engine.
@@ -189,7 +190,7 @@ namespace NorneTec.MailRelay.Server
             while (Delivery.Store.Snapshot().Any(m => m.InProgress) && drain.Elapsed < DeliveryDrainTimeout)
                 Thread.Sleep(200);
             if (Delivery.Store.Snapshot().Any(m => m.InProgress))
-                MailRelay.Util.ServiceLog.Warn("Virtual server " + Config.Id + ": deliveries still in progress after stopping; they may be attempted again by the next start.");
+                ServiceLog.Warn("Virtual server " + Config.Id + ": deliveries still in progress after stopping; they may be attempted again by the next start.");
             // The store, log, protection and counters are closed last, once nothing else should be
             // writing to them.
             Delivery.Store.Close();
@@ -217,7 +218,7 @@ namespace NorneTec.MailRelay.Server
                 catch (SocketException) when (ct.IsCancellationRequested) { break; }
                 catch (Exception e)
                 {
-                    MailRelay.Util.ServiceLog.Warn("Accept failed on " + binding, e);
+                    ServiceLog.Warn("Accept failed on " + binding, e);
                     // The 500 ms pause keeps a listener that fails on every call from spinning the
                     // CPU.
                     await Task.Delay(500).ConfigureAwait(false);
@@ -272,8 +273,8 @@ namespace NorneTec.MailRelay.Server
                 if (_cert == null || (DateTime.UtcNow - _certResolvedUtc).TotalMinutes >= 10 || _cert.NotAfter < DateTime.Now)
                 {
                     // When resolving fails, the previous certificate stays in use.
-                    try { _cert = Net.CertificateResolver.Resolve(Config.Access.ServerCertificate, true); }
-                    catch (Exception e) { MailRelay.Util.ServiceLog.Warn("Cannot load the server certificate", e); }
+                    try { _cert = CertificateResolver.Resolve(Config.Access.ServerCertificate, true); }
+                    catch (Exception e) { ServiceLog.Warn("Cannot load the server certificate", e); }
                     // The time is stamped even after a failure, so a missing certificate is
                     // retried at most every 10 minutes, not on every call.
                     _certResolvedUtc = DateTime.UtcNow;

@@ -8,7 +8,7 @@ using System.Text;
 namespace NorneTec.MailRelay.Tracking
 {
     /// <summary>
-    /// İzleme olayı (günlük JSON Lines dosyası: track-YYYYMMDD.jsonl, UTC tarihi).
+    /// Tracking event (daily JSON Lines file: track-YYYYMMDD.jsonl, UTC date).
     /// </summary>
     [DataContract]
     public sealed class TrackingEvent

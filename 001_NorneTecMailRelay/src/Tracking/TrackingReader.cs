@@ -5,7 +5,7 @@ using System.Text;
 
 namespace NorneTec.MailRelay.Tracking
 {
-    /// <summary>İzleme dosyalarını okur (ayrıştırma hatası atlanır).</summary>
+    /// <summary>Reads the tracking files (parse errors are skipped).</summary>
     public static class TrackingReader
     {
         public static List<TrackingEvent> ReadDay(string directory, DateTime dayUtc, int maxEvents = 200000)
@@ -24,7 +24,7 @@ namespace NorneTec.MailRelay.Tracking
                     // Blank or one-character lines are skipped; lines that fail to parse are
                     // ignored.
                     if (line.Length < 2) continue;
-                    try { result.Add(TrackingEvent.FromJson(line)); } catch (Exception) { /* bozuk satır */ }
+                    try { result.Add(TrackingEvent.FromJson(line)); } catch (Exception) { /* corrupt line */ }
                 }
             }
             return result;
