@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -357,22 +358,22 @@ namespace NorneTec.MailRelay.Acme
             {
                 return AdminResponse.Fail("No configuration loaded.");
             }
-            var state = AcmeStorage.ForConfig(cfg).LoadState().Certificates;
+            var states = AcmeStorage.ForConfig(cfg).LoadState().Certificates;
             bool active = IsActive;
             var result = new List<AcmeCertificateStatus>();
             // A store that cannot be listed reports no certificates instead of failing.
-            List<System.Security.Cryptography.X509Certificates.X509Certificate2> managed;
+            List<X509Certificate2> managed;
             ICertificateStore store = CreateIssuer(cfg, null).Store;
             try { managed = store.List(); }
-            catch (Exception) { managed = new List<System.Security.Cryptography.X509Certificates.X509Certificate2>(); }
+            catch (Exception) { managed = new List<X509Certificate2>(); }
             var now = DateTime.UtcNow;
             foreach (AcmeCertificateConfig cert in cfg.Global.Acme.Certificates)
             {
                 List<string> names = AcmeIssuer.NormalizeNames(cert.Names);
-                AcmeCertState cs = state.FirstOrDefault(s =>
+                AcmeCertState cs = states.FirstOrDefault(s =>
                     string.Equals(s.Id, cert.Id, StringComparison.OrdinalIgnoreCase))
                     ?? new AcmeCertState { Id = cert.Id };
-                System.Security.Cryptography.X509Certificates.X509Certificate2 current = names.Count == 0
+                X509Certificate2 current = names.Count == 0
                     ? null
                     : managed.Where(x => x.HasPrivateKey && x.NotBefore <= now.ToLocalTime() &&
                           x.NotAfter > now.ToLocalTime() && AcmeCertificates.CoversAll(x, names))
@@ -410,7 +411,7 @@ namespace NorneTec.MailRelay.Acme
             }
             // The listed certificates are disposed after use; current points into this list and is
             // not used after this loop.
-            foreach (System.Security.Cryptography.X509Certificates.X509Certificate2 c in managed)
+            foreach (X509Certificate2 c in managed)
             {
                 c.Dispose();
             }

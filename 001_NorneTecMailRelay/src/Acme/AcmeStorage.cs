@@ -44,19 +44,19 @@ namespace NorneTec.MailRelay.Acme
                 var acc = file?.Accounts.FirstOrDefault(a =>
                     string.Equals(a.DirectoryUrl, directoryUrl, StringComparison.OrdinalIgnoreCase));
                 if (acc == null || string.IsNullOrEmpty(acc.ProtectedKey)) return null;
-                string t = ConfigStore.UnprotectSecret(acc.ProtectedKey);
+                string secret = ConfigStore.UnprotectSecret(acc.ProtectedKey);
                 // The protected secret holds three dot-joined parts as written by SaveAccount; any
                 // other shape yields no account rather than a half-built key.
-                string[] p = t.Split('.');
-                if (p.Length != 3) return null;
-                key = AcmeAccountKey.Import(p[0], p[1], p[2]);
+                string[] parts = secret.Split('.');
+                if (parts.Length != 3) return null;
+                key = AcmeAccountKey.Import(parts[0], parts[1], parts[2]);
                 return acc;
             }
         }
 
         public void SaveAccount(string directoryUrl, string accountUrl, string email, AcmeAccountKey key)
         {
-            key.Export(out string e, out string x, out string d);
+            key.Export(out string x, out string y, out string d);
             lock (_sync)
             {
                 var file = Read<AcmeAccountFile>(AccountPath) ?? new AcmeAccountFile();
@@ -69,7 +69,7 @@ namespace NorneTec.MailRelay.Acme
                     DirectoryUrl = directoryUrl,
                     AccountUrl = accountUrl,
                     Email = email,
-                    ProtectedKey = ConfigStore.ProtectSecret(e + "." + x + "." + d),
+                    ProtectedKey = ConfigStore.ProtectSecret(x + "." + y + "." + d),
                     CreatedUtc = DateTime.UtcNow
                 });
                 Write(AccountPath, file);

@@ -109,7 +109,7 @@ namespace NorneTec.MailRelay.Acme
 
         public void CheckRecord(string fqdn) { }
 
-        public CloudflareDnsProvider(string apiToken, string apiUrl = "https://api.cloudflare.com/client/v4")
+        public CloudflareDnsProvider(string apiToken, string apiUrl = DnsProviders.CloudflareApi)
         {
             _token = apiToken;
             // Trailing slashes are removed because every path appended below starts with "/".
@@ -181,7 +181,7 @@ namespace NorneTec.MailRelay.Acme
 
         readonly string _key, _api;
 
-        public IonosDnsProvider(string apiKey, string apiUrl = "https://api.hosting.ionos.com/dns/v1")
+        public IonosDnsProvider(string apiKey, string apiUrl = DnsProviders.IonosApi)
         {
             // Checked at construction so a malformed key fails before any request is sent.
             if (apiKey.IndexOf('.') < 0)

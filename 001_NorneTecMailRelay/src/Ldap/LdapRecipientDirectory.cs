@@ -45,13 +45,13 @@ namespace NorneTec.MailRelay.Ldap
         private DirectoryLookupResult Search(string address)
         {
             var conn = Connection();
-            string a = Escape(address);
+            string escaped = Escape(address);
             // Exchange addresses may live only in proxyAddresses; the "smtp:" prefix matches
             // primary and secondary addresses because LDAP attribute matching there is
             // case-insensitive.
             string filter = _cfg.Schema == LdapSchema.Exchange
-                ? "(|(mail=" + a + ")(proxyAddresses=smtp:" + a + "))"
-                : "(mail=" + a + ")";
+                ? "(|(mail=" + escaped + ")(proxyAddresses=smtp:" + escaped + "))"
+                : "(mail=" + escaped + ")";
             // SizeLimit 2 keeps the answer small while still returning a first entry; only
             // Entries[0] is used.
             var req = new SearchRequest(_baseDn, filter, SearchScope.Subtree, "mail", "proxyAddresses", "targetAddress") { SizeLimit = 2, TimeLimit = Timeout };

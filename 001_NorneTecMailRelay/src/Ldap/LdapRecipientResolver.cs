@@ -26,7 +26,7 @@ namespace NorneTec.MailRelay.Ldap
 
         public LdapRoutingConfig Config { get { return _cfg; } }
 
-        private readonly ConcurrentDictionary<string, (DirectoryLookupResult r, DateTime until)>
+        private readonly ConcurrentDictionary<string, (DirectoryLookupResult Result, DateTime Until)>
             _cache = new ConcurrentDictionary<string, (DirectoryLookupResult, DateTime)>(StringComparer.OrdinalIgnoreCase);
 
         public LdapRecipientResolver(LdapRoutingConfig cfg, IRecipientDirectory directory = null)
@@ -49,10 +49,10 @@ namespace NorneTec.MailRelay.Ldap
             var now = DateTime.UtcNow;
             // Only successful answers are cached, found and not-found alike; the key compares
             // case-insensitively, so "A@x" and "a@x" share one entry.
-            if (_cache.TryGetValue(address, out var cached) && cached.until > now)
+            if (_cache.TryGetValue(address, out var cached) && cached.Until > now)
             {
-                result = cached.r;
-                return cached.r.Found ? LdapCheck.Found : LdapCheck.NotFound;
+                result = cached.Result;
+                return cached.Result.Found ? LdapCheck.Found : LdapCheck.NotFound;
             }
             if (!bypassFailureCache)
             {

@@ -348,7 +348,7 @@ namespace NorneTec.MailRelay.Protection
             // A new evaluator is made per call, because the explanation is instance state read
             // after Check.
             var evaluator = new SpfEvaluator(Dns);
-            (SpfResult R, string M) res;
+            (SpfResult Result, string Explanation) res;
             try
             {
                 // The result and explanation are read together inside the same task so that a
@@ -358,7 +358,7 @@ namespace NorneTec.MailRelay.Protection
             }
             catch (Exception ex) { ServiceLog.Warn("SPF evaluation failed", ex); res = (SpfResult.TempError, "SPF evaluation failed"); }
             // SoftFail counts as a failure alongside Fail. Temp errors and timeouts never count.
-            if (res.R == SpfResult.Fail || res.R == SpfResult.SoftFail) Interlocked.Increment(ref _spf);
+            if (res.Result == SpfResult.Fail || res.Result == SpfResult.SoftFail) Interlocked.Increment(ref _spf);
             return res;
         }
 

@@ -464,11 +464,11 @@ namespace NorneTec.MailRelay.Protection {
         }
 
         private string MacroValue(char letter, string domain) {
-            var local = _sender.LastIndexOf('@');
+            var at = _sender.LastIndexOf('@');
             switch (letter) {
                 case 's': return _sender;
-                case 'l': return _sender.Substring(0, local);
-                case 'o': return _sender.Substring(local + 1);
+                case 'l': return _sender.Substring(0, at);
+                case 'o': return _sender.Substring(at + 1);
                 case 'd': return domain;
                 case 'h': return _helo;
                 // The reverse-zone label for the 'v' macro: "in-addr" for IPv4, "ip6" for IPv6.
