@@ -9,6 +9,7 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using NorneTec.MailRelay.Configuration;
+using NorneTec.MailRelay.Smtp;
 using Xunit;
 
 namespace NorneTec.MailRelay.Tests
@@ -22,9 +23,9 @@ namespace NorneTec.MailRelay.Tests
         {
             string file = Path.GetTempFileName();
             File.WriteAllText(file, "alice:secret\n");
-            Environment.SetEnvironmentVariable("MAILRELAY_USERS_FILE", file);
+            Environment.SetEnvironmentVariable(LogonUserStandIn.UsersFileVariable, file);
             try { body(); }
-            finally { Environment.SetEnvironmentVariable("MAILRELAY_USERS_FILE", null); File.Delete(file); }
+            finally { Environment.SetEnvironmentVariable(LogonUserStandIn.UsersFileVariable, null); File.Delete(file); }
         }
 
         /// <summary>Runs the body with a self-signed certificate in CurrentUser\My, named uniquely so that no other

@@ -117,7 +117,7 @@ namespace NorneTec.MailRelay.Migration
                 if ((value & RefFlag) == 0) return -1;
                 return (int)(value & 0x7FFFFFFF);
             }
-            uint U(int offset)
+            uint ReadUInt32(int offset)
             {
                 // Every read is bounds-checked, so a corrupt offset ends the import with
                 // InvalidDataException instead of reading past the array.
@@ -125,27 +125,27 @@ namespace NorneTec.MailRelay.Migration
                 return BitConverter.ToUInt32(data, offset);
             }
 
-            int grantsRef = Ref(U(0));
-            int deniedRef = Ref(U(4));
-            int grantNamesRef = Ref(U(8));
-            int deniedNamesRef = Ref(U(12));
-            result.Flags = U(16);
+            int grantsRef = Ref(ReadUInt32(0));
+            int deniedRef = Ref(ReadUInt32(4));
+            int grantNamesRef = Ref(ReadUInt32(8));
+            int deniedNamesRef = Ref(ReadUInt32(12));
+            result.Flags = ReadUInt32(16);
 
             var grantEntries = new List<string>();
             var denyEntries = new List<string>();
 
             void ReadAddresses(int header, List<string> target)
             {
-                int count = (int)U(header);
+                int count = (int)ReadUInt32(header);
                 // Each group header is 20 bytes: family, address count, mask count, extra bits and
                 // list offset. Counts are capped at 1000 groups and 100000 addresses to bound work
                 // on corrupt data.
                 for (int i = 0; i < count && i < 1000; i++)
                 {
                     int pos = header + 8 + i * 20;
-                    int family = (int)U(pos), addrCount = (int)U(pos + 4), maskCount = (int)U(pos + 8);
-                    byte maskExtra = (byte)U(pos + 12);
-                    int listRef = Ref(U(pos + 16));
+                    int family = (int)ReadUInt32(pos), addrCount = (int)ReadUInt32(pos + 4), maskCount = (int)ReadUInt32(pos + 8);
+                    byte maskExtra = (byte)ReadUInt32(pos + 12);
+                    int listRef = Ref(ReadUInt32(pos + 16));
                     if (family != AfInet || listRef < 0) continue;
                     // mask size 8*masks+extraBits, replicated for each address (IIS convention)
                     byte[] mask = new byte[4];
@@ -161,14 +161,14 @@ namespace NorneTec.MailRelay.Migration
 
             void ReadNames(int header, List<string> target)
             {
-                int count = (int)U(header);
+                int count = (int)ReadUInt32(header);
                 int pos = header + 8;
                 for (int i = 0; i < count && i < 1000; i++)
                 {
-                    int nameCount = (int)U(pos + 4);
+                    int nameCount = (int)ReadUInt32(pos + 4);
                     for (int j = 0; j < nameCount && j < 100000; j++)
                     {
-                        int listRef = Ref(U(pos + 8 + j * 4));
+                        int listRef = Ref(ReadUInt32(pos + 8 + j * 4));
                         if (listRef < 0 || listRef >= data.Length) continue;
                         int end = Array.IndexOf<byte>(data, 0, listRef);
                         if (end < 0) end = data.Length;
@@ -243,7 +243,7 @@ namespace NorneTec.MailRelay.Migration
             // whole octets plus a trailing extra-bits octet, read back as 8*masks+extraBits bits)
             var byMask = addrs.GroupBy(a => a.bits).ToList();
             // Names are grouped by their label count; "a.example.com" has 3 labels.
-            var byNameLen = names.GroupBy(n => n.Split('.').Length).ToList();
+            var byLabelCount = names.GroupBy(n => n.Split('.').Length).ToList();
 
             var ms = new MemoryStream();
             var w = new BinaryWriter(ms);
@@ -251,7 +251,7 @@ namespace NorneTec.MailRelay.Migration
             {
                 // Stores the offset with the high bit set, marking it as self-relative, then
                 // restores the write position.
-                long id = ms.Position; ms.Position = dp; w.Write((uint)(target | unchecked((int)0x80000000))); ms.Position = id;
+                long position = ms.Position; ms.Position = dp; w.Write((uint)target | RefFlag); ms.Position = position;
             }
             // Placeholder for the header; the roots and the length are patched in once the offsets
             // are known.
@@ -263,7 +263,7 @@ namespace NorneTec.MailRelay.Migration
             foreach (var g in byMask)
             {
                 maskRefs.Add((int)ms.Position);
-                w.Write((int)2);                                   // dwFamily = AF_INET
+                w.Write(AfInet);                                   // dwFamily = AF_INET
                 w.Write((uint)g.Count());                          // dwAddrCount
                 w.Write((uint)(g.Key / 8));                        // dwMaskCount = masks
                 // For example, /20 gives 2 whole octets and extra bits (255 << 4) & 255 = 0xF0.
@@ -271,10 +271,10 @@ namespace NorneTec.MailRelay.Migration
                 w.Write((uint)0);                                   // Address root (patched)
             }
             int nameRootOff = (int)ms.Position;
-            w.Write((uint)byNameLen.Count);
+            w.Write((uint)byLabelCount.Count);
             w.Write((uint)names.Count);
             var nameRefs = new List<(int at, string name)>();
-            foreach (var g in byNameLen)
+            foreach (var g in byLabelCount)
             {
                 w.Write((uint)g.Key);
                 w.Write((uint)g.Count());

@@ -7,8 +7,8 @@ using NorneTec.MailRelay.Util;
 namespace NorneTec.MailRelay.Plugins
 {
     /// <summary>
-    /// Overlay op het header-blok voor plugins. Handlers wijzigen alleen de overlay;
-    /// <see cref="Apply"/> past de vastgelegde wijzigingen daarna toe op het blok.
+    /// Overlay on the header block for plugins. Handlers change only the overlay;
+    /// <see cref="Apply"/> then applies the recorded changes to the block.
     /// </summary>
     internal sealed class PluginHeaders : IPluginHeaders
     {
@@ -105,7 +105,7 @@ namespace NorneTec.MailRelay.Plugins
             }
         }
 
-        /// <summary>Past de vastgelegde wijzigingen toe op het blok.</summary>
+        /// <summary>Applies the recorded changes to the block.</summary>
         public void Apply(HeaderBlock? block, string plugin)
         {
             lock (_sync) { if (_discarded) return; }

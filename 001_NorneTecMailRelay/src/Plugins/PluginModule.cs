@@ -6,8 +6,8 @@ using NorneTec.MailRelay.Util;
 namespace NorneTec.MailRelay.Plugins
 {
     /// <summary>
-    /// Module dat de plugin-host aan de relaymotor knoopt: leest de pluginconfig na elke
-    /// (ver)laadrondte en laadt de plugins (Professional).
+    /// Module that ties the plugin host to the relay engine: reads the plugin config after every
+    /// (re)load round and loads the plugins (Professional).
     /// </summary>
     public sealed class PluginModule : IRelayModule
     {

@@ -390,7 +390,7 @@ namespace NorneTec.MailRelay.Plugins
                 if (r.Action != PluginAction.Continue) return (r, p.Name);
             }
             // Null name means no plugin stopped the chain.
-            return (PluginResult.Continue, (string)null);
+            return (PluginResult.Continue, null);
         }
 
         /// <summary>The <i>OnMessage</i> chain; header mutations through the <see cref="PluginMessage"/> are applied back to <paramref name="headers"/>
@@ -427,7 +427,7 @@ namespace NorneTec.MailRelay.Plugins
                 }
                 if (r.Action != PluginAction.Continue) return (r, p.Name);
             }
-            return (PluginResult.Continue, (string)null);
+            return (PluginResult.Continue, null);
         }
 
         /// <summary>Plain, short reply text for SMTP (no control characters or non-ASCII to the wire).</summary>

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
 using System.Xml;
 using System.Xml.Serialization;
@@ -109,7 +110,7 @@ namespace NorneTec.MailRelay.WebAdmin
                     errors.Add(label + ": the connection time-out must be greater than 0.");
                 if (server.Enabled && (server.Bindings == null || server.Bindings.Count == 0))
                     errors.Add(label + ": add at least one listener (IP address and port).");
-                foreach (BindingConfig binding in server.Bindings ?? (IEnumerable<BindingConfig>)new List<BindingConfig>())
+                foreach (BindingConfig binding in server.Bindings ?? new List<BindingConfig>())
                 {
                     string address = (binding.Address ?? "").Trim();
                     // An empty address or "*" means listening on all IPv4 addresses.
@@ -198,8 +199,8 @@ namespace NorneTec.MailRelay.WebAdmin
                                 // The Regex is built only to check the pattern. An invalid pattern
                                 // or an invalid time-out throws ArgumentException, and the
                                 // instance is then discarded.
-                                var valid = new Regex(rule.Match, RegexOptions.None,
-                                                      TimeSpan.FromSeconds(1));
+                                _ = new Regex(rule.Match, RegexOptions.None,
+                                              TimeSpan.FromSeconds(1));
                             }
                             catch (ArgumentException ex)
                             {
@@ -265,7 +266,7 @@ namespace NorneTec.MailRelay.WebAdmin
                 if (provider.Type == DnsProviderType.NorneTecDdns)
                 {
                     var url = provider.Settings == null ? null
-                        : System.Linq.Enumerable.FirstOrDefault(provider.Settings,
+                        : provider.Settings.FirstOrDefault(
                             s => string.Equals(s.Name, "Url", StringComparison.OrdinalIgnoreCase));
                     string value = url == null ? "" : (url.Value ?? "").Trim();
                     if (value.Length > 0)

@@ -91,7 +91,7 @@ namespace NorneTec.MailRelay.WebAdmin
         private static AdminResponse ConfigValidate(RelayEngine engine, AdminRequest req)
         {
             var errors = new List<string>();
-            RelayConfig cfg = ConfigValidator.Parse(req.Arg("xml"), errors);
+            ConfigValidator.Parse(req.Arg("xml"), errors);
             return errors.Count == 0
                 ? AdminResponse.Success("OK")
                 : AdminResponse.Fail(string.Join("\n", errors));
@@ -273,10 +273,10 @@ namespace NorneTec.MailRelay.WebAdmin
 
         private static bool Matches(TrackingEvent e, string text)
         {
-            Func<string, bool> c = v => v != null && v.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0;
-            return c(e.Event) || c(e.QueueId) || c(e.MessageId) || c(e.Sender) || c(e.Subject)
-                || c(e.Client) || c(e.Remote) || c(e.User) || c(e.Response) || c(e.Detail) || c(e.Tls)
-                || (e.Recipients != null && e.Recipients.Any(c));
+            Func<string, bool> contains = v => v != null && v.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0;
+            return contains(e.Event) || contains(e.QueueId) || contains(e.MessageId) || contains(e.Sender) || contains(e.Subject)
+                || contains(e.Client) || contains(e.Remote) || contains(e.User) || contains(e.Response) || contains(e.Detail) || contains(e.Tls)
+                || (e.Recipients != null && e.Recipients.Any(contains));
         }
 
         private static AdminResponse TrackingDays(RelayEngine engine, AdminRequest req)
@@ -466,7 +466,7 @@ namespace NorneTec.MailRelay.WebAdmin
         /// </summary>
         internal static List<FileInfo> NewestFiles(IEnumerable<FileInfo> files, int count)
         {
-            IComparer<FileInfo> descending = Comparer<FileInfo>.Create((a, b) =>
+            IComparer<FileInfo> oldestFirst = Comparer<FileInfo>.Create((a, b) =>
             {
                 int c = a.LastWriteTimeUtc.CompareTo(b.LastWriteTimeUtc);
                 return c != 0 ? c : StringComparer.OrdinalIgnoreCase.Compare(a.Name, b.Name);
@@ -474,7 +474,7 @@ namespace NorneTec.MailRelay.WebAdmin
             // The comparer is ascending by write time, with the name as a tie-breaker, so Min is
             // the oldest. Files with equal times and names differing only by case would count as
             // duplicates.
-            var heap = new SortedSet<FileInfo>(descending); // holds the `count` NEWEST; Min is the oldest
+            var heap = new SortedSet<FileInfo>(oldestFirst); // holds the `count` NEWEST; Min is the oldest
             foreach (FileInfo f in files)
             {
                 // Reads the timestamp once up front. A file that has vanished throws here instead
