@@ -346,7 +346,7 @@ namespace NorneTec.MailRelay.Manager
         {
             get
             {
-                string full = System.Diagnostics.FileVersionInfo.GetVersionInfo(typeof(MainViewModel).Assembly.Location).ProductVersion ?? "";
+                string full = FileVersionInfo.GetVersionInfo(typeof(MainViewModel).Assembly.Location).ProductVersion ?? "";
                 int i = full.IndexOf('+');
                 return i > 0 ? full.Substring(0, i) : full;
             }

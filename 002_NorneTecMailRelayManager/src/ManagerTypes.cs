@@ -12,8 +12,7 @@ namespace NorneTec.MailRelay.Manager
         Ok,
         Warn,
         Danger,
-        Accent,
-        Bad = Danger
+        Accent
     }
 
     public enum ServiceStateKind { Unknown, NotInstalled, Stopped, StartPending, StopPending, Running, Paused }

@@ -6,7 +6,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using MimeKit.Text;
 using MimeKit.Utils;
-using Kit = MimeKit;
 
 namespace NorneTec.MailRelay.Manager.Mime
 {
@@ -29,14 +28,14 @@ namespace NorneTec.MailRelay.Manager.Mime
         /// <summary>Reads only the header block of the file.</summary>
         public static MimeMessage LoadHeaders(string path)
         {
-            return FromHeaders(Kit.HeaderList.Load(path));
+            return FromHeaders(MimeKit.HeaderList.Load(path));
         }
 
         public static MimeMessage Load(string path)
         {
             // The header block is read on its own: MimeKit keeps the Content-* headers with the body.
             var m = LoadHeaders(path);
-            var source = Kit.MimeMessage.Load(path);
+            var source = MimeKit.MimeMessage.Load(path);
             string text = source.TextBody;
             if (text == null && source.HtmlBody != null)
             {
@@ -48,7 +47,7 @@ namespace NorneTec.MailRelay.Manager.Mime
             {
                 using (var ms = new MemoryStream())
                 {
-                    var part = entity as Kit.MimePart;
+                    var part = entity as MimeKit.MimePart;
                     string name;
                     if (part != null)
                     {
@@ -57,7 +56,7 @@ namespace NorneTec.MailRelay.Manager.Mime
                     }
                     else
                     {
-                        var message = ((Kit.MessagePart)entity).Message;
+                        var message = ((MimeKit.MessagePart)entity).Message;
                         message?.WriteTo(ms);
                         name = (string.IsNullOrWhiteSpace(message?.Subject) ? "message" : message.Subject) + ".eml";
                     }
@@ -67,18 +66,18 @@ namespace NorneTec.MailRelay.Manager.Mime
             return m;
         }
 
-        private static MimeMessage FromHeaders(Kit.HeaderList headers)
+        private static MimeMessage FromHeaders(MimeKit.HeaderList headers)
         {
             var m = new MimeMessage
             {
-                From = headers[Kit.HeaderId.From] ?? "",
-                To = headers[Kit.HeaderId.To] ?? "",
-                Cc = headers[Kit.HeaderId.Cc] ?? "",
-                Subject = headers[Kit.HeaderId.Subject] ?? "",
+                From = headers[MimeKit.HeaderId.From] ?? "",
+                To = headers[MimeKit.HeaderId.To] ?? "",
+                Cc = headers[MimeKit.HeaderId.Cc] ?? "",
+                Subject = headers[MimeKit.HeaderId.Subject] ?? "",
                 Headers = string.Join(Environment.NewLine, headers.Select(h => h.Field + ": " + h.Value))
             };
             DateTimeOffset date;
-            if (headers.Contains(Kit.HeaderId.Date) && DateUtils.TryParse(headers[Kit.HeaderId.Date], out date))
+            if (headers.Contains(MimeKit.HeaderId.Date) && DateUtils.TryParse(headers[MimeKit.HeaderId.Date], out date))
                 m.Date = date.UtcDateTime;
             return m;
         }

@@ -148,7 +148,7 @@ internal static class FileHelpers
             // Environment variables in the current value are expanded, so a field such as
             // %ProgramData%\x opens at the real folder.
             var start = Environment.ExpandEnvironmentVariables((current ?? "").Trim());
-            if (System.IO.Directory.Exists(start)) dlg.SelectedPath = start;
+            if (Directory.Exists(start)) dlg.SelectedPath = start;
         }
         catch (ArgumentException) { } // an invalid current value just opens at the default root
         return dlg.ShowDialog() == System.Windows.Forms.DialogResult.OK ? dlg.SelectedPath : null;

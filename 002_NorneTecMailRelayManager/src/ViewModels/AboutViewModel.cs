@@ -105,7 +105,7 @@ namespace NorneTec.MailRelay.Manager.ViewModels {
             private set { if (Set(ref _working, value)) CommandManager.InvalidateRequerySuggested(); }
         }
 
-        // Lizenzkommandos werden vom Dienst ausgeführt - ohne laufenden Dienst sind sie tot.
+        // License commands are executed by the service - without a running service they are dead.
         private bool CanAct { get { return IsKnown && !Working && _shell.IsServiceRunning; } }
 
         public string UnknownText {

@@ -101,7 +101,7 @@ namespace NorneTec.MailRelay.Manager.ViewModels
             var entry = Normalize(NewEntry);
             var problem = InputRules.CheckAccessEntry(entry);
             if (problem != null) { Error = problem; return; }
-            if (Entries.Any(e => string.Equals(e, entry, System.StringComparison.OrdinalIgnoreCase)))
+            if (Entries.Any(e => string.Equals(e, entry, StringComparison.OrdinalIgnoreCase)))
             { Error = "\"" + entry + "\" is already in the list."; return; }
 
             Entries.Add(entry);
@@ -112,7 +112,7 @@ namespace NorneTec.MailRelay.Manager.ViewModels
         {
             // collapse runs of spaces and tabs into single spaces
             return string.Join(" ", (entry ?? "").Split(new[] { ' ', '\t' },
-                System.StringSplitOptions.RemoveEmptyEntries));
+                StringSplitOptions.RemoveEmptyEntries));
         }
     }
 }

@@ -152,7 +152,7 @@ namespace NorneTec.MailRelay.Manager.ViewModels
                     return;
                 }
                 // IsDirty gates both Save and Discard, so requery the command bindings.
-                System.Windows.Input.CommandManager.InvalidateRequerySuggested();
+                CommandManager.InvalidateRequerySuggested();
             }
         }
 
@@ -236,8 +236,8 @@ namespace NorneTec.MailRelay.Manager.ViewModels
             // Selection order: the global node if it was selected, else the server with the same
             // Id, else the first server, else the global node when there are no servers.
             SelectedNode = wasGlobal
-                ? (object)GlobalNode
-                : (object)Servers.FirstOrDefault(s => s.Model.Id == previous)
+                ? GlobalNode
+                : Servers.FirstOrDefault(s => s.Model.Id == previous)
                   ?? (object)Servers.FirstOrDefault()
                   ?? GlobalNode;
             IsDirty = false;
@@ -458,7 +458,7 @@ namespace NorneTec.MailRelay.Manager.ViewModels
             {
                 return;
             }
-            Views.ImportIisWindow.Show(_shell.Dialogs.Owner, this);
+            ImportIisWindow.Show(_shell.Dialogs.Owner, this);
         }
 
         /// <summary>
@@ -497,7 +497,7 @@ namespace NorneTec.MailRelay.Manager.ViewModels
         public bool HasPendingEdit
         {
             get => _hasPendingEdit;
-            set { if (Set(ref _hasPendingEdit, value)) { System.Windows.Input.CommandManager.InvalidateRequerySuggested(); } }
+            set { if (Set(ref _hasPendingEdit, value)) { CommandManager.InvalidateRequerySuggested(); } }
         }
 
         /// <summary>Lets editors with grids move the value they are currently editing into the model before saving, leaving, reloading or checking.</summary>
@@ -630,7 +630,7 @@ namespace NorneTec.MailRelay.Manager.ViewModels
 
             // Everything about bindings/domains/folders/relay and the certificate reference rules is
             // validated by the one shared validator.
-            WebAdmin.ConfigValidator.Validate(Clone(cfg), errors);
+            ConfigValidator.Validate(Clone(cfg), errors);
 
             var global = cfg.Global;
             Add(errors, InputRules.CheckFolder(global.DataDirectory, "Global settings: data directory", true));

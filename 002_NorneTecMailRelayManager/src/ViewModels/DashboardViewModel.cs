@@ -343,17 +343,17 @@ namespace NorneTec.MailRelay.Manager.ViewModels
                     StateText = s.State.ToString(),
                     Tone = s.State == ServerState.Running ? Tone.Ok
                          : s.State == ServerState.Paused ? Tone.Warn
-                         : s.State == ServerState.Faulted ? Tone.Bad
+                         : s.State == ServerState.Faulted ? Tone.Danger
                          : Tone.Idle,
                     Listeners = s.Listeners == null || s.Listeners.Count == 0
                                     ? "No listener"
                                     : string.Join("   ", s.Listeners),
-                    Sessions = N(s.ActiveSessions),
-                    Queue = N(s.QueueCount),
-                    Retry = N(s.RetryCount),
-                    Received = N(s.MessagesReceived),
-                    Delivered = N(s.MessagesDelivered),
-                    Failed = N(s.MessagesFailed),
+                    Sessions = FormatCount(s.ActiveSessions),
+                    Queue = FormatCount(s.QueueCount),
+                    Retry = FormatCount(s.RetryCount),
+                    Received = FormatCount(s.MessagesReceived),
+                    Delivered = FormatCount(s.MessagesDelivered),
+                    Failed = FormatCount(s.MessagesFailed),
                     LastError = String.IsNullOrEmpty(s.LastError)
                                     ? ""
                                     : (s.LastErrorUtc.HasValue
@@ -384,7 +384,7 @@ namespace NorneTec.MailRelay.Manager.ViewModels
             FailedTotal = all.Sum(s => s.MessagesFailed);
             // The navigation badge is indexed by the enum value, so Page.Queue must stay a valid
             // index into NavItems.
-            _shell.NavItems[(Int32)Page.Queue].Badge = QueueTotal > 0 ? N(QueueTotal) : "";
+            _shell.NavItems[(Int32)Page.Queue].Badge = QueueTotal > 0 ? FormatCount(QueueTotal) : "";
             // Pause, resume and test-mail availability depend on card state that just changed, and
             // WPF does not requery commands on its own for that.
             CommandManagerHelper.Requery();
@@ -427,7 +427,7 @@ namespace NorneTec.MailRelay.Manager.ViewModels
             _shell.NavItems[(Int32)Page.Queue].Badge = "";
         }
 
-        private static String N(Int64 n)
+        private static String FormatCount(Int64 n)
         {
             return n.ToString("N0", CultureInfo.CurrentCulture);
         }

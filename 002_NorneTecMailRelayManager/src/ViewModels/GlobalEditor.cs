@@ -144,8 +144,8 @@ namespace NorneTec.MailRelay.Manager.ViewModels
             set { if (Set(ref _selectedSetting, value)) CommandManager.InvalidateRequerySuggested(); }
         }
 
-        public System.Windows.Input.ICommand AddSettingCommand { get; }
-        public System.Windows.Input.ICommand RemoveSettingCommand { get; }
+        public ICommand AddSettingCommand { get; }
+        public ICommand RemoveSettingCommand { get; }
     }
 
     /// <summary>
@@ -223,9 +223,9 @@ namespace NorneTec.MailRelay.Manager.ViewModels
 
         public bool HasSelectedPlugin => _selectedPlugin != null;
 
-        public System.Windows.Input.ICommand AddPluginCommand { get; }
-        public System.Windows.Input.ICommand AddScriptCommand { get; }
-        public System.Windows.Input.ICommand RemovePluginCommand { get; }
+        public ICommand AddPluginCommand { get; }
+        public ICommand AddScriptCommand { get; }
+        public ICommand RemovePluginCommand { get; }
 
         public bool AllowUnsigned
         {

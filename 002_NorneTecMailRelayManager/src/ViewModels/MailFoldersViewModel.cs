@@ -5,6 +5,7 @@ using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Windows.Data;
+using System.Windows.Input;
 using NorneTec.MailRelay.Configuration;
 using NorneTec.MailRelay.Manager.Mime;
 using NorneTec.MailRelay.Manager.Services;
@@ -76,12 +77,12 @@ namespace NorneTec.MailRelay.Manager.ViewModels
         public ObservableCollection<MailFileItem> Files { get; } = new ObservableCollection<MailFileItem>();
         public ICollectionView View { get; }
 
-        public System.Windows.Input.ICommand RefreshCommand { get; }
-        public System.Windows.Input.ICommand OpenCommand { get; }
-        public System.Windows.Input.ICommand SaveAsCommand { get; }
-        public System.Windows.Input.ICommand DeleteCommand { get; }
-        public System.Windows.Input.ICommand OpenFolderCommand { get; }
-        public System.Windows.Input.ICommand SaveAttachmentCommand { get; }
+        public ICommand RefreshCommand { get; }
+        public ICommand OpenCommand { get; }
+        public ICommand SaveAsCommand { get; }
+        public ICommand DeleteCommand { get; }
+        public ICommand OpenFolderCommand { get; }
+        public ICommand SaveAttachmentCommand { get; }
 
         public FolderOption SelectedFolder
         {
@@ -252,8 +253,8 @@ namespace NorneTec.MailRelay.Manager.ViewModels
         {
             // An empty search shows every row.
             if (_search.Length == 0) return true;
-            bool C(string s) => s != null && s.IndexOf(_search, StringComparison.OrdinalIgnoreCase) >= 0;
-            return C(f.From) || C(f.To) || C(f.Subject) || C(f.FileName);
+            bool Contains(string s) => s != null && s.IndexOf(_search, StringComparison.OrdinalIgnoreCase) >= 0;
+            return Contains(f.From) || Contains(f.To) || Contains(f.Subject) || Contains(f.FileName);
         }
 
         private void UpdateCount()
@@ -332,11 +333,11 @@ namespace NorneTec.MailRelay.Manager.ViewModels
             catch (Exception ex) { _shell.Dialogs.Error("The message could not be deleted", ex.Message); }
         }
 
-        private void SaveAttachment(MimeAttachment a)
+        private void SaveAttachment(MimeAttachment attachment)
         {
             try
             {
-                string saved = FileHelpers.SaveBytesAs(_shell.Dialogs.Owner, a.Part.DecodedBody(), a.Name);
+                string saved = FileHelpers.SaveBytesAs(_shell.Dialogs.Owner, attachment.Part.DecodedBody(), attachment.Name);
                 if (saved != null) _shell.StatusMessage = "Attachment saved to " + saved;
             }
             catch (Exception ex) { _shell.Dialogs.Error("The attachment could not be saved", ex.Message); }

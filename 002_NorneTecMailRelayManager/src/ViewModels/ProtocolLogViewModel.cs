@@ -164,7 +164,7 @@ namespace NorneTec.MailRelay.Manager.ViewModels
         {
             // The server is kept by name because the options are rebuilt as new objects on each
             // config change.
-            string keep = _server == null ? (string)null : _server.Name;
+            string keep = _server == null ? null : _server.Name;
             Servers.Clear();
             foreach (VirtualServerConfig s in _shell.Config.SavedConfig.VirtualServers)
             {
@@ -197,7 +197,7 @@ namespace NorneTec.MailRelay.Manager.ViewModels
             // The server is captured so the callbacks can tell whether it is still the selected
             // one when the list arrives.
             LogServerOption server = _server;
-            string keep = _file == null ? (string)null : _file.Path;
+            string keep = _file == null ? null : _file.Path;
             if (server == null)
             {
                 Files.Clear();
@@ -315,27 +315,27 @@ namespace NorneTec.MailRelay.Manager.ViewModels
             // are dropped.
             string[] all = _raw.Split('\n');
             var lines = new List<string>(Math.Min(all.Length, MaxLines));
-            string f = _filter.Trim();
+            string filter = _filter.Trim();
             // Newest lines are at the end; show them first by walking backwards and stopping at the
             // line cap, so a huge log never produces a huge text control.
             for (int i = all.Length - 1; i >= 0 && lines.Count < MaxLines; i--)
             {
-                string l = all[i].TrimEnd('\r');
-                if (l.Length == 0)
+                string line = all[i].TrimEnd('\r');
+                if (line.Length == 0)
                     continue;
                 // Lines starting with "#" are kept whatever the filter, so header lines remain
                 // visible with a filtered view.
-                if (f.Length > 0 && !l.StartsWith("#", StringComparison.Ordinal)
-                    && l.IndexOf(f, StringComparison.OrdinalIgnoreCase) < 0)
+                if (filter.Length > 0 && !line.StartsWith("#", StringComparison.Ordinal)
+                    && line.IndexOf(filter, StringComparison.OrdinalIgnoreCase) < 0)
                     continue;
-                lines.Add(l);
+                lines.Add(line);
             }
             // Lines were gathered newest-first; reversing restores file order, so the text keeps
             // the newest MaxLines lines in chronological order.
             lines.Reverse();
             var sb = new StringBuilder();
-            foreach (string l in lines)
-                sb.Append(l).Append("\r\n");
+            foreach (string line in lines)
+                sb.Append(line).Append("\r\n");
             Text = sb.ToString();
         }
     }

@@ -249,13 +249,13 @@ namespace NorneTec.MailRelay.Manager.ViewModels
                     UnavailableText = "";
                     Dictionary<int, string> names = _shell.Config.SavedConfig.VirtualServers.ToDictionary(s => s.Id, s => s.Name);
                     Rows.Clear();
-                    foreach (QueueItemInfo i in list)
-                        Rows.Add(new QueueRow(i, names.TryGetValue(i.ServerId, out string n) ? n : "Server " + i.ServerId));
+                    foreach (QueueItemInfo item in list)
+                        Rows.Add(new QueueRow(item, names.TryGetValue(item.ServerId, out string name) ? name : "Server " + item.ServerId));
                     ApplyFilter();
                     Selected = Rows.FirstOrDefault(r => r.Info.Id == selectedId);
-                    // Sets the badge of the fourth navigation entry to the message count, or
+                    // Sets the badge of the queue navigation entry to the message count, or
                     // clears it when the queue is empty.
-                    _shell.NavItems[3].Badge = Rows.Count > 0 ? Rows.Count.ToString("N0") : "";
+                    _shell.NavItems[(int)Page.Queue].Badge = Rows.Count > 0 ? Rows.Count.ToString("N0") : "";
                     OnPropertyChanged("IsEmpty");
                 },
                 delegate(Exception ex)
@@ -275,7 +275,7 @@ namespace NorneTec.MailRelay.Manager.ViewModels
             Selected = null;
             Detail = null;
             Rows.Clear();
-            _shell.NavItems[3].Badge = "";
+            _shell.NavItems[(int)Page.Queue].Badge = "";
             OnPropertyChanged("IsEmpty");
             CommandManager.InvalidateRequerySuggested();
         }
@@ -354,7 +354,7 @@ namespace NorneTec.MailRelay.Manager.ViewModels
             _shell.RunAsync(
                 "Scheduling retry",
                 delegate { return _shell.Backend.Send("queue.retry", "id", id); },
-                delegate(NorneTec.MailRelay.Admin.AdminResponse r)
+                delegate(AdminResponse r)
                 {
                     _shell.StatusMessage = string.IsNullOrEmpty(r.Message)
                         ? (id == "*" ? "All messages scheduled for delivery." : "Message scheduled for delivery.")
@@ -384,7 +384,7 @@ namespace NorneTec.MailRelay.Manager.ViewModels
             _shell.RunAsync(
                 "Deleting message",
                 delegate { return _shell.Backend.Send("queue.delete", "id", row.Info.Id, "ndr", ndr ? "true" : "false"); },
-                delegate(NorneTec.MailRelay.Admin.AdminResponse r)
+                delegate(AdminResponse r)
                 {
                     _shell.StatusMessage = string.IsNullOrEmpty(r.Message)
                         ? "Message deleted" + (ndr ? "; an NDR is sent to the sender." : ".")

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Globalization;
 using System.Linq;
 using System.Windows.Input;
@@ -148,8 +150,8 @@ namespace NorneTec.MailRelay.Manager.ViewModels
         private bool _updating;
 
         /// <summary>Display labels of the W3C fields. Labels are fixed IIS names, not translated.</summary>
-        private static readonly System.Collections.Generic.Dictionary<string, string> Labels =
-            new System.Collections.Generic.Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+        private static readonly Dictionary<string, string> Labels =
+            new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
             {
                 ["date"] = "Date", ["time"] = "Time",
                 ["c-ip"] = "Client IP address", ["cs-username"] = "User name", ["s-sitename"] = "Service name",
@@ -167,14 +169,14 @@ namespace NorneTec.MailRelay.Manager.ViewModels
             _changed = changed;
             // An empty or blank field list stands for the default set, so the default fields start
             // ticked.
-            var selected = new System.Collections.Generic.HashSet<string>(
+            var selected = new HashSet<string>(
                 ParseFields(string.IsNullOrWhiteSpace(model.W3CFields) ? "date time c-ip cs-username s-sitename s-computername s-ip s-port cs-method cs-uri-query sc-status sc-bytes cs-bytes time-taken" : model.W3CFields),
                 StringComparer.OrdinalIgnoreCase);
             // Checkboxes follow this fixed order; names stored in the model but not in this list
             // are not shown and are dropped on the next field change.
             foreach (var name in ("date time c-ip cs-username s-sitename s-computername s-ip s-port cs-method cs-uri-query " +
                      "sc-status sc-win32-status sc-bytes cs-bytes time-taken cs-version cs-host cs(User-Agent) cs(Cookie) cs(Referer)").Split(' '))
-                Fields.Add(new W3CFieldChoice(name, Labels.TryGetValue(name, out var l) ? l : name, selected.Contains(name), OnFieldChanged));
+                Fields.Add(new W3CFieldChoice(name, Labels.TryGetValue(name, out var label) ? label : name, selected.Contains(name), OnFieldChanged));
             OdbcPassword = new SecretEditor(() => Model.ProtectedOdbcPassword,
                 v => Model.ProtectedOdbcPassword = v, changed);
             DefaultFieldsCommand = new RelayCommand(() => SetFields("date time c-ip cs-username s-sitename s-computername s-ip s-port cs-method cs-uri-query sc-status sc-bytes cs-bytes time-taken"));
@@ -182,7 +184,7 @@ namespace NorneTec.MailRelay.Manager.ViewModels
         }
 
         public ProtocolLogConfig Model { get; }
-        public System.Collections.ObjectModel.ObservableCollection<W3CFieldChoice> Fields { get; } = new System.Collections.ObjectModel.ObservableCollection<W3CFieldChoice>();
+        public ObservableCollection<W3CFieldChoice> Fields { get; } = new ObservableCollection<W3CFieldChoice>();
         public SecretEditor OdbcPassword { get; }
         public ICommand DefaultFieldsCommand { get; }
         public ICommand AllFieldsCommand { get; }
@@ -237,12 +239,12 @@ namespace NorneTec.MailRelay.Manager.ViewModels
         /// Accepts space, comma, semicolon or tab as separators and ignores empty pieces; null
         /// yields no fields.
         /// </summary>
-        private static System.Collections.Generic.IEnumerable<string> ParseFields(string text) =>
+        private static IEnumerable<string> ParseFields(string text) =>
             (text ?? "").Split(new[] { ' ', ',', ';', '\t' }, StringSplitOptions.RemoveEmptyEntries);
 
         private void SetFields(string list)
         {
-            var wanted = new System.Collections.Generic.HashSet<string>(ParseFields(list), StringComparer.OrdinalIgnoreCase);
+            var wanted = new HashSet<string>(ParseFields(list), StringComparer.OrdinalIgnoreCase);
             _updating = true;
             foreach (var f in Fields) f.IsChecked = wanted.Contains(f.Name);
             _updating = false;
@@ -270,10 +272,10 @@ namespace NorneTec.MailRelay.Manager.ViewModels
             // Each entry is checked with CheckAccessEntry; the example text shows a single
             // address, a CIDR range and a wildcard domain.
             Exempt = new StringListEditor(model.Exempt, changed, "192.168.1.10 · 10.0.0.0/8 · *.contoso.com",
-                "No exemptions (relay-permitted clients are always exempt).", Manager.Services.InputRules.CheckAccessEntry);
+                "No exemptions (relay-permitted clients are always exempt).", InputRules.CheckAccessEntry);
             DnsBlockLists = new StringListEditor(model.DnsBlockLists, changed, "zen.spamhaus.org",
                 "No DNS block lists.",
-                z => Manager.Services.InputRules.IsHostName(z)
+                z => InputRules.IsHostName(z)
                     ? null
                     : "\"" + z + "\" is not a valid DNS zone.");
         }
@@ -293,15 +295,15 @@ namespace NorneTec.MailRelay.Manager.ViewModels
 
     internal sealed class ProtectionStatsView : ObservableObject
     {
-        public System.Collections.ObjectModel.ObservableCollection<StatTile> Tiles { get; } = new System.Collections.ObjectModel.ObservableCollection<StatTile>();
-        public System.Collections.ObjectModel.ObservableCollection<BlockedClientInfo> RecentBlocks { get; } = new System.Collections.ObjectModel.ObservableCollection<BlockedClientInfo>();
+        public ObservableCollection<StatTile> Tiles { get; } = new ObservableCollection<StatTile>();
+        public ObservableCollection<BlockedClientInfo> RecentBlocks { get; } = new ObservableCollection<BlockedClientInfo>();
         private bool _loaded;
         public bool Loaded { get => _loaded; private set => Set(ref _loaded, value); }
         private string _message = "";
         public string Message { get => _message; set => Set(ref _message, value); }
-        public System.Windows.Input.ICommand LoadCommand { get; set; }
+        public ICommand LoadCommand { get; set; }
 
-        public void Show(Admin.ProtectionStats stats, int serverId)
+        public void Show(ProtectionStats stats, int serverId)
         {
             // Cleared first so a failed or empty lookup never leaves tiles from an earlier load on
             // screen.
@@ -309,7 +311,7 @@ namespace NorneTec.MailRelay.Manager.ViewModels
             RecentBlocks.Clear();
             // Thousands separators follow the user's culture, e.g. 12345 shows as "12,345" in
             // English.
-            string N(long n) => n.ToString("N0", CultureInfo.CurrentCulture);
+            string FormatCount(long n) => n.ToString("N0", CultureInfo.CurrentCulture);
             // Null stats or a null server list both land on the "no statistics" branch below.
             var server = stats?.Servers?.FirstOrDefault(x => x.ServerId == serverId);
             if (server == null)
@@ -318,21 +320,21 @@ namespace NorneTec.MailRelay.Manager.ViewModels
                 Message = "The service reported no statistics for this virtual server (it may be disabled or not saved yet).";
                 return;
             }
-            Tiles.Add(new StatTile("Rejected", N(server.Rejected)));
-            Tiles.Add(new StatTile("Tagged", N(server.Tagged)));
-            Tiles.Add(new StatTile("DNS block list hits", N(server.DnsBlockListHits)));
-            Tiles.Add(new StatTile("Rate limit rejects", N(server.RateLimitRejects)));
-            Tiles.Add(new StatTile("Early talkers", N(server.EarlyTalkerRejects)));
-            Tiles.Add(new StatTile("Reverse DNS failures", N(server.ReverseDnsFailures)));
-            Tiles.Add(new StatTile("SPF failures", N(server.SpfFailures)));
-            Tiles.Add(new StatTile("Greylist deferrals", N(server.GreylistDeferrals)));
-            Tiles.Add(new StatTile("Current connections", N(server.CurrentConnections)));
-            Tiles.Add(new StatTile("Tracked clients", N(server.TrackedClients)));
+            Tiles.Add(new StatTile("Rejected", FormatCount(server.Rejected)));
+            Tiles.Add(new StatTile("Tagged", FormatCount(server.Tagged)));
+            Tiles.Add(new StatTile("DNS block list hits", FormatCount(server.DnsBlockListHits)));
+            Tiles.Add(new StatTile("Rate limit rejects", FormatCount(server.RateLimitRejects)));
+            Tiles.Add(new StatTile("Early talkers", FormatCount(server.EarlyTalkerRejects)));
+            Tiles.Add(new StatTile("Reverse DNS failures", FormatCount(server.ReverseDnsFailures)));
+            Tiles.Add(new StatTile("SPF failures", FormatCount(server.SpfFailures)));
+            Tiles.Add(new StatTile("Greylist deferrals", FormatCount(server.GreylistDeferrals)));
+            Tiles.Add(new StatTile("Current connections", FormatCount(server.CurrentConnections)));
+            Tiles.Add(new StatTile("Tracked clients", FormatCount(server.TrackedClients)));
             // These two tiles come from the stats object as a whole rather than from this server's
             // entry.
-            Tiles.Add(new StatTile("Greylist entries (all servers)", N(stats.GreylistEntries)));
-            Tiles.Add(new StatTile("Greylist passed", N(stats.GreylistPassed)));
-            foreach (var block in server.RecentBlocks ?? new System.Collections.Generic.List<BlockedClientInfo>())
+            Tiles.Add(new StatTile("Greylist entries (all servers)", FormatCount(stats.GreylistEntries)));
+            Tiles.Add(new StatTile("Greylist passed", FormatCount(stats.GreylistPassed)));
+            foreach (var block in server.RecentBlocks ?? new List<BlockedClientInfo>())
                 RecentBlocks.Add(block);
             // The license message takes precedence over the disabled message; counters still show
             // in both cases.

@@ -21,31 +21,31 @@ internal sealed class EventRow
     /// </summary>
     public EventRow(TrackingEvent e, string serverName)
     {
-        E = e;
+        TrackingEvent = e;
         ServerName = serverName;
         Local = e.TimeUtc.ToLocalTime();
     }
 
-    public TrackingEvent E { get; }
+    public TrackingEvent TrackingEvent { get; }
     public string ServerName { get; }
     public DateTime Local { get; }
 
     public string Time => Local.ToString("HH:mm:ss", CultureInfo.CurrentCulture);
     public string DateTimeText => Local.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.CurrentCulture);
-    public string Event => E.Event;
-    public string Sender => E.Sender;
-    public string To => E.Recipients is null ? "" : string.Join(", ", E.Recipients);
-    public string Subject => E.Subject;
-    public long Size => E.Size;
+    public string Event => TrackingEvent.Event;
+    public string Sender => TrackingEvent.Sender;
+    public string To => TrackingEvent.Recipients is null ? "" : string.Join(", ", TrackingEvent.Recipients);
+    public string Subject => TrackingEvent.Subject;
+    public long Size => TrackingEvent.Size;
     /// <summary>
     /// The remote host is preferred. The client is shown only when no remote is recorded.
     /// </summary>
-    public string Peer => string.IsNullOrEmpty(E.Remote) ? E.Client : E.Remote;
+    public string Peer => string.IsNullOrEmpty(TrackingEvent.Remote) ? TrackingEvent.Client : TrackingEvent.Remote;
     /// <summary>
     /// The server response is preferred. Detail fills in when the event carries no response text.
     /// </summary>
-    public string Response => string.IsNullOrEmpty(E.Response) ? E.Detail : E.Response;
-    public string QueueId => E.QueueId;
+    public string Response => string.IsNullOrEmpty(TrackingEvent.Response) ? TrackingEvent.Detail : TrackingEvent.Response;
+    public string QueueId => TrackingEvent.QueueId;
 
     /// <summary>Field/value pairs for the details grid and the copy action.</summary>
     public List<KeyValuePair<string, string>> Lines
@@ -54,22 +54,22 @@ internal sealed class EventRow
         // never show blank fields.
         get
         {
-            var l = new List<KeyValuePair<string, string>>();
-            void a(string k, string? v) { if (!string.IsNullOrEmpty(v)) l.Add(new KeyValuePair<string, string>(k, v)); }
-            a("Server", ServerName);
-            a("From", E.Sender);
-            a("To", To);
-            a("Subject", E.Subject);
+            var lines = new List<KeyValuePair<string, string>>();
+            void Add(string name, string? value) { if (!string.IsNullOrEmpty(value)) lines.Add(new KeyValuePair<string, string>(name, value)); }
+            Add("Server", ServerName);
+            Add("From", TrackingEvent.Sender);
+            Add("To", To);
+            Add("Subject", TrackingEvent.Subject);
             // A zero size is omitted rather than shown as "0 bytes".
-            if (E.Size > 0) a("Size", SizeConverter.Format(E.Size));
-            a("Client", E.Client);
-            a("Remote", E.Remote);
-            a("TLS", E.Tls);
-            a("User", E.User);
-            a("Response", E.Response);
-            a("Detail", E.Detail);
-            a("Message-ID", E.MessageId);
-            return l;
+            if (TrackingEvent.Size > 0) Add("Size", SizeConverter.Format(TrackingEvent.Size));
+            Add("Client", TrackingEvent.Client);
+            Add("Remote", TrackingEvent.Remote);
+            Add("TLS", TrackingEvent.Tls);
+            Add("User", TrackingEvent.User);
+            Add("Response", TrackingEvent.Response);
+            Add("Detail", TrackingEvent.Detail);
+            Add("Message-ID", TrackingEvent.MessageId);
+            return lines;
         }
     }
 }
@@ -253,19 +253,19 @@ internal sealed class TrackingViewModel : ObservableObject
 
     private bool Matches(TrackingEvent e)
     {
-        bool C(string? s) => s is not null && s.IndexOf(_search, StringComparison.OrdinalIgnoreCase) >= 0;
+        bool Contains(string? s) => s is not null && s.IndexOf(_search, StringComparison.OrdinalIgnoreCase) >= 0;
 
         // An empty search matches everything, which avoids scanning every field.
         if (_search.Length == 0) return true;
-        return C(e.Sender) || e.Recipients is not null && e.Recipients.Any(C) || C(e.Subject)
-               || C(e.MessageId) || C(e.QueueId) || C(e.Client) || C(e.Remote) || C(e.User)
-               || C(e.Response) || C(e.Detail);
+        return Contains(e.Sender) || e.Recipients is not null && e.Recipients.Any(Contains) || Contains(e.Subject)
+               || Contains(e.MessageId) || Contains(e.QueueId) || Contains(e.Client) || Contains(e.Remote) || Contains(e.User)
+               || Contains(e.Response) || Contains(e.Detail);
     }
 
     private void ApplyFilter()
     {
-        var on = new HashSet<string>(Filters.Where(f => f.IsChecked).Select(f => f.Type));
-        var all = new HashSet<string>(Filters.Select(f => f.Type));
+        var checkedTypes = new HashSet<string>(Filters.Where(f => f.IsChecked).Select(f => f.Type));
+        var knownTypes = new HashSet<string>(Filters.Select(f => f.Type));
         var rows = new List<EventRow>();
         int total = 0;
         // _all is in log order, so walking it backwards lists the newest events first and makes
@@ -275,7 +275,7 @@ internal sealed class TrackingViewModel : ObservableObject
             var e = _all[i];
             // A null event type is never in the known set, so it is always shown regardless of the
             // checkboxes.
-            if (all.Contains(e.Event ?? "") && !on.Contains(e.Event!)) continue;
+            if (knownTypes.Contains(e.Event ?? "") && !checkedTypes.Contains(e.Event!)) continue;
             if (!Matches(e)) continue;
             total++;
             if (rows.Count < MaxShown) rows.Add(new EventRow(e, ServerName(e.ServerId)));
@@ -304,7 +304,7 @@ internal sealed class TrackingViewModel : ObservableObject
     private void BuildTimeline()
     {
         Timeline.Clear();
-        var sel = _selected?.E;
+        var sel = _selected?.TrackingEvent;
         if (sel is null) { TimelineTitle = ""; OnPropertyChanged(nameof(HasTimeline)); return; }
 
         // Falls back to the event's own UTC date when no day is selected.
@@ -321,13 +321,13 @@ internal sealed class TrackingViewModel : ObservableObject
                 foreach (var d in new[] { day.AddDays(-1), day, day.AddDays(1) })
                     if (available.Contains(d))
                     {
-                        List<TrackingEvent>? evt;
-                        lock (_cache) _cache.TryGetValue(d, out evt);
-                        evt ??= TrackingReader.ReadDay(dir, d, 200_000);
+                        List<TrackingEvent>? dayEvents;
+                        lock (_cache) _cache.TryGetValue(d, out dayEvents);
+                        dayEvents ??= TrackingReader.ReadDay(dir, d, 200_000);
                         // Reads from the background task share the cache with the UI thread, hence
                         // the lock around each access.
-                        lock (_cache) _cache[d] = evt;
-                        found.AddRange(evt.Where(e => SameMessage(e, sel)));
+                        lock (_cache) _cache[d] = dayEvents;
+                        found.AddRange(dayEvents.Where(e => SameMessage(e, sel)));
                     }
                 return found.OrderBy(e => e.TimeUtc).ToList();
             },
@@ -335,7 +335,7 @@ internal sealed class TrackingViewModel : ObservableObject
             {
                 // Results arriving after another row was selected are discarded, so a slow read
                 // never overwrites a newer timeline.
-                if (!ReferenceEquals(_selected?.E, sel)) return; // selection moved on
+                if (!ReferenceEquals(_selected?.TrackingEvent, sel)) return; // selection moved on
                 Timeline.Clear();
                 foreach (var e in list) Timeline.Add(new EventRow(e, ServerName(e.ServerId)));
                 // An empty result still shows the selected event, so the timeline always has at

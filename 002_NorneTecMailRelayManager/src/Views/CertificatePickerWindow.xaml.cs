@@ -135,11 +135,11 @@ namespace NorneTec.MailRelay.Manager.Views
             DialogResult = true;
         }
 
-        /// <summary>Anzeigezeile der Zertifikatsliste.</summary>
+        /// <summary>Display row of the certificate list.</summary>
         internal sealed class CertRow
         {
             public string Subject { get; set; }
-            /// <summary>Alle DNS-Namen des Zertifikats (SAN), als Liste für die Namens-Auswahl.</summary>
+            /// <summary>All DNS names of the certificate (SAN), as a list for the name choice.</summary>
             public List<string> DnsNames { get; set; }
             /// <summary>
             /// Throws if DnsNames is null; Load always sets it to a list.

@@ -112,9 +112,7 @@ namespace NorneTec.MailRelay.Manager.Views
                 return;
 
             // Snapshot at the time of confirmation: global settings stay.
-            var global = NorneTec.MailRelay.Configuration.ConfigStore.FromXml(
-                NorneTec.MailRelay.Configuration.ConfigStore.ToXml(_config.SavedConfig)).Global;
-            _imported.Global = global;
+            _imported.Global = ConfigStore.FromXml(ConfigStore.ToXml(_config.SavedConfig)).Global;
             // The window closes whether or not the replace succeeds; only success sets the status
             // message.
             if (_config.ReplaceWith(_imported))

@@ -9,10 +9,10 @@ namespace NorneTec.MailRelay.Manager.Views {
         public ServersView() {
             InitializeComponent();
             var tracker = new EditTracker(this, () => DataContext as ConfigViewModel, Page.Servers);
-            PropertyChangedEventHandler scroll = (s2, e2) => {
+            PropertyChangedEventHandler scroll = (s, e) => {
                 // Switching tab or tree node shows a different editor, which should start at
                 // its top.
-                if (e2.PropertyName == "Tab" || e2.PropertyName == "SelectedNode")
+                if (e.PropertyName == "Tab" || e.PropertyName == "SelectedNode")
                     EditorScroll.ScrollToTop();
             };
             DataContextChanged += (s, e) => {
