@@ -457,9 +457,9 @@ namespace NorneTec.MailRelay.Smtp
                 headers.Fields.Remove(f);
             // The rewritten message goes to a side file and then replaces the original. The spool
             // file is therefore either the old or the new version, never half-written.
-            string tmp2 = temp + ".rw";
-            headers.WriteTo(temp, tmp2);
-            File.Replace(tmp2, temp, null);
+            string sideFile = temp + ".rw";
+            headers.WriteTo(temp, sideFile);
+            File.Replace(sideFile, temp, null);
         }
 
         /// <summary>
